@@ -142,6 +142,7 @@ namespace LivingDouble
             var custom = CustomSound.Load("reveal");
             if (custom) signal.PlayOneShot(custom, 0.55f);
             else if (game) signal.PlayOneShot(game, GameSounds.RevealVolume);
+            else signal.PlayOneShot(sting, 0.55f);
         }
 
         internal void PlayHit()
@@ -154,6 +155,7 @@ namespace LivingDouble
             var game = GameSounds.Hit;
             if (custom) signal.PlayOneShot(custom, 0.6f);
             else if (game) signal.PlayOneShot(game, GameSounds.HitVolume);
+            else signal.PlayOneShot(hit, 0.6f);
         }
 
         // A falling screech with noise on top, fading out over 1.5 seconds.

@@ -233,7 +233,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             PlayerAvatar me = PlayerAvatar.instance;
             if (me && replyAt <= 0f)
             {
-                ScheduleReply(speaker: -1, Vector3.Distance(me.transform.position, BodyPosition), speakerIsMe: true);
+                ScheduleReply(speaker: -1, Vector3.Distance(me.transform.position, BodyPosition), late: true);
             }
             return;
         }
@@ -273,7 +273,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
                 // answer.
                 if (Time.time - startedAt > 0.5f && replyAt <= 0f)
                 {
-                    ScheduleReply(SpeakerOf(candidate), Vector3.Distance(candidate.transform.position, BodyPosition), speakerIsMe: false);
+                    ScheduleReply(SpeakerOf(candidate), Vector3.Distance(candidate.transform.position, BodyPosition), late: false);
                 }
             }
         }

@@ -6,7 +6,7 @@ using UnityEngine;
 namespace LivingDouble;
 public sealed partial class MimicEnemy:MonoBehaviour
 {
- private enum CarryPlan{Deliver,HideHead,Cart}
+ private enum CarryPlan{Deliver,HideHead,Cart,Item=Deliver,Light=Deliver}
  private struct Heard{public float At,Seconds;public bool Question;public float[] Print;}
 }
 /// <summary>

@@ -2294,7 +2294,7 @@ namespace LivingDouble
             return false;
         }
 
-        internal bool React(Vector3 at, float delay, float seconds, bool goThere, bool kneel)
+        internal bool React(Vector3 at, float delay, float seconds, bool goThere, bool kneel = false)
         {
             // Refused while a reaction is already queued, while unmasked, pouncing or hiding, and
             // in any busy state other than Inspect and Carry. Returns whether it was queued.

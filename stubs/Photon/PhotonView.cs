@@ -1,0 +1,96 @@
+// Stand-in for Photon.Pun.PhotonView, PunRPC, RpcTarget and PhotonMessageInfo. A view takes a fresh
+// ViewID when it awakes. RPC calls the named [PunRPC] method on the view's GameObject for each target
+// that includes this client (the sender is the local player); a call that reaches only other clients
+// prints one line saying where it went.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Runtime.ExceptionServices;
+using Photon.Realtime;
+using UnityEngine;
+
+namespace Photon.Pun
+{
+    public enum RpcTarget { All, Others, MasterClient }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public partial class PunRPC : Attribute { }
+
+    public partial struct PhotonMessageInfo
+    {
+        public Player Sender { get; }
+        internal PhotonMessageInfo(Player sender) { Sender = sender; }
+    }
+
+    public partial class PhotonView : MonoBehaviour
+    {
+        private static int lastViewId;
+        private static readonly Dictionary<int, PhotonView> Live = new Dictionary<int, PhotonView>();
+
+        public int ViewID { get; private set; }
+        public List<Component> ObservedComponents = new List<Component>();
+        private int ownerActorNr = 1;
+
+        public int OwnerActorNr => ownerActorNr;
+        public Player Owner => PhotonNetwork.GetPlayer(ownerActorNr);
+        public bool IsMine => ownerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
+
+        // Host API too: the example gives a remote player's avatar to that player.
+        public void TransferOwnership(Player newOwner) => ownerActorNr = newOwner.ActorNumber;
+
+        public static PhotonView Find(int viewID) => Live.TryGetValue(viewID, out PhotonView v) && v ? v : null;
+
+        internal override void OnAwake()
+        {
+            ViewID = ++lastViewId;
+            Live[ViewID] = this;
+        }
+
+        internal override void OnTornDown()
+        {
+            base.OnTornDown();
+            if (Live.TryGetValue(ViewID, out PhotonView v) && v == this) Live.Remove(ViewID);
+        }
+
+        public void RPC(string methodName, RpcTarget target, params object[] parameters)
+        {
+            bool here = target == RpcTarget.All || (target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient);
+            if (here) Execute(methodName, parameters);
+            else Console.WriteLine($"[Photon] RPC {methodName} -> {target}");
+        }
+
+        public void RPC(string methodName, Player targetPlayer, params object[] parameters)
+        {
+            if (targetPlayer.IsLocal) Execute(methodName, parameters);
+            else Console.WriteLine($"[Photon] RPC {methodName} -> {targetPlayer}");
+        }
+
+        // Every component on this GameObject with a [PunRPC] method of that name and fitting arity.
+        private void Execute(string methodName, object[] parameters)
+        {
+            parameters ??= Array.Empty<object>();
+            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer);
+            foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
+            {
+                MethodInfo method = FindRpc(mb.GetType(), methodName, parameters.Length);
+                if (method == null) continue;
+                object[] args = method.GetParameters().Length == parameters.Length ? parameters : parameters.Append(info).ToArray();
+                try { method.Invoke(mb, args); }
+                catch (TargetInvocationException e) { ExceptionDispatchInfo.Capture(e.InnerException).Throw(); }
+            }
+        }
+
+        private static MethodInfo FindRpc(Type type, string name, int count)
+        {
+            for (Type t = type; t != null && t != typeof(MonoBehaviour); t = t.BaseType)
+                foreach (MethodInfo m in t.GetMethods(BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly))
+                {
+                    if (m.Name != name || !m.IsDefined(typeof(PunRPC), false)) continue;
+                    ParameterInfo[] ps = m.GetParameters();
+                    if (ps.Length == count || (ps.Length == count + 1 && ps[count].ParameterType == typeof(PhotonMessageInfo))) return m;
+                }
+            return null;
+        }
+    }
+}
