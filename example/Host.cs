@@ -24,7 +24,7 @@ namespace Example
     /// plug-in onto a GameObject, runs the frame loop at a fixed step, builds each level on a flat
     /// floor and turns the players' typed commands into the game's input.
     /// </summary>
-    public sealed class Host
+    public sealed partial class Host
     {
         public const float Step = 0.02f;
         private const string MicDevice = "Example microphone";
@@ -67,6 +67,11 @@ namespace Example
                 ["screen"] = a => { foreach (string line in GUI.Screen()) Console.WriteLine("[Screen] " + line); },
             };
 
+            AddVoiceCommands();
+            AddWorldCommands();
+            AddRoomCommands();
+
+            if (PhotonNetwork.InRoom) PhotonNetwork.LeaveRoom();
             BepInEx.Paths.ConfigPath = options.ConfigDir;
             UnityEngine.Random.InitState(options.Seed);
             Microphone.AddDevice(MicDevice);
@@ -109,6 +114,10 @@ namespace Example
                 Plugin = manager.AddComponent(type);
             }
         }
+
+        partial void AddVoiceCommands();
+        partial void AddWorldCommands();
+        partial void AddRoomCommands();
 
         public void Execute(string line)
         {
@@ -283,7 +292,15 @@ namespace Example
                 return;
             }
             MimicEnemy mimic = NearestMimic(me.transform.position);
-            me.physGrabber.Grab(Body(mimic).GetComponent<EnemyRigidbody>().physGrabObject);
+            Transform body = Body(mimic);
+            Face(me, body.position.x, body.position.z);
+            // The player looks at its body, and takes hold once the body lets them (a calm mimic
+            // only lets itself be grabbed from behind).
+            Transform eye = Camera.main ? Camera.main.transform : me.transform;
+            eye.rotation = Quaternion.LookRotation(body.position - eye.position);
+            PhysGrabObject target = body.GetComponent<EnemyRigidbody>().physGrabObject;
+            for (int i = 0; i < 25 && target.GrabDisabled; i++) Frame();
+            me.physGrabber.Grab(target);
         }
 
         public void Status()
@@ -296,13 +313,19 @@ namespace Example
                 var routine = Private(m, "routine") as MimicRoutine;
                 var health = m.GetComponent<EnemyHealth>();
                 string worn = routine?.Model ? routine.Model.playerName : "nobody";
-                Console.WriteLine(string.Format(Inv, "[Status] mimic {0} at {1} state {2} posture {3} wears {4} health {5}",
-                    n, Body(m).position.ToString("F1"), routine != null ? routine.State.ToString() : "-",
-                    routine != null ? routine.Posture : 0, worn, Private(health, "healthCurrent")));
+                string state = !m.gameObject.activeInHierarchy ? "despawned" : routine != null ? States[(int)routine.State] : "-";
+                Transform shell = m.GetComponentInParent<EnemyParent>().GetComponentInChildren<AvatarShell>(true).transform;
+                Console.WriteLine(string.Format(Inv, "[Status] mimic {0} at {1} facing {2} state {3} posture {4} wears {5} health {6}",
+                    n, Body(m).position.ToString("F1"), shell.forward.ToString("F1"), state, routine != null ? routine.Posture : 0, worn,
+                    Private(health, "healthCurrent")));
             }
             if (n == 0) Console.WriteLine("[Status] no mimic");
             Console.WriteLine("[Status] voice bank: " + VoiceMemory.Summary);
         }
+
+        // The activities by value (Idle, Wander and Lead are other names for Observe and Explore).
+        private static readonly string[] States = { "Observe", "Explore", "Look", "Inspect", "Carry", "Accompany", "Trail", "Peek",
+            "Isolate", "Stalk", "Lure", "Gather", "Hide", "Reveal", "Hunt", "Retreat" };
 
         internal static object Private(object target, string field)
         {

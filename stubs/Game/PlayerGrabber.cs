@@ -18,6 +18,11 @@ public partial class PhysGrabber : MonoBehaviour
     public void Grab(PhysGrabObject target)
     {
         if (!target || (playerAvatar && playerAvatar.isDisabled)) return;
+        if (target.GrabDisabled && !target.playerGrabbing.Contains(this))
+        {
+            Console.WriteLine($"[Grab] {(playerAvatar ? playerAvatar.playerName : name)} can't take hold of {target.name}");
+            return;
+        }
         Release();
         grabbed = true;
         grabbedPhysGrabObject = target;

@@ -17,6 +17,8 @@ public partial class PhysGrabObject : MonoBehaviour
     internal PhysGrabObjectImpactDetector impactDetector => detector ? detector : detector = GetComponent<PhysGrabObjectImpactDetector>();
     // How easily impacts harm it now (1 unless overridden this moment).
     internal float Fragility => Time.time < fragilityUntil ? fragility : 1f;
+    // Nobody can start a grab while this holds.
+    internal bool GrabDisabled => Time.time < grabDisabledUntil;
 
     // Nobody can take hold of it for this long; a hold already on it stays.
     public void OverrideGrabDisable(float time)

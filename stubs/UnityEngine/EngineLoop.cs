@@ -144,6 +144,16 @@ namespace UnityEngine
             }
         }
 
+        // Host API: a new world for the next run of a host (tests): every object in the scene goes,
+        // kept ones included; the game's assets stay.
+        public static void Reset()
+        {
+            foreach (GameObject go in GameObject.All.ToArray())
+                if (go && go.transform.parent == null && !go.isAsset) go.DestroyNow();
+            DestroyQueue.Clear();
+            Live.Clear();
+        }
+
         // Unloads the scene: every object that was not kept with DontDestroyOnLoad goes.
         public static void UnloadScene()
         {
