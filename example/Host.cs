@@ -86,6 +86,7 @@ namespace Example
                 UnityEngine.Object.DontDestroyOnLoad(go);
                 go.AddComponent(manager);
             }
+            VoiceSettings();
             LoadPlugin();
             Frame();
         }

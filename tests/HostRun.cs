@@ -16,6 +16,9 @@ internal sealed class HostRun : IDisposable
     public HostRun(string room = null, int seed = 1, string configDir = null, bool mute = false, bool pushToTalk = false)
     {
         EngineLoop.Reset();
+        // A new game process: REPOLib's registries start empty.
+        EnemyDirector.RegisteredSetups.Clear();
+        REPOLib.Modules.NetworkPrefabs.Registered.Clear();
         ownConfig = configDir == null;
         ConfigDir = configDir ?? Path.Combine(Path.GetTempPath(), "ld_test_" + Guid.NewGuid().ToString("N"));
         Console.SetOut(output);
