@@ -64,7 +64,7 @@ namespace Example
                 ["tumble"] = a => Avatar(a).tumble.TumbleRequest(true, true),
                 ["key"] = a => Input.Press(Enum.Parse<KeyCode>(Arg(a, 0), true)),
                 ["click"] = a => GUI.Click(string.Join(" ", a)),
-                ["screen"] = a => { foreach (string line in GUI.Screen()) Console.WriteLine("[Screen] " + line); },
+                ["screen"] = a => { foreach (string line in GUI.Screen()) Console.WriteLine("[Screen] " + line); WorldTexts(); },
             };
 
             AddVoiceCommands();
@@ -224,11 +224,14 @@ namespace Example
         private PlayerAvatar Local => roster.Count > 0 && avatars.TryGetValue(roster[0].name, out var p) && p ? p
             : throw new InvalidOperationException("no local player in the level");
 
+        // The player turns toward the point; the local player's eyes look at it at chest height.
         private static void Face(PlayerAvatar avatar, float x, float z)
         {
             Vector3 d = new Vector3(x, 0f, z) - avatar.transform.position;
             d.y = 0f;
             if (d.sqrMagnitude > 1e-6f) avatar.transform.rotation = Quaternion.LookRotation(d);
+            Transform eye = avatar == PlayerAvatar.instance && Camera.main ? Camera.main.transform : null;
+            if (eye) eye.rotation = Quaternion.LookRotation(new Vector3(x, 1f, z) - eye.position);
         }
 
         private static void Hurt(PlayerAvatar avatar, int damage)

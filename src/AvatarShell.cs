@@ -436,8 +436,8 @@ namespace LivingDouble
                 if (!copy) continue;
                 copy.enabled = saved?.Enabled ?? renderer.enabled;
                 copy.sharedMaterials = saved?.Materials ?? renderer.sharedMaterials;
-                RegisterHurtFlash(copy);
                 HookHealthBar(player, renderer, copy);
+                RegisterHurtFlash(copy);
                 renderer.GetPropertyBlock(block);
                 copy.SetPropertyBlock(block);
                 // Per-slot blocks are copied only when they hold something. The whole-renderer

@@ -484,6 +484,13 @@ public sealed partial class MimicEnemy : MonoBehaviour
             if (state == Activity.Hunt) PlayCustom("chase", 0.6f);
             if (state == Activity.Lure) PlayCustom("lure", 0.35f);
             soundState = state;
+            nextScrap = Time.time + Random.Range(1.5f, 3f);
+        }
+        // Now and then during a chase, a scrap of one of its lines.
+        if (state == Activity.Hunt && Plugin.VoiceOn.Value && Time.time >= nextScrap)
+        {
+            nextScrap = Time.time + Random.Range(2.5f, 5f);
+            ChaseScrap();
         }
     }
 

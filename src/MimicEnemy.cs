@@ -314,6 +314,7 @@ namespace LivingDouble
             if (GameDirector.instance) GameDirector.instance.CameraShake.ShakeDistance(4f, 3f, 12f, at, 0.6f);
             // The shake happens even when there is no voice to scream with.
             if (!lastVoice || !Plugin.VoiceOn.Value) return;
+            TearMask();
             MatchScream();
             Muffle(scream);
             UpdateTalkSources();

@@ -3439,7 +3439,7 @@ namespace LivingDouble
             WantsWhisper = true;
 
             float chance = Phase == 0 ? 0f : hint == 2 ? 0f : hint == 1 ? 0.3f : 0.5f;
-            giveAwayAt = UnityEngine.Random.value < chance ? float.MaxValue : float.MaxValue; // timed once it has arrived
+            giveAwayAt = UnityEngine.Random.value < chance ? float.MaxValue : float.PositiveInfinity; // timed once it has arrived, or never
             Plugin.Log("Living Double squeezes in to hide next to " + GameAccess.Name(nearCrouched));
             return true;
         }

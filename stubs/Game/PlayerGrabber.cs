@@ -1,6 +1,7 @@
 // Stand-in for the game's PhysGrabber (a player's grab beam: grabbing a physics object, holding it
 // in front of the player's camera, letting go) and PhysGrabBeam (the beam's line).
 using System;
+using System.Linq;
 using UnityEngine;
 
 public partial class PhysGrabber : MonoBehaviour
@@ -31,9 +32,28 @@ public partial class PhysGrabber : MonoBehaviour
         if (physGrabBeamComponent) physGrabBeamComponent.lineRenderer.enabled = true;
         startSound?.Play(transform.position, 1f, 1f, 1f, 1f);
         Console.WriteLine($"[Grab] {(playerAvatar ? playerAvatar.playerName : name)} grabs {target.name}");
+    }
+
+    private const float Reach = 4f;
+    private PhysGrabObject aimedAt;
+
+    // The local player is shown the grab prompt of what they aim at within reach; an enemy's
+    // prompt carries its name and the enemy flag.
+    private void Update()
+    {
+        if (!playerAvatar || !playerAvatar.isLocal || !ItemInfoUI.instance) return;
+        Transform eye = playerCamera ? playerCamera.transform : transform;
+        PhysGrabObject target = null;
+        foreach (RaycastHit hit in Physics.RaycastAll(eye.position, eye.forward, Reach, ~0, QueryTriggerInteraction.Ignore).OrderBy(h => h.distance))
+        {
+            PhysGrabObject found = hit.collider.GetComponentInParent<PhysGrabObject>();
+            if (found && !hit.collider.transform.IsChildOf(playerAvatar.transform)) { target = found; break; }
+        }
+        if (target == aimedAt) return;
+        aimedAt = target;
+        if (!target || grabbed) return;
         var enemy = target.GetComponentInParent<EnemyParent>();
-        if (playerAvatar && playerAvatar.isLocal && ItemInfoUI.instance)
-            ItemInfoUI.instance.ItemInfoText(enemy ? enemy.enemyName : target.name, (bool)enemy);
+        ItemInfoUI.instance.ItemInfoText(enemy ? enemy.enemyName : target.name, (bool)enemy);
     }
 
     // Host API: let go (also when the object is gone or no longer lists this grabber).

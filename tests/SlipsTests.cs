@@ -1,0 +1,43 @@
+using System;
+using System.Linq;
+using LivingDouble;
+using UnityEngine;
+using Xunit;
+
+// The reveal, the hunt, hiding and the copied body: the parts issue 8 joined and mended.
+public class SlipsTests
+{
+    private static MimicEnemy Mimic() => MimicEnemy.All.First(m => m && m.gameObject.activeInHierarchy);
+    private static Transform Body(MimicEnemy m) => m.GetComponentInParent<EnemyParent>().GetComponentInChildren<EnemyRigidbody>(true).transform;
+
+    // The local player stands 2.5 m from the mimic and looks at it.
+    private static string FaceMimic(HostRun run, float side)
+    {
+        Vector3 at = Body(Mimic()).position;
+        return run.Run(FormattableString.Invariant($"move Alice {at.x + side} {at.z}"), FormattableString.Invariant($"face Alice {at.x} {at.z}"), "wait 0.1");
+    }
+
+    [Fact]
+    public void TheGrabPromptShowsAsAPlayersExceptOnEasy()
+    {
+        using var run = new HostRun();
+        run.Run("player Alice 0 0", "level", "wait 30");
+        Plugin.Hints.Value = "Medium";
+        Assert.Contains("[ItemInfo] Alice\n", FaceMimic(run, 2.5f).Replace("\r", ""));
+        Plugin.Hints.Value = "Easy";
+        run.Run("face Alice 40 40", "wait 0.1");
+        Assert.Contains("[ItemInfo] Alice (enemy)", FaceMimic(run, -2.5f));
+    }
+
+    [Fact]
+    public void TheCopiedHealthBarFollowsTheMimicsHealth()
+    {
+        using var run = new HostRun();
+        run.Run("player Alice 0 0", "level", "wait 30");
+        Material[] copied = Mimic().GetComponentInParent<EnemyParent>().GetComponentsInChildren<AvatarShell>(true)
+            .SelectMany(s => s.GetComponentsInChildren<Renderer>(true)).SelectMany(r => r.sharedMaterials).Where(m => m).ToArray();
+        run.Run("hit 20", "wait 0.5");
+        // 180 of 200 hit points: the bar's amount is 0.98 * (1 - 0.9).
+        Assert.Contains(copied, m => Mathf.Abs(m.GetFloat("_HealthAmount") - 0.098f) < 0.01f);
+    }
+}
