@@ -389,7 +389,7 @@ namespace LivingDouble
 
             // With fewer than four lines, the line from the previous turn is refused rather than
             // played twice in a row.
-            if (best.LastUse == turn - 1 && entries.Count < 4)
+            if (best.LastUse != 0 && best.LastUse == turn - 1 && entries.Count < 4)
             {
                 LastWhy = "would repeat";
                 return null;

@@ -1,6 +1,6 @@
 // Stand-in for the game's EnemySetup (an enemy's spawn objects) and EnemyDirector (the level's
-// enemies: it spawns them at level start from its setups and the ones REPOLib registered, and
-// SetInvestigate sends the enemies within a noise's radius to look).
+// enemies: it spawns them at level start from its setups and the ones REPOLib registered, or one at a
+// point, and SetInvestigate sends the enemies within a noise's radius to look).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
 using UnityEngine;
@@ -29,6 +29,17 @@ public partial class EnemyDirector : MonoBehaviour
             EnemyHunter hunter = parent.Enemy.GetComponent<EnemyHunter>();
             if (hunter && Vector3.Distance(parent.Enemy.transform.position, position) <= radius) hunter.Investigate(position);
         }
+    }
+
+    // Host API: one more enemy from its prefab, spawned at the point (after its spawn state placed it).
+    public EnemyParent SpawnEnemy(GameObject prefab, Vector3 position)
+    {
+        EnemyParent parent = Instantiate(prefab, position, Quaternion.identity).GetComponent<EnemyParent>();
+        enemiesSpawned.Add(parent);
+        parent.Spawn();
+        if (parent.Enemy) parent.Enemy.EnemyTeleported(position);
+        System.Console.WriteLine($"[Enemies] {parent.enemyName} spawned at {position.ToString("F1")}");
+        return parent;
     }
 
     // Host API, at level start: `count` setups drawn at random from its own and the registered

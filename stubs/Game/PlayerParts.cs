@@ -92,6 +92,15 @@ public partial class MapToolController : MonoBehaviour
 public partial class PlayerDeathHead : MonoBehaviour
 {
     public PlayerAvatar playerAvatar;
-    // Host API: set while the head lies in the extraction point or in the truck.
-    public bool inExtractionPoint, inTruck;
+    // Read by name: whether it lies within an extraction point's radius, or within 3 m of the truck.
+    internal bool inExtractionPoint, inTruck;
+
+    private void Update()
+    {
+        LevelPoint truck = LevelGenerator.Instance ? LevelGenerator.Instance.LevelPathTruck : null;
+        inTruck = truck && Vector3.Distance(transform.position, truck.transform.position) < 3f;
+        inExtractionPoint = false;
+        foreach (ExtractionPoint point in FindObjectsByType<ExtractionPoint>(FindObjectsSortMode.None))
+            inExtractionPoint |= Vector3.Distance(transform.position, point.transform.position) <= point.radius;
+    }
 }

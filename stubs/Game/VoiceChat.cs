@@ -24,6 +24,8 @@ public partial class PlayerVoiceChat : MonoBehaviour
     private int speechRate, speechChannels, speechAt;
     private float talkUntil, nextFrameAt;
     private AudioClip clip;
+    // Host API: this client's voice processor takes 16-bit frames (else float frames).
+    public bool shortFrames;
 
     // What each captured frame of the local voice passes through on its way out.
     public partial class LocalVoicePlaybackProcessor
@@ -73,8 +75,7 @@ public partial class PlayerVoiceChat : MonoBehaviour
     {
         if (isTalking && Time.time >= talkUntil) isTalking = false;
         if (!playerAvatar || !playerAvatar.isLocal || !SemiFunc.IsMultiplayer()) return;
-        // Every 20 ms of game time one frame: the voice while it talks, silence otherwise.
-        processor.captureEnabled = true;
+        // Every 20 ms of game time one frame: the voice while it talks (capture on), silence otherwise.
         if (nextFrameAt < Time.time - 0.1f) nextFrameAt = Time.time;
         for (; nextFrameAt <= Time.time; nextFrameAt += 0.02f)
         {
@@ -82,13 +83,26 @@ public partial class PlayerVoiceChat : MonoBehaviour
             {
                 processor.samplingRate = speechRate;
                 processor.channels = speechChannels;
+                processor.captureEnabled = true;
                 var frame = new float[Math.Min(speechRate / 50 * speechChannels, speech.Length - speechAt)];
                 Array.Copy(speech, speechAt, frame, 0, frame.Length);
                 speechAt += frame.Length;
-                processor.ProcessedFrame(frame, true);
+                Hand(frame, true);
             }
-            else processor.ProcessedFrame(new float[processor.samplingRate / 50 * processor.channels], false);
+            else
+            {
+                processor.captureEnabled = false;
+                Hand(new float[processor.samplingRate / 50 * processor.channels], false);
+            }
         }
+    }
+
+    private void Hand(float[] frame, bool transmitting)
+    {
+        if (!shortFrames) { processor.ProcessedFrame(frame, transmitting); return; }
+        var pcm = new short[frame.Length];
+        for (int i = 0; i < pcm.Length; i++) pcm[i] = (short)(Mathf.Clamp(frame[i], -1f, 1f) * 32767f);
+        processor.ProcessedFrame(pcm, transmitting);
     }
 
     private void OnDestroy()

@@ -1,9 +1,13 @@
 // Stand-in for the game's world objects (global namespace): PhysGrabObject (a physics object players
-// grab), PhysGrabObjectImpactDetector (hard impacts: value lost, enemies hurt, a noise; whether it
-// lies in a cart), PhysGrabCart (what lies in its basket, its wheel colliders and their materials),
-// PhysGrabHinge (a door turning about its hinge), ValuableObject, ExtractionPoint (takes the haul
-// within its radius once the goal is met), LevelPoint and Materials' sound types.
+// grab), PhysGrabObjectImpactDetector (hard impacts: value lost as breaks, enemies hurt, a noise;
+// whether it lies in a cart), PhysGrabCart (what lies in its basket and rides along, its wheel
+// colliders and their materials), PhysGrabHinge (a door turning about its hinge), ValuableObject,
+// ExtractionPoint (counts the haul within its radius, completes at the goal), LevelPoint and
+// Materials' sound types. Host API builders make loot, carts, doorways and extraction points as the
+// game has them.
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using Photon.Pun;
 using UnityEngine;
 
 public partial class PhysGrabObject : MonoBehaviour
@@ -61,7 +65,7 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
         if (impact <= 3f) return;
         quietUntil = Time.time + 0.2f;
         ValuableObject valuable = GetComponent<ValuableObject>();
-        if (valuable) valuable.dollarValueCurrent *= 1f - Mathf.Clamp01(impact * 0.02f * grab.Fragility);
+        if (valuable) Break(valuable.dollarValueCurrent * Mathf.Clamp01(impact * 0.02f * grab.Fragility), hit.point);
         EnemyRigidbody body = hit.collider ? hit.collider.GetComponentInParent<EnemyRigidbody>() : null;
         EnemyHealth health = body && body.enemy ? body.enemy.GetComponent<EnemyHealth>() : null;
         if (health) health.Hurt(Mathf.RoundToInt(impact * rb.mass * 2f), v / speed);
@@ -71,6 +75,15 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
 
 public partial class PhysGrabObjectImpactDetector
 {
+    // A piece of it breaks at the point: a valuable loses that much of its value.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void Break(float valueLost, Vector3 contactPoint)
+    {
+        ValuableObject valuable = GetComponent<ValuableObject>();
+        if (valuable) valuable.dollarValueCurrent = Mathf.Max(0f, valuable.dollarValueCurrent - valueLost);
+        System.Console.WriteLine($"[Break] {name} breaks: -${valueLost:0}" + (valuable ? $", ${valuable.dollarValueCurrent:0} left" : ""));
+    }
+
     // Host API: the held object strikes an enemy; the game's impact hurts it with that damage.
     public void ImpactEnemy(EnemyHealth health, int damage, Vector3 direction)
     {
@@ -82,12 +95,45 @@ public partial class PhysGrabCart : MonoBehaviour
 {
     public Transform handlePoint;
     // The basket over the cart's origin (width, height, length in its own axes).
-    public Vector3 basketSize = new Vector3(0.8f, 0.8f, 1.2f);
+    public Vector3 basketSize = new Vector3(1.15f, 1f, 1.55f);
     // Read by name: the wheel colliders and the materials they roll (slippery) or stand (normal) on.
     internal List<CapsuleCollider> capsuleColliders = new List<CapsuleCollider>();
     internal List<PhysGrabObject> itemsInCart = new List<PhysGrabObject>();
     internal PhysicsMaterial physMaterialNormal, physMaterialSlippery;
     private PhysGrabObject self;
+    private Vector3 lastPosition;
+
+    // Host API: a cart as the game has one: a grabbable basket on four wheels with a handle at the back.
+    public static PhysGrabCart Build(Vector3 at)
+    {
+        var go = new GameObject("Cart") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+        go.transform.position = at + Vector3.up * 0.01f;
+        Transform Part(string name, Vector3 center) => Shape.Child(go, name, center).transform;
+        Part("Bottom", new Vector3(0f, 0.35f, 0f)).localScale = new Vector3(1.2f, 0.1f, 1.6f);
+        Part("Left", new Vector3(-0.6f, 0.6f, 0f)).localScale = new Vector3(0.05f, 0.5f, 1.6f);
+        Part("Right", new Vector3(0.6f, 0.6f, 0f)).localScale = new Vector3(0.05f, 0.5f, 1.6f);
+        Part("Front", new Vector3(0f, 0.6f, 0.8f)).localScale = new Vector3(1.2f, 0.5f, 0.05f);
+        Part("Back", new Vector3(0f, 0.6f, -0.8f)).localScale = new Vector3(1.2f, 0.5f, 0.05f);
+        for (int i = 0; i < 4; i++)
+        {
+            var wheel = new GameObject("Wheel") { layer = go.layer };
+            wheel.transform.SetParent(go.transform, false);
+            wheel.transform.localPosition = new Vector3(i % 2 == 0 ? -0.45f : 0.45f, 0.15f, i < 2 ? -0.6f : 0.6f);
+            CapsuleCollider capsule = wheel.AddComponent<CapsuleCollider>();
+            capsule.radius = 0.15f;
+            capsule.height = 0.3f;
+            capsule.direction = 0;
+        }
+        var handle = new GameObject("Handle Point").transform;
+        handle.SetParent(go.transform, false);
+        handle.localPosition = new Vector3(0f, 0.9f, -1f);
+        go.AddComponent<Rigidbody>().mass = 6f;
+        go.AddComponent<PhotonView>();
+        go.AddComponent<PhysGrabObject>();
+        PhysGrabCart cart = go.AddComponent<PhysGrabCart>();
+        cart.handlePoint = handle;
+        return cart;
+    }
 
     private void Awake()
     {
@@ -95,11 +141,19 @@ public partial class PhysGrabCart : MonoBehaviour
         if (capsuleColliders.Count == 0) capsuleColliders.AddRange(GetComponentsInChildren<CapsuleCollider>(true));
         if (!physMaterialNormal) physMaterialNormal = new PhysicsMaterial("Cart Normal");
         if (!physMaterialSlippery) physMaterialSlippery = new PhysicsMaterial("Cart Slippery");
+        lastPosition = transform.position;
     }
 
+    // What lay in the basket rides along with the cart's last move; then the basket is looked over again.
     private void FixedUpdate()
     {
-        foreach (PhysGrabObject item in itemsInCart) if (item && item.impactDetector) item.impactDetector.inCart = false;
+        Vector3 moved = transform.position - lastPosition;
+        lastPosition = transform.position;
+        foreach (PhysGrabObject item in itemsInCart)
+        {
+            if (item && item.rb && item.playerGrabbing.Count == 0 && moved != Vector3.zero) item.rb.MovePosition(item.rb.position + moved);
+            if (item && item.impactDetector) item.impactDetector.inCart = false;
+        }
         itemsInCart.Clear();
         foreach (PhysGrabObject item in FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None))
         {
@@ -121,6 +175,26 @@ public partial class PhysGrabHinge : MonoBehaviour
     private Vector3 anchor;
     private Rigidbody rb;
 
+    // Host API: a doorway as the game has one: a grabbable door hinged at its left edge in a gap in
+    // a 10 m stretch of wall across the x axis, standing open that many degrees (0: closed).
+    public static PhysGrabHinge Build(Vector3 at, float openAngle)
+    {
+        var doorway = new GameObject("Doorway");
+        doorway.transform.position = at;
+        Shape.Child(doorway, "Wall", new Vector3(-2.8f, 1.2f, 0f)).transform.localScale = new Vector3(4.4f, 2.4f, 0.2f);
+        Shape.Child(doorway, "Wall", new Vector3(2.8f, 1.2f, 0f)).transform.localScale = new Vector3(4.4f, 2.4f, 0.2f);
+        var door = new GameObject("Door") { layer = LayerMask.NameToLayer("PhysGrabObject") };
+        door.transform.SetParent(doorway.transform, false);
+        door.transform.localPosition = new Vector3(-0.6f, 0.05f, 0f);
+        Shape.Child(door, "Panel", new Vector3(0.6f, 1f, 0f)).transform.localScale = new Vector3(1.15f, 2f, 0.08f);
+        door.AddComponent<Rigidbody>().mass = 10f;
+        door.AddComponent<PhotonView>();
+        door.AddComponent<PhysGrabObject>();
+        PhysGrabHinge hinge = door.AddComponent<PhysGrabHinge>();
+        door.transform.rotation = Quaternion.AngleAxis(Mathf.Clamp(openAngle, -hinge.openAngleMax, hinge.openAngleMax), Vector3.up) * hinge.restRotation;
+        return hinge;
+    }
+
     private void Awake()
     {
         rb = GetComponent<Rigidbody>();
@@ -130,7 +204,8 @@ public partial class PhysGrabHinge : MonoBehaviour
     }
 
     // The door stays on its hinge (its origin) and turns about the vertical only, up to
-    // openAngleMax either way, slowing as it swings; within 3 degrees of rest it is closed.
+    // openAngleMax either way, slowing as it swings; within 3 degrees of rest it is closed, and
+    // one swinging shut there latches.
     private void FixedUpdate()
     {
         if (!rb || broken || dead) return;
@@ -145,6 +220,7 @@ public partial class PhysGrabHinge : MonoBehaviour
             angle = Mathf.Sign(angle) * openAngleMax;
             if (spin * angle > 0f) spin = 0f;
         }
+        if (Mathf.Abs(angle) < 3f && spin * angle <= 0f) angle = spin = 0f;
         rb.rotation = Quaternion.AngleAxis(angle, Vector3.up) * restRotation;
         rb.angularVelocity = new Vector3(0f, spin, 0f);
         closed = Mathf.Abs(angle) < 3f;
@@ -155,12 +231,54 @@ public partial class ValuableObject : MonoBehaviour
 {
     // Read by name.
     public float dollarValueCurrent = 1000f;
+
+    // Host API: loot as the game has it: a grabbable box on the floor, its size growing with its mass.
+    public static ValuableObject Build(string name, Vector3 at, float dollars, float mass)
+    {
+        float size = Mathf.Clamp(0.18f * Mathf.Pow(mass, 1f / 3f), 0.15f, 0.6f);
+        GameObject go = Shape.Child(null, name, at + Vector3.up * (size / 2f + 0.01f));
+        go.layer = LayerMask.NameToLayer("PhysGrabObject");
+        go.transform.localScale = Vector3.one * size;
+        go.AddComponent<Rigidbody>().mass = mass;
+        go.AddComponent<PhotonView>();
+        go.AddComponent<PhysGrabObject>();
+        go.AddComponent<PhysGrabObjectImpactDetector>();
+        ValuableObject valuable = go.AddComponent<ValuableObject>();
+        valuable.dollarValueCurrent = dollars;
+        return valuable;
+    }
+}
+
+// Boxes the builders put together.
+internal static class Shape
+{
+    // A box (mesh and collider) placed under the parent at its local point, on the parent's layer.
+    internal static GameObject Child(GameObject parent, string name, Vector3 localPosition)
+    {
+        GameObject go = GameObject.CreatePrimitive(PrimitiveType.Cube);
+        go.name = name;
+        if (parent)
+        {
+            go.layer = parent.layer;
+            go.transform.SetParent(parent.transform, false);
+        }
+        go.transform.localPosition = localPosition;
+        return go;
+    }
 }
 
 public partial class ExtractionPoint : MonoBehaviour
 {
     public int haulGoal = 2000;
     public float radius = 2.5f;
+
+    // Host API: an extraction point at the spot.
+    public static ExtractionPoint Build(Vector3 at)
+    {
+        var go = new GameObject("Extraction Point");
+        go.transform.position = at;
+        return go.AddComponent<ExtractionPoint>();
+    }
 
     // Host API: this becomes the round's active extraction point, with its haul goal.
     public void Activate()
@@ -173,17 +291,31 @@ public partial class ExtractionPoint : MonoBehaviour
         round.currentHaul = 0;
     }
 
-    // While active it counts the valuables within its radius; at the goal it takes them and closes.
+    // The valuables within its radius and their worth.
+    private float Haul(List<ValuableObject> inside)
+    {
+        float haul = 0f;
+        foreach (ValuableObject v in FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
+            if (Vector3.Distance(v.transform.position, transform.position) <= radius) { inside.Add(v); haul += v.dollarValueCurrent; }
+        return haul;
+    }
+
+    // While active it counts the haul; at the goal it completes.
     private void Update()
     {
         RoundDirector round = RoundDirector.instance;
         if (!round || !round.extractionPointActive || round.extractionPointCurrent != this) return;
+        round.currentHaul = Mathf.RoundToInt(Haul(new List<ValuableObject>()));
+        if (round.currentHaul >= round.extractionHaulGoal) CompleteExtraction();
+    }
+
+    // The active extraction completes: it takes the haul within its radius and closes.
+    [MethodImpl(MethodImplOptions.NoInlining)]
+    public void CompleteExtraction()
+    {
+        RoundDirector round = RoundDirector.instance;
         var inside = new List<ValuableObject>();
-        float haul = 0f;
-        foreach (ValuableObject v in FindObjectsByType<ValuableObject>(FindObjectsSortMode.None))
-            if (Vector3.Distance(v.transform.position, transform.position) <= radius) { inside.Add(v); haul += v.dollarValueCurrent; }
-        round.currentHaul = Mathf.RoundToInt(haul);
-        if (round.currentHaul < round.extractionHaulGoal) return;
+        round.currentHaul = Mathf.RoundToInt(Haul(inside));
         foreach (ValuableObject v in inside) Destroy(v.gameObject);
         round.extractionPointActive = false;
         round.extractionPointCurrent = null;

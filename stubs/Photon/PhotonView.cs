@@ -1,7 +1,7 @@
 // Stand-in for Photon.Pun.PhotonView, PunRPC, RpcTarget and PhotonMessageInfo. A view takes a fresh
 // ViewID when it awakes. RPC calls the named [PunRPC] method on the view's GameObject for each target
-// that includes this client (the sender is the local player); a call that reaches only other clients
-// prints one line saying where it went.
+// that includes this client (the sender is the local player); a call that reaches other clients
+// prints one line saying where it went (All in a room with others: "-> Others" as well).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -56,8 +56,10 @@ namespace Photon.Pun
         public void RPC(string methodName, RpcTarget target, params object[] parameters)
         {
             bool here = target == RpcTarget.All || (target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient);
+            // All also goes to the room's other clients, if there are any.
+            if (!here || (target == RpcTarget.All && PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.Players.Count > 1))
+                Console.WriteLine($"[Photon] RPC {methodName} -> {(here ? RpcTarget.Others : target)}");
             if (here) Execute(methodName, parameters);
-            else Console.WriteLine($"[Photon] RPC {methodName} -> {target}");
         }
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)

@@ -182,11 +182,11 @@ namespace UnityEngine
 
         public static string[] devices => Order.ToArray();
 
+        // Plugged in (again): nothing records from it yet and it plays nothing.
         public static void AddDevice(string name)
         {
-            if (Devices.ContainsKey(name)) return;
+            if (!Devices.ContainsKey(name)) Order.Add(name);
             Devices[name] = new Device();
-            Order.Add(name);
         }
         // Plays mono sound at this rate into the device, after what it already plays.
         public static void Feed(string device, float[] mono, int rate)

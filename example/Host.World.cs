@@ -1,0 +1,76 @@
+using System;
+using System.Linq;
+using UnityEngine;
+
+namespace Example
+{
+    // The level's things (loot, carts, doorways, other enemies, extraction points) and the game's
+    // events around them (a player grabbing loot, an extraction completing, loot breaking, the
+    // level's end).
+    public sealed partial class Host
+    {
+        partial void AddWorldCommands()
+        {
+            commands["valuable"] = a => Valuable(At(a), Float(a, 2), Float(a, 3));
+            commands["cart"] = a => Placed(PhysGrabCart.Build(At(a)));
+            commands["door"] = a => Placed(PhysGrabHinge.Build(At(a), a.Length > 2 ? Float(a, 2) : 0f).transform.parent);
+            commands["enemy"] = a => EnemyDirector.instance.SpawnEnemy(Resources.Load<GameObject>("Enemies/Enemy - Hunter"), At(a));
+            commands["extraction"] = a =>
+            {
+                ExtractionPoint point = ExtractionPoint.Build(At(a));
+                point.Activate();
+                Placed(point, $" (haul goal ${point.haulGoal})");
+            };
+            commands["carry"] = a => Carry(Avatar(a));
+            commands["extract"] = a => (RoundDirector.instance.extractionPointCurrent
+                ?? throw new InvalidOperationException("no active extraction point")).CompleteExtraction();
+            commands["break"] = a =>
+            {
+                // A hard knock: half its value breaks off.
+                PhysGrabObjectImpactDetector loot = Loot(Local.transform.position, float.PositiveInfinity);
+                loot.Break(loot.GetComponent<ValuableObject>().dollarValueCurrent / 2f, loot.transform.position);
+            };
+            commands["ending"] = a =>
+            {
+                Level();
+                RoundDirector.instance.allExtractionPointsCompleted = true;
+                Console.WriteLine("[Round] the level ends: everyone heads to the truck");
+            };
+        }
+
+        // A point on the floor from the X and Z arguments, in a level.
+        private Vector3 At(string[] a)
+        {
+            Vector3 at = new Vector3(Float(a, 0), 0f, Float(a, 1));
+            Level();
+            return at;
+        }
+
+        private static void Level()
+        {
+            if (!SemiFunc.RunIsLevel() || !LevelGenerator.Instance) throw new InvalidOperationException("no level");
+        }
+
+        private static void Placed(Component thing, string more = "") =>
+            Console.WriteLine($"[World] {thing.name} at {thing.transform.position.ToString("F1")}{more}");
+
+        private void Valuable(Vector3 at, float dollars, float mass)
+        {
+            if (dollars < 0f || mass <= 0f) throw new ArgumentException("dollars must be 0 or more and mass above 0");
+            int n = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Length + 1;
+            Placed(ValuableObject.Build("Valuable " + n, at, dollars, mass), string.Format(Inv, " (${0:0}, mass {1:0.#})", dollars, mass));
+        }
+
+        // The loose loot nearest the point within the range.
+        private static PhysGrabObjectImpactDetector Loot(Vector3 near, float range) =>
+            UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None)
+                .Where(v => Vector3.Distance(v.transform.position, near) <= range)
+                .OrderBy(v => Vector3.Distance(v.transform.position, near))
+                .Select(v => v.GetComponent<PhysGrabObjectImpactDetector>()).FirstOrDefault(d => d)
+            ?? throw new InvalidOperationException("no loot " + (float.IsInfinity(range) ? "in the level" : $"within {range} m"));
+
+        // The player's grab beam takes hold of the nearest loot within reach.
+        private static void Carry(PlayerAvatar player) =>
+            player.physGrabber.Grab(Loot(player.transform.position, 4f).GetComponent<PhysGrabObject>());
+    }
+}
