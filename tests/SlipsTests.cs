@@ -40,4 +40,25 @@ public class SlipsTests
         // 180 of 200 hit points: the bar's amount is 0.98 * (1 - 0.9).
         Assert.Contains(copied, m => Mathf.Abs(m.GetFloat("_HealthAmount") - 0.098f) < 0.01f);
     }
+
+    [Fact]
+    public void TheRevealTearsItsLastLineAndTheHuntPlaysScrapsOfIt()
+    {
+        using var run = new HostRun();
+        run.Run("player Alice 0 0", "level", "wait 45");
+        Vector3 at = Body(Mimic()).position;
+        string wav = System.IO.Path.Combine(AppContext.BaseDirectory, "data", "found.wav");
+        run.Run(FormattableString.Invariant($"move Alice {at.x + 2f} {at.z - 1f}"), "talk Alice " + wav, "wait 8");
+        Assert.Contains("said a recorded phrase", run.Output);
+        for (int i = 0; i < 200 && !run.Output.Contains("[Health] Alice -"); i++)
+        {
+            at = Body(Mimic()).position - PlayerAvatar.instance.transform.position;
+            if (at.magnitude < 5f) at = -at;
+            at += PlayerAvatar.instance.transform.position;
+            run.Run(FormattableString.Invariant($"face Alice {at.x} {at.z}"), "wait 2.5");
+        }
+        // The tear is the end of the line, 4000 samples played twice at 16 kHz.
+        Assert.Contains("Mimic glitch voice plays \"Mimic glitch\" (0.50 s)", run.Output);
+        Assert.Matches(@"Mimic glitch voice plays ""Mimic glitch"" \(0\.[1-3]\d s\)", run.Run("wait 12"));
+    }
 }
