@@ -61,4 +61,19 @@ public class SlipsTests
         Assert.Contains("Mimic glitch voice plays \"Mimic glitch\" (0.50 s)", run.Output);
         Assert.Matches(@"Mimic glitch voice plays ""Mimic glitch"" \(0\.[1-3]\d s\)", run.Run("wait 12"));
     }
+
+    [Fact]
+    public void OnEasyItHidesBesideACrouchedTeammateWithoutGivingThemAway()
+    {
+        using var run = new HostRun();
+        run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 40");
+        Vector3 at = Body(Mimic()).position;
+        run.Run(FormattableString.Invariant($"move Alice {at.x + 2f} {at.z}"), FormattableString.Invariant($"move Bob {at.x} {at.z + 2f}"),
+            "crouch Bob on", FormattableString.Invariant($"enemy {at.x - 12f} {at.z}"), "wait 2");
+        for (int i = 0; i < 10 && !run.Output.Contains("squeezes in to hide next to Bob"); i++)
+            run.Run(FormattableString.Invariant($"enemy {at.x - 12f} {at.z + i}"), "wait 3");
+        Assert.Contains("squeezes in to hide next to Bob", run.Output);
+        Assert.Equal("Easy", Plugin.Difficulty);
+        Assert.DoesNotContain("gives away", run.Run("wait 25"));
+    }
 }
