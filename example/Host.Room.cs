@@ -20,21 +20,7 @@ namespace Example
                 "float" => false,
                 _ => throw new ArgumentException("say short or float")
             };
-            commands["meet"] = a => Meet(Avatar(a), Float(a, 1));
             commands["bank"] = a => Bank();
-        }
-
-        // The player steps up to the nearest mimic, to `distance` metres on their side of it, and
-        // looks straight at its body.
-        private void Meet(PlayerAvatar avatar, float distance)
-        {
-            Vector3 body = Body(NearestMimic(avatar.transform.position)).position;
-            Vector3 away = avatar.transform.position - body;
-            away.y = 0f;
-            avatar.transform.position = new Vector3(body.x, 0f, body.z) + (away.sqrMagnitude > 1e-4f ? away.normalized : Vector3.forward) * distance;
-            Face(avatar, body.x, body.z);
-            Transform eye = avatar.localCamera.transform;
-            eye.rotation = Quaternion.LookRotation(body - eye.position);
         }
 
         // One line for each line of speech the bank keeps: its length, the situation it was said in

@@ -214,7 +214,7 @@ namespace Example
             avatars[name] = avatar;
         }
 
-        private PlayerAvatar Avatar(string[] a)
+        internal PlayerAvatar Avatar(string[] a)
         {
             if (!avatars.TryGetValue(Arg(a, 0), out PlayerAvatar avatar) || !avatar)
                 throw new ArgumentException($"no player '{Arg(a, 0)}' in the level");

@@ -10,16 +10,9 @@ using Xunit;
 // what the plug-in sends them is printed, what reaches this client runs.
 public class RoomTests
 {
-    private static string Talk(string who, string wav) => $"talk {who} {Path.Combine(AppContext.BaseDirectory, "data", wav + ".wav")}";
+    private static string Talk(string who, string wav) => $"talk {who} {HostRun.Wav(wav)}";
 
-    private static Vector3 Body(MimicEnemy m) => m.GetComponentInParent<EnemyParent>().GetComponentInChildren<EnemyRigidbody>(true).transform.position;
-
-    // Runs the loop until the output shows the text, at most the given seconds.
-    private static bool WaitFor(HostRun run, string text, float seconds)
-    {
-        for (float t = 0f; t < seconds && !run.Output.Contains(text); t += 0.5f) run.Run("wait 0.5");
-        return run.Output.Contains(text);
-    }
+    private static Vector3 Body(MimicEnemy m) => HostRun.Body(m).position;
 
     [Fact]
     public void TheLocalPlayersSpeechIsKeptThroughFloatAndShortVoiceFrames()
@@ -39,10 +32,10 @@ public class RoomTests
         using var run = new HostRun(room: "R");
         run.Run("player Alice 0 0", "level", "wait 4", Talk("Alice", "found"), "wait 3", Talk("Alice", "anyone"), "wait 3",
             Talk("Alice", "over"), "wait 3");
-        Assert.True(WaitFor(run, "Living Double wears Alice", 30f));
+        Assert.True(run.WaitFor("Living Double wears Alice", 30f));
         // Bob joins once it wears Alice, and she speaks to it: it answers.
         run.Run("player Bob 3 0");
-        for (int i = 0; i < 10 && !run.Output.Contains("LDVoiceRPC"); i++) run.Run("meet Alice 4", Talk("Alice", "over"), "wait 4");
+        for (int i = 0; i < 10 && !run.Output.Contains("LDVoiceRPC"); i++) { run.Meet("Alice", 4f); run.Run(Talk("Alice", "over"), "wait 4"); }
         Assert.Contains("[Photon] RPC LDVoiceRPC -> Others", run.Output);
         Assert.Contains("[Audio] Mimic mouth plays \"Borrowed voice\"", run.Output);
     }
@@ -51,10 +44,11 @@ public class RoomTests
     public void AMimicWearingAnotherPlayerAsksTheirGameAndFallsBackToTheirChatLine()
     {
         using var run = new HostRun(room: "R");
-        run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 1", "chat Bob come over here quick", "wait 29", "meet Alice 6");
-        Assert.True(WaitFor(run, "Living Double: NO answer from Bob's game", 20f));
+        run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 1", "chat Bob come over here quick", "wait 29");
+        run.Meet("Alice", 6f);
+        Assert.True(run.WaitFor("Living Double: NO answer from Bob's game", 20f));
         Assert.Contains("[Photon] RPC LDAskRPC -> #02 'Bob'", run.Output);
-        Assert.True(WaitFor(run, "[TTS] Mimic TTS: quick", 5f));
+        Assert.True(run.WaitFor("[TTS] Mimic TTS: quick", 5f));
     }
 
     [Fact]
@@ -63,7 +57,7 @@ public class RoomTests
         using var run = new HostRun(room: "R");
         run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 30", "hurt Bob 100", "wait 9");
         Assert.DoesNotContain("now wears a fallen player", run.Output);
-        Assert.True(WaitFor(run, "Living Double now wears a fallen player", 80f));
+        Assert.True(run.WaitFor("Living Double now wears a fallen player", 80f));
         Assert.Contains("wears Bob", run.Run("wait 1", "status"));
     }
 
@@ -72,14 +66,18 @@ public class RoomTests
     {
         using var run = new HostRun(room: "R");
         // Easy, or with the setting off, there is no tag at all.
-        run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 30", "meet Alice 6", "wait 0.5");
+        run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 30");
+        run.Meet("Alice", 6f);
+        run.Run("wait 0.5");
         Assert.DoesNotContain("MimicNameTag", run.Run("screen"));
-        run.Run("level", "names off", "wait 30", "meet Alice 6", "wait 0.5");
+        run.Run("level", "names off", "wait 30");
+        run.Meet("Alice", 6f);
+        run.Run("wait 0.5");
         Assert.DoesNotContain("MimicNameTag", run.Run("screen"));
         run.Run("names on");
         const string shown = "\\[World\\] MimicNameTag \"(Alice|Bob)\" alpha 0\\.[1-9]";
         string screen = "";
-        for (int i = 0; i < 10 && !Regex.IsMatch(screen, shown); i++) screen = run.Run("meet Alice 6", "wait 0.4", "screen");
+        for (int i = 0; i < 10 && !Regex.IsMatch(screen, shown); i++) { run.Meet("Alice", 6f); screen = run.Run("wait 0.4", "screen"); }
         Assert.Matches(shown, screen);
     }
 
@@ -102,7 +100,7 @@ public class RoomTests
         // Past the early phase, Alice stands alone beside it with her back turned until it strikes.
         for (int i = 0; i < 100 && !run.Output.Contains("LDHitRPC"); i++)
         {
-            run.Run("meet Alice 2");
+            run.Meet("Alice", 2f);
             Vector3 away = 2f * PlayerAvatar.instance.transform.position - Body(MimicEnemy.All.First(m => m));
             run.Run(FormattableString.Invariant($"face Alice {away.x} {away.z}"), "wait 2");
         }

@@ -8,20 +8,9 @@ using Xunit;
 // The start: the example host loads the plug-in and runs levels; each job as a player sees it.
 public class StartTests
 {
-    private static MimicEnemy Mimic() => MimicEnemy.All.First(m => m && m.gameObject.activeInHierarchy);
-    private static Transform Body(MimicEnemy m) => m.GetComponentInParent<EnemyParent>().GetComponentInChildren<EnemyRigidbody>(true).transform;
+    private static MimicEnemy Mimic() => HostRun.Mimic();
+    private static Transform Body(MimicEnemy m) => HostRun.Body(m);
     private static int Health(MimicEnemy m) => (int)Example.Host.Private(m.GetComponent<EnemyHealth>(), "healthCurrent");
-
-    // Runs the loop until the output shows the text, at most the given seconds.
-    private static bool WaitFor(HostRun run, string text, float seconds)
-    {
-        for (float t = 0f; t < seconds; t += 0.5f)
-        {
-            if (run.Output.Contains(text)) return true;
-            run.Run("wait 0.5");
-        }
-        return run.Output.Contains(text);
-    }
 
     [Fact]
     public void AwakeReadiesThePluginAndMigratesAFreshConfigOnce()
@@ -69,7 +58,7 @@ public class StartTests
         using var run = new HostRun();
         run.Run("player Alice 0 0", "level", "wait 24");
         Assert.DoesNotContain("Mimic spawn placed", run.Output);
-        Assert.True(WaitFor(run, "Mimic spawn placed (1 of 1)", 2f));
+        Assert.True(run.WaitFor("Mimic spawn placed (1 of 1)", 2f));
         float distance = Vector3.Distance(Body(Mimic()).position, PlayerAvatar.instance.transform.position);
         Assert.InRange(distance, 18f, 47f);
         Assert.Contains("Living Double spawned as", run.Output);
@@ -81,10 +70,10 @@ public class StartTests
         using var run = new HostRun();
         Plugin.MaxPerLevel.Value = 2;
         run.Run("player Alice 0 0", "level");
-        Assert.True(WaitFor(run, "Mimic spawn placed (1 of 2)", 27f));
+        Assert.True(run.WaitFor("Mimic spawn placed (1 of 2)", 27f));
         run.Run("wait 19");
         Assert.DoesNotContain("(2 of 2)", run.Output);
-        Assert.True(WaitFor(run, "Mimic spawn placed (2 of 2)", 22f));
+        Assert.True(run.WaitFor("Mimic spawn placed (2 of 2)", 22f));
     }
 
     [Fact]

@@ -12,14 +12,7 @@ using Xunit;
 // the example host; the mimic keeps their lines and says them back.
 public class VoiceTests
 {
-    private static string Wav(string name) => Path.Combine(AppContext.BaseDirectory, "data", name + ".wav");
-
-    // Runs the loop until the output shows the text, at most the given seconds.
-    private static bool WaitFor(HostRun run, string text, float seconds)
-    {
-        for (float t = 0f; t < seconds && !run.Output.Contains(text); t += 0.5f) run.Run("wait 0.5");
-        return run.Output.Contains(text);
-    }
+    private static string Wav(string name) => HostRun.Wav(name);
 
     // Once the mimic has come, Alice stands two metres from it.
     private static HostRun NearMimic(HostRun run)
@@ -127,7 +120,7 @@ public class VoiceTests
     {
         using var run = NearMimic(Start());
         run.Run("talk Alice " + Wav("found"), "wait 4", "talk Alice " + Wav("anyone"), "wait 4");
-        Assert.True(WaitFor(run, "[Audio] Mimic scream plays", 200f));
+        Assert.True(run.WaitFor("[Audio] Mimic scream plays", 200f));
         string lastLine = Regex.Matches(run.Output, "Mimic mouth plays \"Borrowed voice\" \\(([0-9.]+) s\\)").Last().Groups[1].Value;
         Assert.Contains($"[Audio] Mimic scream plays \"Borrowed voice\" ({lastLine} s)", run.Output);
     }

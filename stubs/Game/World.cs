@@ -94,26 +94,36 @@ public partial class PhysGrabObjectImpactDetector
 public partial class PhysGrabCart : MonoBehaviour
 {
     public Transform handlePoint;
-    // The basket over the cart's origin (width, height, length in its own axes).
-    public Vector3 basketSize = new Vector3(1.15f, 1f, 1.55f);
+    // The basket in the cart's own space, above its bottom, and its sides.
+    public Bounds basket = new Bounds(new Vector3(0f, 0.9f, 0f), new Vector3(1.15f, 1f, 1.55f));
+    public List<Collider> basketSides = new List<Collider>();
     // Read by name: the wheel colliders and the materials they roll (slippery) or stand (normal) on.
     internal List<CapsuleCollider> capsuleColliders = new List<CapsuleCollider>();
     internal List<PhysGrabObject> itemsInCart = new List<PhysGrabObject>();
     internal PhysicsMaterial physMaterialNormal, physMaterialSlippery;
     private PhysGrabObject self;
     private Vector3 lastPosition;
+    private Quaternion lastRotation;
 
     // Host API: a cart as the game has one: a grabbable basket on four wheels with a handle at the back.
     public static PhysGrabCart Build(Vector3 at)
     {
         var go = new GameObject("Cart") { layer = LayerMask.NameToLayer("PhysGrabObject") };
         go.transform.position = at + Vector3.up * 0.01f;
-        Transform Part(string name, Vector3 center) => Shape.Child(go, name, center).transform;
-        Part("Bottom", new Vector3(0f, 0.35f, 0f)).localScale = new Vector3(1.2f, 0.1f, 1.6f);
-        Part("Left", new Vector3(-0.6f, 0.6f, 0f)).localScale = new Vector3(0.05f, 0.5f, 1.6f);
-        Part("Right", new Vector3(0.6f, 0.6f, 0f)).localScale = new Vector3(0.05f, 0.5f, 1.6f);
-        Part("Front", new Vector3(0f, 0.6f, 0.8f)).localScale = new Vector3(1.2f, 0.5f, 0.05f);
-        Part("Back", new Vector3(0f, 0.6f, -0.8f)).localScale = new Vector3(1.2f, 0.5f, 0.05f);
+        Collider Part(string name, Vector3 center, Vector3 size)
+        {
+            GameObject part = Shape.Child(go, name, center);
+            part.transform.localScale = size;
+            return part.GetComponent<Collider>();
+        }
+        Part("Bottom", new Vector3(0f, 0.35f, 0f), new Vector3(1.2f, 0.1f, 1.6f));
+        Collider[] sides =
+        {
+            Part("Left", new Vector3(-0.6f, 0.6f, 0f), new Vector3(0.05f, 0.5f, 1.6f)),
+            Part("Right", new Vector3(0.6f, 0.6f, 0f), new Vector3(0.05f, 0.5f, 1.6f)),
+            Part("Front", new Vector3(0f, 0.6f, 0.8f), new Vector3(1.2f, 0.5f, 0.05f)),
+            Part("Back", new Vector3(0f, 0.6f, -0.8f), new Vector3(1.2f, 0.5f, 0.05f)),
+        };
         for (int i = 0; i < 4; i++)
         {
             var wheel = new GameObject("Wheel") { layer = go.layer };
@@ -132,6 +142,7 @@ public partial class PhysGrabCart : MonoBehaviour
         go.AddComponent<PhysGrabObject>();
         PhysGrabCart cart = go.AddComponent<PhysGrabCart>();
         cart.handlePoint = handle;
+        cart.basketSides.AddRange(sides);
         return cart;
     }
 
@@ -142,24 +153,33 @@ public partial class PhysGrabCart : MonoBehaviour
         if (!physMaterialNormal) physMaterialNormal = new PhysicsMaterial("Cart Normal");
         if (!physMaterialSlippery) physMaterialSlippery = new PhysicsMaterial("Cart Slippery");
         lastPosition = transform.position;
+        lastRotation = transform.rotation;
     }
 
-    // What lay in the basket rides along with the cart's last move; then the basket is looked over again.
+    // What lay in the basket rides along with the cart's last move and turn. Then the basket is
+    // looked over again: loot over it passes its sides (the physics counts them by their world
+    // boxes, which cover the basket once the cart turns) to land on its bottom, and lies in the cart.
     private void FixedUpdate()
     {
-        Vector3 moved = transform.position - lastPosition;
-        lastPosition = transform.position;
+        bool moved = transform.position != lastPosition || transform.rotation != lastRotation;
         foreach (PhysGrabObject item in itemsInCart)
         {
-            if (item && item.rb && item.playerGrabbing.Count == 0 && moved != Vector3.zero) item.rb.MovePosition(item.rb.position + moved);
+            if (item && item.rb && moved && item.playerGrabbing.Count == 0)
+                item.rb.MovePosition(transform.position + transform.rotation * (Quaternion.Inverse(lastRotation) * (item.rb.position - lastPosition)));
             if (item && item.impactDetector) item.impactDetector.inCart = false;
         }
+        lastPosition = transform.position;
+        lastRotation = transform.rotation;
         itemsInCart.Clear();
         foreach (PhysGrabObject item in FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None))
         {
             if (!item || item == self) continue;
             Vector3 p = transform.InverseTransformPoint(item.rb ? item.rb.worldCenterOfMass : item.transform.position);
-            if (Mathf.Abs(p.x) > basketSize.x / 2f || p.y < 0f || p.y > basketSize.y || Mathf.Abs(p.z) > basketSize.z / 2f) continue;
+            bool over = Mathf.Abs(p.x - basket.center.x) <= basket.extents.x && Mathf.Abs(p.z - basket.center.z) <= basket.extents.z
+                        && p.y >= basket.min.y && p.y <= basket.max.y + 1.5f;
+            foreach (Collider own in item.GetComponentsInChildren<Collider>())
+                foreach (Collider side in basketSides) Physics.IgnoreCollision(own, side, over);
+            if (!over || p.y > basket.max.y) continue;
             itemsInCart.Add(item);
             if (item.impactDetector) item.impactDetector.inCart = true;
         }
@@ -203,24 +223,26 @@ public partial class PhysGrabHinge : MonoBehaviour
         if (rb) rb.useGravity = false;
     }
 
-    // The door stays on its hinge (its origin) and turns about the vertical only, up to
-    // openAngleMax either way, slowing as it swings; within 3 degrees of rest it is closed, and
-    // one swinging shut there latches.
+    // The door stays on its hinge (its origin) and turns about the vertical only (a push anywhere
+    // on it turns it about the hinge), up to openAngleMax either way, slowing as it swings; within
+    // 3 degrees of rest it is closed, and one swinging shut or coming to rest there latches.
     private void FixedUpdate()
     {
         if (!rb || broken || dead) return;
+        Vector3 arm = Vector3.ProjectOnPlane(rb.worldCenterOfMass - anchor, Vector3.up);
+        float pushed = arm.sqrMagnitude > 0.01f ? Vector3.Cross(arm, rb.linearVelocity).y / arm.sqrMagnitude : 0f;
         rb.position = anchor;
         rb.linearVelocity = Vector3.zero;
         Vector3 rest = Vector3.ProjectOnPlane(restRotation * Vector3.forward, Vector3.up);
         Vector3 now = Vector3.ProjectOnPlane(rb.rotation * Vector3.forward, Vector3.up);
         float angle = Vector3.SignedAngle(rest, now, Vector3.up);
-        float spin = rb.angularVelocity.y * (1f - 2f * Time.fixedDeltaTime);
+        float spin = (rb.angularVelocity.y + pushed) * (1f - 2f * Time.fixedDeltaTime);
         if (Mathf.Abs(angle) > openAngleMax)
         {
             angle = Mathf.Sign(angle) * openAngleMax;
             if (spin * angle > 0f) spin = 0f;
         }
-        if (Mathf.Abs(angle) < 3f && spin * angle <= 0f) angle = spin = 0f;
+        if (Mathf.Abs(angle) < 3f && (spin * angle < 0f || Mathf.Abs(spin) < 0.05f)) angle = spin = 0f;
         rb.rotation = Quaternion.AngleAxis(angle, Vector3.up) * restRotation;
         rb.angularVelocity = new Vector3(0f, spin, 0f);
         closed = Mathf.Abs(angle) < 3f;
