@@ -113,7 +113,7 @@ namespace UnityEngine
             foreach (AudioSource s in Playing.ToArray())
             {
                 if (!s) { Playing.Remove(s); continue; }
-                double step = Time.unscaledDeltaTime * s.pitch;
+                double step = Time.deltaTime * s.pitch;
                 if (s.playingClip)
                 {
                     if (!s.clip) s.playingClip = false;
@@ -217,7 +217,7 @@ namespace UnityEngine
 
         private static void Advance()
         {
-            float dt = Time.unscaledDeltaTime;
+            float dt = Time.deltaTime;
             foreach (Device d in Devices.Values)
             {
                 if (!d.clip) { d.clip = null; Skip(d, dt); continue; }

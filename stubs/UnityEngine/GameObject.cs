@@ -90,11 +90,6 @@ namespace UnityEngine
         public T GetComponent<T>() => (T)(object)GetComponent(typeof(T));
         public Component GetComponent(Type type) => components.FirstOrDefault(c => c && type.IsInstanceOfType(c));
         public T[] GetComponents<T>() => components.Where(c => c && c is T).Cast<T>().ToArray();
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null && !(component is Object o && !o);
-        }
 
         public T GetComponentInChildren<T>() => GetComponentInChildren<T>(false);
         public T GetComponentInChildren<T>(bool includeInactive) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
@@ -122,12 +117,6 @@ namespace UnityEngine
                 if (c != null && !(c is Object o && !o)) return c;
             }
             return default;
-        }
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; t != null; t = t.parent) found.AddRange(t.gameObject.GetComponents<T>());
-            return found.ToArray();
         }
 
         public bool CompareTag(string other) => tag == other;
@@ -209,7 +198,6 @@ namespace UnityEngine
 
         public T GetComponent<T>() => owner.GetComponent<T>();
         public Component GetComponent(Type type) => owner.GetComponent(type);
-        public bool TryGetComponent<T>(out T component) => owner.TryGetComponent(out component);
         public T[] GetComponents<T>() => owner.GetComponents<T>();
         public T GetComponentInChildren<T>() => owner.GetComponentInChildren<T>();
         public T GetComponentInChildren<T>(bool includeInactive) => owner.GetComponentInChildren<T>(includeInactive);
@@ -217,7 +205,6 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>(bool includeInactive) => owner.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => owner.GetComponentInParent<T>();
         public T GetComponentInParent<T>(bool includeInactive) => owner.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => owner.GetComponentsInParent<T>(includeInactive);
         public bool CompareTag(string other) => owner.CompareTag(other);
     }
 

@@ -10,7 +10,6 @@ using System.Reflection;
 namespace UnityEngine
 {
     public enum FindObjectsSortMode { None, InstanceID }
-    public enum HideFlags { None = 0, HideAndDontSave = 61 }
     public enum PrimitiveType { Sphere, Capsule, Cylinder, Cube, Plane, Quad }
 
     [AttributeUsage(AttributeTargets.Field)] public sealed class SerializeField : Attribute { }
@@ -23,7 +22,6 @@ namespace UnityEngine
         internal bool destroyed;
         private string objectName;
         public virtual string name { get => objectName; set => objectName = value; }
-        public HideFlags hideFlags;
 
         public int GetInstanceID() => id;
         public override string ToString() => $"{name} ({GetType().Name})";
@@ -61,8 +59,6 @@ namespace UnityEngine
 
         public static T[] FindObjectsByType<T>(FindObjectsSortMode mode) where T : Object =>
             FindAll(typeof(T), false).Cast<T>().ToArray();
-        public static T FindObjectOfType<T>() where T : Object =>
-            FindAll(typeof(T), false).Cast<T>().FirstOrDefault();
 
         internal static IEnumerable<Object> FindAll(Type type, bool includeInactiveAndAssets)
         {

@@ -72,7 +72,6 @@ namespace UnityEngine
         public Vector3 localPosition { get => localPositionField; set => localPositionField = value; }
         public Quaternion localRotation { get => localRotationField; set => localRotationField = value.normalized; }
         public Vector3 localScale { get => localScaleField; set => localScaleField = value; }
-        public Vector3 localEulerAngles { get => localRotationField.eulerAngles; set => localRotationField = Quaternion.Euler(value); }
 
         public Vector3 position
         {
@@ -92,14 +91,6 @@ namespace UnityEngine
         public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
-        public void SetLocalPositionAndRotation(Vector3 p, Quaternion r) { localPosition = p; localRotation = r; }
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 d = worldPosition - position;
-            if (d.sqrMagnitude > 1e-10f) rotation = Quaternion.LookRotation(d, worldUp);
-        }
-        public void LookAt(Transform target) => LookAt(target.position);
 
         public Matrix4x4 localToWorldMatrix
         {
@@ -110,7 +101,6 @@ namespace UnityEngine
             }
         }
         public Vector3 TransformPoint(Vector3 p) => localToWorldMatrix.MultiplyPoint3x4(p);
-        public Vector3 TransformVector(Vector3 v) => localToWorldMatrix.MultiplyVector(v);
         public Vector3 TransformDirection(Vector3 d) => rotation * d;
         public Vector3 InverseTransformPoint(Vector3 p)
         {
