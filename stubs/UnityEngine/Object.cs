@@ -1,6 +1,5 @@
-// Stand-in for UnityEngine.Object, GameObject, Component, Behaviour, MonoBehaviour and
-// ScriptableObject: object lifetime (destroyed objects test false and == null), Instantiate as a
-// deep copy of a hierarchy, components, activation and the messages Unity sends by name.
+// Stand-in for UnityEngine.Object and ScriptableObject: object lifetime (destroyed objects test
+// false and == null), Instantiate as a deep copy of a hierarchy, and finding loaded objects.
 using System;
 using System.Collections;
 using System.Collections.Generic;
