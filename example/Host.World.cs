@@ -22,12 +22,15 @@ namespace Example
                 Placed(point, $" (haul goal ${point.haulGoal})");
             };
             commands["carry"] = a => Carry(Avatar(a));
-            commands["extract"] = a => (RoundDirector.instance.extractionPointCurrent
-                ?? throw new InvalidOperationException("no active extraction point")).CompleteExtraction();
+            commands["extract"] = a =>
+            {
+                Level();
+                (RoundDirector.instance.extractionPointCurrent ?? throw new InvalidOperationException("no active extraction point")).CompleteExtraction();
+            };
             commands["break"] = a =>
             {
                 // A hard knock: half its value breaks off.
-                PhysGrabObjectImpactDetector loot = Loot(Local.transform.position, float.PositiveInfinity);
+                PhysGrabObjectImpactDetector loot = Loot(Local.transform.position);
                 loot.Break(loot.GetComponent<ValuableObject>().dollarValueCurrent / 2f, loot.transform.position);
             };
             commands["ending"] = a =>
@@ -61,16 +64,21 @@ namespace Example
             Placed(ValuableObject.Build("Valuable " + n, at, dollars, mass), string.Format(Inv, " (${0:0}, mass {1:0.#})", dollars, mass));
         }
 
-        // The loose loot nearest the point within the range.
-        private static PhysGrabObjectImpactDetector Loot(Vector3 near, float range) =>
+        // The loot nearest the point.
+        private static PhysGrabObjectImpactDetector Loot(Vector3 near) =>
             UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None)
-                .Where(v => Vector3.Distance(v.transform.position, near) <= range)
                 .OrderBy(v => Vector3.Distance(v.transform.position, near))
                 .Select(v => v.GetComponent<PhysGrabObjectImpactDetector>()).FirstOrDefault(d => d)
-            ?? throw new InvalidOperationException("no loot " + (float.IsInfinity(range) ? "in the level" : $"within {range} m"));
+            ?? throw new InvalidOperationException("no loot in the level");
 
-        // The player's grab beam takes hold of the nearest loot within reach.
-        private static void Carry(PlayerAvatar player) =>
-            player.physGrabber.Grab(Loot(player.transform.position, 4f).GetComponent<PhysGrabObject>());
+        // The player's grab beam takes hold of the nearest loot or cart within reach.
+        private static void Carry(PlayerAvatar player)
+        {
+            Vector3 at = player.transform.position;
+            PhysGrabObject thing = UnityEngine.Object.FindObjectsByType<PhysGrabObject>(FindObjectsSortMode.None)
+                .Where(o => (o.GetComponent<ValuableObject>() || o.GetComponent<PhysGrabCart>()) && Vector3.Distance(o.transform.position, at) <= 4f)
+                .OrderBy(o => Vector3.Distance(o.transform.position, at)).FirstOrDefault();
+            player.physGrabber.Grab(thing ? thing : throw new InvalidOperationException("no loot or cart within 4 m"));
+        }
     }
 }

@@ -1,5 +1,5 @@
 // Stand-in for the game's PhysGrabber (a player's grab beam: grabbing a physics object, holding it
-// in front of the player's camera, letting go) and PhysGrabBeam (the beam's line).
+// in front of the player's camera (a cart on its wheels), letting go) and PhysGrabBeam (the beam's line).
 using System;
 using System.Linq;
 using UnityEngine;
@@ -78,6 +78,7 @@ public partial class PhysGrabber : MonoBehaviour
         Transform eye = playerCamera ? playerCamera.transform : transform;
         Vector3 hold = eye.position + eye.forward * HoldDistance;
         Rigidbody rb = grabbedPhysGrabObject.rb;
+        if (rb && grabbedPhysGrabObject.GetComponent<PhysGrabCart>()) hold.y = rb.worldCenterOfMass.y;
         if (rb && !rb.isKinematic) rb.linearVelocity = Vector3.ClampMagnitude((hold - rb.worldCenterOfMass) * 8f, 6f);
         LineRenderer line = physGrabBeamComponent ? physGrabBeamComponent.lineRenderer : null;
         if (line && line.positionCount >= 2)

@@ -51,8 +51,8 @@ public partial class PhysGrabObjectImpactDetector : MonoBehaviour
     private PhysGrabObject grab;
     private float quietUntil;
 
-    // A loose object about to strike something at over 3 m/s (this physics step): a valuable loses
-    // value, a struck enemy is hurt by its momentum, and the enemy director hears it.
+    // A loose object about to strike something at over 3 m/s (this physics step): a valuable breaks
+    // (loses value), a struck enemy is hurt by its momentum, and the enemy director hears it.
     private void FixedUpdate()
     {
         if (!grab) grab = GetComponent<PhysGrabObject>();
@@ -104,6 +104,8 @@ public partial class PhysGrabCart : MonoBehaviour
     private PhysGrabObject self;
     private Vector3 lastPosition;
     private Quaternion lastRotation;
+    // What is let through the sides now.
+    private readonly HashSet<PhysGrabObject> passing = new HashSet<PhysGrabObject>();
 
     // Host API: a cart as the game has one: a grabbable basket on four wheels with a handle at the back.
     public static PhysGrabCart Build(Vector3 at)
@@ -177,8 +179,12 @@ public partial class PhysGrabCart : MonoBehaviour
             Vector3 p = transform.InverseTransformPoint(item.rb ? item.rb.worldCenterOfMass : item.transform.position);
             bool over = Mathf.Abs(p.x - basket.center.x) <= basket.extents.x && Mathf.Abs(p.z - basket.center.z) <= basket.extents.z
                         && p.y >= basket.min.y && p.y <= basket.max.y + 1.5f;
-            foreach (Collider own in item.GetComponentsInChildren<Collider>())
-                foreach (Collider side in basketSides) Physics.IgnoreCollision(own, side, over);
+            if (over != passing.Contains(item))
+            {
+                foreach (Collider own in item.GetComponentsInChildren<Collider>())
+                    foreach (Collider side in basketSides) Physics.IgnoreCollision(own, side, over);
+                if (over) passing.Add(item); else passing.Remove(item);
+            }
             if (!over || p.y > basket.max.y) continue;
             itemsInCart.Add(item);
             if (item.impactDetector) item.impactDetector.inCart = true;
