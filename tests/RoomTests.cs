@@ -86,10 +86,13 @@ public class RoomTests
     {
         using var run = new HostRun(room: "R");
         run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 4", Talk("Alice", "found"), "wait 2.5", Talk("Bob", "over"),
-            "wait 3", Talk("Alice", "anyone"), "wait 8");
+            "wait 3", Talk("Alice", "anyone"), "wait 8", Talk("Alice", "over"), "wait 5", Talk("Bob", "found"), "wait 3");
         string bank = run.Run("bank");
         Assert.Matches("line 1: [0-9.]+ s, context [0-9], prompt, answered by #2\n", bank);
-        Assert.Matches("line [0-9]: [0-9.]+ s, context [0-9], unanswered\n", bank);
+        // Silence leaves a line unanswered; another player starting too late to answer still keeps
+        // it from being marked.
+        Assert.Matches("line 2: [0-9.]+ s, context [0-9], unanswered\n", bank);
+        Assert.Matches("line 3: [0-9.]+ s, context [0-9]\n", bank);
     }
 
     [Fact]

@@ -75,16 +75,6 @@ public class VoiceTests
     }
 
     [Fact]
-    public void AnotherPlayerStartingToTalkSoonAfterALineMarksItAnswered()
-    {
-        using var run = new HostRun(room: "Voice");
-        run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 1");
-        Assert.Contains("1 calls by name", run.Run("talk Alice " + Wav("found"), "wait 2.6", "talk Bob " + Wav("over"), "wait 2", "status"));
-        // Too late: the next line stays unanswered.
-        Assert.Contains("1 calls by name", run.Run("talk Alice " + Wav("anyone"), "wait 5", "talk Bob " + Wav("over"), "wait 2", "status"));
-    }
-
-    [Fact]
     public void LevelEndKeepsTheBestLinesAndForgetsChatAndANewRunForgetsAll()
     {
         using var run = new HostRun();
