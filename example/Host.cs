@@ -55,7 +55,7 @@ namespace Example
                 ["hit"] = a => Hit(Int(a, 0)),
                 ["grab"] = a => Grab(true),
                 ["release"] = a => Grab(false),
-                ["noise"] = a => EnemyDirector.instance.SetInvestigate(new Vector3(Float(a, 0), 0f, Float(a, 1)), Float(a, 2)),
+                ["noise"] = a => EnemyDirector.instance.SetInvestigate(At(a), Float(a, 2)),
                 ["status"] = a => Status(),
                 ["crouch"] = a => { var p = Avatar(a); p.SetPosture(OnOff(a, 1), false, false); },
                 ["crawl"] = a => { var p = Avatar(a); p.SetPosture(OnOff(a, 1), OnOff(a, 1), false); },
