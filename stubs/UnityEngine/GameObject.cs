@@ -40,7 +40,6 @@ namespace UnityEngine
         public bool activeSelf => activeSelfField;
         public bool activeInHierarchy =>
             !destroyed && activeSelfField && !isAsset && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-        public Scene scene => SceneManagement.SceneManager.GetActiveScene();
 
         public void SetActive(bool value)
         {

@@ -2,7 +2,6 @@
 // (SceneManager, Scene), UnityEngine.Events (UnityEvent, UnityAction) and the one
 // UnityEngine.UI name a plug-in file imports. Debug prints as BepInEx shows Unity's log; Random is
 // a seeded xorshift128; SceneManager.LoadScene is how the host changes level.
-global using Scene = UnityEngine.SceneManagement.Scene;
 using System;
 using System.Collections.Generic;
 using UnityEngine.Events;

@@ -76,53 +76,34 @@ namespace UnityEngine
 
         public static T Instantiate<T>(T original) where T : Object => (T)Clone(original, null, null, null);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Clone(original, parent, null, null);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Clone(original, parent, null, null, worldPositionStays);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Clone(original, null, position, rotation);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
             (T)Clone(original, parent, position, rotation);
 
-        private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation, bool worldStays = false)
+        // The plug-in instantiates GameObjects and ScriptableObjects.
+        private static Object Clone(Object original, Transform parent, Vector3? position, Quaternion? rotation)
         {
             if (!Alive(original)) throw new ArgumentException("The Object you want to instantiate is null.");
-            if (original is ScriptableObject so)
-            {
-                var copy = (ScriptableObject)Activator.CreateInstance(so.GetType(), true);
-                Cloner.CopyFields(so, copy, null);
-                copy.name = so.name + "(Clone)";
-                return copy;
-            }
-            if (original is Material mat) return new Material(mat);
-            GameObject source = original as GameObject ?? (original as Component)?.gameObject;
-            if (source == null) return Cloner.CloneAsset(original);
-            GameObject clone = Cloner.CloneHierarchy(source, parent, position, rotation, worldStays, out var map);
+            if (original is ScriptableObject) return Cloner.CloneAsset(original);
+            var source = (GameObject)original;
+            GameObject clone = Cloner.CloneHierarchy(source, parent, position, rotation);
             clone.name = source.name + "(Clone)";
             clone.ActivateTree();
-            return original is Component comp ? (Object)map[comp] : clone;
+            return clone;
         }
     }
 
     // The deep copy that Instantiate makes.
     internal static class Cloner
     {
-        internal static GameObject CloneHierarchy(GameObject source, Transform parent, Vector3? position, Quaternion? rotation,
-            bool worldStays, out Dictionary<Object, Object> map)
+        internal static GameObject CloneHierarchy(GameObject source, Transform parent, Vector3? position, Quaternion? rotation)
         {
-            map = new Dictionary<Object, Object>();
+            var map = new Dictionary<Object, Object>();
             var pairs = new List<(Component, Component)>();
             GameObject root = CopyNode(source, map, pairs);
             Transform t = root.transform;
-            if (parent != null)
-            {
-                if (worldStays && position == null)
-                {
-                    Vector3 wp = source.transform.position; Quaternion wr = source.transform.rotation;
-                    t.SetParent(parent, false);
-                    t.position = wp; t.rotation = wr;
-                }
-                else t.SetParent(parent, false);
-            }
+            if (parent != null) t.SetParent(parent, false);
             if (position.HasValue) t.position = position.Value;
             if (rotation.HasValue) t.rotation = rotation.Value;
             foreach (var (from, to) in pairs) CopyFields(from, to, map);

@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine.Transform: parent and children, local and world position/rotation/
 // scale with TRS maths, Find by path and the point and direction conversions.
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public partial class Transform : Component, IEnumerable
+    public partial class Transform : Component
     {
         internal Transform parentField;
         internal readonly List<Transform> children = new List<Transform>();
@@ -17,7 +16,6 @@ namespace UnityEngine
         public Transform root { get { Transform t = this; while (t.parentField != null) t = t.parentField; return t; } }
         public int childCount => children.Count;
         public Transform GetChild(int index) => children[index];
-        public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
         public void SetParent(Transform p) => SetParent(p, true);
         public void SetParent(Transform p, bool worldPositionStays)
@@ -86,9 +84,9 @@ namespace UnityEngine
         public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
         public Vector3 lossyScale => parentField == null ? localScaleField : Vector3.Scale(parentField.lossyScale, localScaleField);
 
-        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
-        public Vector3 right { get => rotation * Vector3.right; set => rotation = Quaternion.FromToRotation(Vector3.right, value); }
-        public Vector3 up { get => rotation * Vector3.up; set => rotation = Quaternion.FromToRotation(Vector3.up, value); }
+        public Vector3 forward => rotation * Vector3.forward;
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
 
         public void SetPositionAndRotation(Vector3 p, Quaternion r) { position = p; rotation = r; }
 
