@@ -297,11 +297,9 @@ namespace Example
             }
             MimicEnemy mimic = NearestMimic(me.transform.position);
             Transform body = Body(mimic);
-            Face(me, body.position.x, body.position.z);
             // The player looks at its body, and takes hold once the body lets them (a calm mimic
             // only lets itself be grabbed from behind).
-            Transform eye = Camera.main ? Camera.main.transform : me.transform;
-            eye.rotation = Quaternion.LookRotation(body.position - eye.position);
+            Face(me, body.position.x, body.position.z);
             PhysGrabObject target = body.GetComponent<EnemyRigidbody>().physGrabObject;
             for (int i = 0; i < 25 && target.GrabDisabled; i++) Frame();
             me.physGrabber.Grab(target);

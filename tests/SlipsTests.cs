@@ -3,13 +3,11 @@ using System.Linq;
 using LivingDouble;
 using UnityEngine;
 using Xunit;
+using static HostRun;
 
 // The reveal, the hunt, hiding and the copied body: the parts issue 8 joined and mended.
 public class SlipsTests
 {
-    private static MimicEnemy Mimic() => HostRun.Mimic();
-    private static Transform Body(MimicEnemy m) => HostRun.Body(m);
-
     // The local player stands 2.5 m from the mimic and looks at it.
     private static string FaceMimic(HostRun run, float side)
     {
@@ -47,7 +45,7 @@ public class SlipsTests
         using var run = new HostRun();
         run.Run("player Alice 0 0", "level", "wait 45");
         Vector3 at = Body(Mimic()).position;
-        string wav = HostRun.Wav("found");
+        string wav = Wav("found");
         run.Run(FormattableString.Invariant($"move Alice {at.x + 2f} {at.z - 1f}"), "talk Alice " + wav, "wait 8");
         Assert.Contains("said a recorded phrase", run.Output);
         for (int i = 0; i < 200 && !run.Output.Contains("[Health] Alice -"); i++)

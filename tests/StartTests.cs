@@ -4,12 +4,11 @@ using System.Linq;
 using LivingDouble;
 using UnityEngine;
 using Xunit;
+using static HostRun;
 
 // The start: the example host loads the plug-in and runs levels; each job as a player sees it.
 public class StartTests
 {
-    private static MimicEnemy Mimic() => HostRun.Mimic();
-    private static Transform Body(MimicEnemy m) => HostRun.Body(m);
     private static int Health(MimicEnemy m) => (int)Example.Host.Private(m.GetComponent<EnemyHealth>(), "healthCurrent");
 
     [Fact]

@@ -7,13 +7,12 @@ using System.Text.RegularExpressions;
 using LivingDouble;
 using UnityEngine;
 using Xunit;
+using static HostRun;
 
 // The voice: players speak WAV files (tests/data, made with espeak-ng) and type chat lines through
 // the example host; the mimic keeps their lines and says them back.
 public class VoiceTests
 {
-    private static string Wav(string name) => HostRun.Wav(name);
-
     // Once the mimic has come, Alice stands two metres from it.
     private static HostRun NearMimic(HostRun run)
     {
