@@ -19,7 +19,7 @@ namespace Example
             {
                 PlayerAvatar p = Avatar(a);
                 if (a.Length < 2) throw new ArgumentException("missing text");
-                p.ChatMessageSpeak(string.Join(" ", a.Skip(1)), "en");
+                p.photonView.RPC(nameof(PlayerAvatar.ChatMessageRPC), RpcTarget.All, string.Join(" ", a.Skip(1)), "en");
             };
             commands["ptt"] = a => SemiFunc.InputSet(InputKey.PushToTalk, OnOff(a, 0));
         }

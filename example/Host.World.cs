@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using Photon.Pun;
 using UnityEngine;
 
 namespace Example
@@ -11,14 +12,23 @@ namespace Example
     {
         partial void AddWorldCommands()
         {
+            // The level's things are in every game of the room, built there as here.
+            PhotonNetwork.Builders["Valuable"] = (at, turn, data) => ValuableObject.Build((string)data[0], at, (float)data[1], (float)data[2]).gameObject;
+            PhotonNetwork.Builders["Cart"] = (at, turn, data) => PhysGrabCart.Build(at).gameObject;
+            PhotonNetwork.Builders["Door"] = (at, turn, data) => PhysGrabHinge.Build(at, (float)data[0]).transform.parent.gameObject;
+            PhotonNetwork.Builders["Extraction"] = (at, turn, data) =>
+            {
+                ExtractionPoint point = ExtractionPoint.Build(at);
+                point.Activate();
+                return point.gameObject;
+            };
             commands["valuable"] = a => Valuable(At(a), Float(a, 2), Float(a, 3));
-            commands["cart"] = a => Placed(PhysGrabCart.Build(At(a)));
-            commands["door"] = a => Placed(PhysGrabHinge.Build(At(a), a.Length > 2 ? Float(a, 2) : 0f).transform.parent);
-            commands["enemy"] = a => EnemyDirector.instance.SpawnEnemy(Resources.Load<GameObject>("Enemies/Enemy - Hunter"), At(a));
+            commands["cart"] = a => Placed(Thing("Cart", At(a)).transform);
+            commands["door"] = a => Placed(Thing("Door", At(a), a.Length > 2 ? Float(a, 2) : 0f).transform);
+            commands["enemy"] = a => EnemyDirector.instance.SpawnEnemy("Enemies/Enemy - Hunter", At(a));
             commands["extraction"] = a =>
             {
-                ExtractionPoint point = ExtractionPoint.Build(At(a));
-                point.Activate();
+                var point = Thing("Extraction", At(a)).GetComponent<ExtractionPoint>();
                 Placed(point, $" (haul goal ${point.haulGoal})");
             };
             commands["carry"] = a => Carry(Avatar(a));
@@ -54,6 +64,9 @@ namespace Example
             if (!SemiFunc.RunIsLevel() || !LevelGenerator.Instance) throw new InvalidOperationException("no level");
         }
 
+        private static GameObject Thing(string kind, Vector3 at, params object[] data) =>
+            PhotonNetwork.InstantiateRoomObject(kind, at, Quaternion.identity, 0, data);
+
         private static void Placed(Component thing, string more = "") =>
             Console.WriteLine($"[World] {thing.name} at {thing.transform.position.ToString("F1")}{more}");
 
@@ -61,7 +74,7 @@ namespace Example
         {
             if (dollars < 0f || mass <= 0f) throw new ArgumentException("dollars must be 0 or more and mass above 0");
             int n = UnityEngine.Object.FindObjectsByType<ValuableObject>(FindObjectsSortMode.None).Length + 1;
-            Placed(ValuableObject.Build("Valuable " + n, at, dollars, mass), string.Format(Inv, " (${0:0}, mass {1:0.#})", dollars, mass));
+            Placed(Thing("Valuable", at, "Valuable " + n, dollars, mass).transform, string.Format(Inv, " (${0:0}, mass {1:0.#})", dollars, mass));
         }
 
         // The loot nearest the point.

@@ -16,7 +16,9 @@ namespace Example
         public string ConfigDir = "BepInEx/config";
         public int Seed = 1;
         public string Room;
-        public bool Mute, PushToTalk;
+        // The loopback port the master opens its room on, or that a game joining it (Join) reaches.
+        public int Port;
+        public bool Join, Mute, PushToTalk;
     }
 
     /// <summary>
@@ -75,7 +77,16 @@ namespace Example
             BepInEx.Paths.ConfigPath = options.ConfigDir;
             UnityEngine.Random.InitState(options.Seed);
             Microphone.AddDevice(MicDevice);
-            if (options.Room != null) PhotonNetwork.OpenRoom(options.Room);
+            PhotonNetwork.Builders["Player"] = (at, turn, data) =>
+            {
+                PlayerAvatar avatar = PlayerAvatar.Spawn((string)data[0], at, false);
+                avatars[avatar.playerName] = avatar;
+                return avatar.gameObject;
+            };
+            PhotonNetwork.EventReceived = e => { if ((string)e[0] == "level") NextLevel(); else ToMenu(); };
+            if (options.Join) PhotonNetwork.JoinRoom(options.Room, options.Port);
+            else if (options.Room != null) PhotonNetwork.OpenRoom(options.Room);
+            if (options.Port > 0 && !options.Join) PhotonNetwork.Listen(options.Port);
 
             // The game's persistent managers, in the main menu.
             var game = new GameObject("Game");
@@ -140,7 +151,24 @@ namespace Example
             }
         }
 
-        public void Frame() => EngineLoop.Step(Step);
+        // One frame; a game that joined a room runs it on the master's tick.
+        public void Frame()
+        {
+            if (options.Join) PhotonNetwork.AwaitTick();
+            RunFrame();
+        }
+
+        private static void RunFrame()
+        {
+            EngineLoop.Step(Step);
+            PhotonNetwork.EndFrame();
+        }
+
+        // While waiting for input: the room's network, and the master's frames in a game that joined.
+        public void Idle()
+        {
+            if (PhotonNetwork.Service()) RunFrame();
+        }
 
         public void Wait(float seconds)
         {
@@ -148,8 +176,16 @@ namespace Example
             for (int i = Mathf.RoundToInt(seconds / Step); i > 0; i--) Frame();
         }
 
-        // The first level starts the run; each later one counts the last as completed.
+        // The first level starts the run; each later one counts the last as completed. In a room the
+        // master changes the level, and the game that joined follows.
         public void StartLevel()
+        {
+            Master();
+            PhotonNetwork.RaiseEvent(new object[] { "level" });
+            NextLevel();
+        }
+
+        private void NextLevel()
         {
             RunManager.instance.ChangeLevel(inLevel, false);
             BuildLevel();
@@ -157,6 +193,18 @@ namespace Example
         }
 
         public void GoToMenu()
+        {
+            Master();
+            PhotonNetwork.RaiseEvent(new object[] { "menu" });
+            ToMenu();
+        }
+
+        private void Master()
+        {
+            if (!PhotonNetwork.IsMasterClient) throw new InvalidOperationException("the master changes the level");
+        }
+
+        private void ToMenu()
         {
             RunManager.instance.ChangeLevel(false, true);
             avatars.Clear();
@@ -192,8 +240,8 @@ namespace Example
             generator.LevelPathTruck = truck;
             foreach (var (name, at) in roster) SpawnPlayer(name, at);
             generator.Generated = true;
-            // The game's enemy director picks its level's enemies from its setups.
-            EnemyDirector.instance.SpawnLevelEnemies(1);
+            // The game's enemy director (the master's) picks its level's enemies from its setups.
+            if (PhotonNetwork.IsMasterClient) EnemyDirector.instance.SpawnLevelEnemies(1);
         }
 
         private void Join(string name, float x, float z)
@@ -202,16 +250,17 @@ namespace Example
                 throw new ArgumentException($"{name} has joined already");
             var at = new Vector3(x, 0f, z);
             roster.Add((name, at));
+            if (roster.Count == 1) PhotonNetwork.LocalPlayer.NickName = name;
             if (options.Room != null && roster.Count > 1) actors[name] = PhotonNetwork.AddPlayer(name);
             if (inLevel) SpawnPlayer(name, at);
         }
 
         private void SpawnPlayer(string name, Vector3 at)
         {
-            bool local = roster[0].name == name;
-            PlayerAvatar avatar = PlayerAvatar.Spawn(name, at, local);
+            // In every game of the room, as the game instantiates each player's avatar.
+            var avatar = PhotonNetwork.Instantiate("Player", at, Quaternion.identity, 0, new object[] { name }).GetComponent<PlayerAvatar>();
+            if (roster[0].name == name) avatar.SetLocal();
             if (actors.TryGetValue(name, out var actor)) avatar.photonView.TransferOwnership(actor);
-            avatars[name] = avatar;
         }
 
         internal PlayerAvatar Avatar(string[] a)
@@ -314,12 +363,17 @@ namespace Example
                 n++;
                 var routine = Private(m, "routine") as MimicRoutine;
                 var health = m.GetComponent<EnemyHealth>();
-                string worn = routine?.Model ? routine.Model.playerName : "nobody";
-                string state = !m.gameObject.activeInHierarchy ? "despawned" : routine != null ? States[(int)routine.State] : "-";
-                Transform shell = m.GetComponentInParent<EnemyParent>().GetComponentInChildren<AvatarShell>(true).transform;
-                Console.WriteLine(string.Format(Inv, "[Status] mimic {0} at {1} facing {2} state {3} posture {4} wears {5} health {6}",
-                    n, Body(m).position.ToString("F1"), shell.forward.ToString("F1"), state, routine != null ? routine.Posture : 0, worn,
-                    Private(health, "healthCurrent")));
+                AvatarShell shell = m.GetComponentInParent<EnemyParent>().GetComponentInChildren<AvatarShell>(true);
+                // A game that joined a room shows what the master's mimic sent it, and whose body it built.
+                bool sent = !PhotonNetwork.IsMasterClient;
+                PlayerAvatar model = routine != null ? routine.Model : sent && shell.HasModel ? Private(shell, "model") as PlayerAvatar : null;
+                string state = !m.gameObject.activeInHierarchy ? "despawned" : routine != null ? States[(int)routine.State]
+                    : sent ? States[Convert.ToInt32(Private(m, "state"))] : "-";
+                int posture = routine != null ? routine.Posture : sent ? (int)Private(m, "posture") & 3 : 0;
+                var holds = m.GetType().GetProperty("BeamTarget", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(m) as PhysGrabObject;
+                Console.WriteLine(string.Format(Inv, "[Status] mimic {0} at {1} facing {2} state {3} posture {4} wears {5} health {6}{7}",
+                    n, Body(m).position.ToString("F1"), shell.transform.forward.ToString("F1"), state, posture, model ? model.playerName : "nobody",
+                    sent ? string.Format(Inv, "{0:0}%", shell.HealthRatio * 100f) : Private(health, "healthCurrent"), holds ? " holds " + holds.name : ""));
             }
             if (n == 0) Console.WriteLine("[Status] no mimic");
             Console.WriteLine("[Status] voice bank: " + VoiceMemory.Summary);

@@ -1,9 +1,11 @@
 // Stand-in for the game's enemy parts (global namespace): Enemy (the controller that ties them
-// together), EnemyParent (spawning and despawning the "Enable" child), EnemyHealth (Hurt, hurt flash,
+// together), EnemyParent (spawning and despawning the "Enable" child, in every game of a room),
+// EnemyHealth (Hurt, hurt flash,
 // death), the spawn/despawn/stunned states, EnemyNavMeshAgent (the controller's navigation), and the
 // Hunter's own brain and animation parts.
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Photon.Pun;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Events;
@@ -64,8 +66,18 @@ public partial class EnemyParent : MonoBehaviour
         if (!Enemy) Enemy = GetComponentInChildren<Enemy>(true);
     }
 
-    // Activates the enemy and runs its spawn state.
-    internal void Spawn()
+    // Activates the enemy and runs its spawn state (in each game of the room).
+    internal void Spawn() => Everywhere(nameof(SpawnRPC), SpawnRPC);
+
+    private void Everywhere(string rpc, System.Action here)
+    {
+        PhotonView view = GetComponent<PhotonView>();
+        if (SemiFunc.IsMultiplayer() && view) view.RPC(rpc, RpcTarget.All);
+        else here();
+    }
+
+    [PunRPC]
+    private void SpawnRPC()
     {
         Spawned = true;
         forceLeave = false;
@@ -78,7 +90,12 @@ public partial class EnemyParent : MonoBehaviour
     // Runs its despawn state and deactivates it; it comes back after its despawned time.
     public void Despawn()
     {
-        if (!Spawned) return;
+        if (Spawned) Everywhere(nameof(DespawnRPC), DespawnRPC);
+    }
+
+    [PunRPC]
+    private void DespawnRPC()
+    {
         Spawned = false;
         forceLeave = false;
         despawnedTimer = Random.Range(DespawnedTimeMin, DespawnedTimeMax);

@@ -3,6 +3,7 @@
 // point, and SetInvestigate sends the enemies within a noise's radius to look).
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
+using Photon.Pun;
 using UnityEngine;
 
 public partial class EnemySetup : ScriptableObject
@@ -31,10 +32,11 @@ public partial class EnemyDirector : MonoBehaviour
         }
     }
 
-    // Host API: one more enemy from its prefab, spawned at the point (after its spawn state placed it).
-    public EnemyParent SpawnEnemy(GameObject prefab, Vector3 position)
+    // Host API: one more enemy from its prefab (the game's Resources path), spawned at the point (after
+    // its spawn state placed it).
+    public EnemyParent SpawnEnemy(string prefab, Vector3 position)
     {
-        EnemyParent parent = Instantiate(prefab, position, Quaternion.identity).GetComponent<EnemyParent>();
+        EnemyParent parent = PhotonNetwork.InstantiateRoomObject(prefab, position, Quaternion.identity).GetComponent<EnemyParent>();
         enemiesSpawned.Add(parent);
         parent.Spawn();
         if (parent.Enemy) parent.Enemy.EnemyTeleported(position);
@@ -59,7 +61,7 @@ public partial class EnemyDirector : MonoBehaviour
             foreach (PrefabRef prefab in setup.spawnObjects)
             {
                 if (prefab == null || !prefab.Prefab) continue;
-                GameObject obj = Instantiate(prefab.Prefab, point.transform.position, Quaternion.identity);
+                GameObject obj = PhotonNetwork.InstantiateRoomObject(prefab.PrefabName, point.transform.position, Quaternion.identity);
                 EnemyParent parent = obj.GetComponent<EnemyParent>();
                 if (!parent) continue;
                 enemiesSpawned.Add(parent);

@@ -36,6 +36,7 @@ internal static class GameAssets
     {
         GameObject root = GameObject.Asset("Enemy - Hunter");
         EnemyParent parent = root.AddComponent<EnemyParent>();
+        root.AddComponent<PhotonView>();
         parent.enemyName = "Hunter";
         parent.difficulty = EnemyParent.Difficulty.Difficulty2;
 

@@ -1,6 +1,6 @@
 // Stand-in for the game's PlayerAvatar: a player in the level with its parts (visuals, health,
 // voice, grabber, tumble, tools), its name and posture, chat spoken through its TTS voice and death
-// by PlayerDeathRPC. The host spawns players from the prefab (PlayerAvatarPrefab.cs) with Spawn.
+// by PlayerDeathRPC; in a room, the other games hear the chat through ChatMessageRPC. The host spawns players from the prefab (PlayerAvatarPrefab.cs) with Spawn.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
@@ -87,6 +87,10 @@ public partial class PlayerAvatar : MonoBehaviour
     {
         if (voiceChat && voiceChat.ttsVoice) voiceChat.ttsVoice.TTSSpeakNow(_message, isCrouching, _localeCode);
     }
+
+    // A chat line the player typed, spoken in every game of the room.
+    [PunRPC]
+    public void ChatMessageRPC(string _message, string _localeCode) => ChatMessageSpeak(_message, _localeCode);
 
     // Death on every client: the body goes, its head is left where it fell.
     [PunRPC]

@@ -150,6 +150,7 @@ public partial class PlayerAvatar
 
         // Voice: the microphone source and the TTS voice made from its prefab.
         var voice = avatar.voiceChat = Node("Voice", root.transform, Vector3.zero).gameObject.AddComponent<PlayerVoiceChat>();
+        avatar.photonView.ObservedComponents.Add(voice);
         voice.playerAvatar = avatar;
         voice.mixerMicrophoneSound = new AudioMixerGroup("Microphone Sound");
         voice.mixerMicrophoneSpectate = new AudioMixerGroup("Microphone Spectate");

@@ -5,11 +5,12 @@
 using System;
 using System.Collections;
 using System.Runtime.CompilerServices;
+using Photon.Pun;
 using Strobotnik.Klattersynth;
 using UnityEngine;
 using UnityEngine.Audio;
 
-public partial class PlayerVoiceChat : MonoBehaviour
+public partial class PlayerVoiceChat : MonoBehaviour, IPunObservable
 {
     public static PlayerVoiceChat instance;
     public PlayerAvatar playerAvatar;
@@ -103,6 +104,13 @@ public partial class PlayerVoiceChat : MonoBehaviour
         var pcm = new short[frame.Length];
         for (int i = 0; i < pcm.Length; i++) pcm[i] = (short)(Mathf.Clamp(frame[i], -1f, 1f) * 32767f);
         processor.ProcessedFrame(pcm, transmitting);
+    }
+
+    // In a room, the talking flag of the player's own game reaches their avatar in the others.
+    public void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info)
+    {
+        if (stream.IsWriting) stream.SendNext(isTalking);
+        else talkUntil = (isTalking = (bool)stream.ReceiveNext()) ? float.PositiveInfinity : 0f;
     }
 
     private void OnDestroy()

@@ -1,14 +1,16 @@
-// Stand-in for Photon.Pun.PhotonNetwork: one process, offline by default (the local player, actor 1,
-// is the master and there is no room). The host may open a room and add other players to it.
+// Stand-in for Photon.Pun.PhotonNetwork: offline by default (the local player, actor 1, is the
+// master and there is no room). The host may open a room and add other players to it, or join the
+// room that another game on this machine opened (Network.cs carries what passes between them).
 using Photon.Realtime;
 
 namespace Photon.Pun
 {
     public static partial class PhotonNetwork
     {
-        public static Player LocalPlayer { get; } = new Player(1, "Player");
-        public static Player MasterClient => LocalPlayer;
-        public static bool IsMasterClient => true;
+        private static Player master;
+        public static Player LocalPlayer { get; private set; } = new Player(1, "Player");
+        public static Player MasterClient => master ?? LocalPlayer;
+        public static bool IsMasterClient => MasterClient == LocalPlayer;
         public static Room CurrentRoom { get; private set; }
         public static bool InRoom => CurrentRoom != null;
 
@@ -23,15 +25,24 @@ namespace Photon.Pun
         // Host API: another client joins the open room under the next actor number.
         public static Player AddPlayer(string nickName)
         {
-            int actor = 1;
-            foreach (int n in CurrentRoom.Players.Keys) if (n >= actor) actor = n + 1;
-            var player = new Player(actor, nickName);
-            CurrentRoom.Players[actor] = player;
+            var player = new Player(NextActor(), nickName);
+            CurrentRoom.Players[player.ActorNumber] = player;
             return player;
         }
 
+        private static int NextActor()
+        {
+            int actor = 1;
+            foreach (int n in CurrentRoom.Players.Keys) if (n >= actor) actor = n + 1;
+            return actor;
+        }
+
         // Host API: back offline.
-        public static void LeaveRoom() => CurrentRoom = null;
+        public static void LeaveRoom()
+        {
+            Disconnect();
+            CurrentRoom = null;
+        }
 
         internal static Player GetPlayer(int actorNumber) =>
             actorNumber == LocalPlayer.ActorNumber ? LocalPlayer

@@ -1,7 +1,9 @@
-// Stand-in for Photon.Pun.PhotonView, PunRPC, RpcTarget and PhotonMessageInfo. A view takes a fresh
-// ViewID when it awakes. RPC calls the named [PunRPC] method on the view's GameObject for each target
-// that includes this client (the sender is the local player); a call that reaches other clients
-// prints one line saying where it went (All in a room with others: "-> Others" as well).
+// Stand-in for Photon.Pun.PhotonView, PunRPC, RpcTarget, PhotonMessageInfo, IPunObservable and
+// PhotonStream. A view takes a fresh ViewID when it awakes, unless it was instantiated over the
+// network, which gives it the same ID in every game. RPC calls the named [PunRPC] method on the
+// view's GameObject for each target that includes this client (the sender is the local player) and
+// sends it to the other game in the room where the target includes it; a call that reaches other
+// clients prints one line saying where it went (All in a room with others: "-> Others" as well).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -25,8 +27,10 @@ namespace Photon.Pun
 
     public partial class PhotonView : MonoBehaviour
     {
-        private static int lastViewId;
+        internal static int lastViewId;
         private static readonly Dictionary<int, PhotonView> Live = new Dictionary<int, PhotonView>();
+        // Views given their ID by a network instantiation before they awoke.
+        private static readonly HashSet<PhotonView> Preset = new HashSet<PhotonView>();
 
         public int ViewID { get; private set; }
         public List<Component> ObservedComponents = new List<Component>();
@@ -37,19 +41,35 @@ namespace Photon.Pun
         public bool IsMine => ownerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
 
         // Host API too: the example gives a remote player's avatar to that player.
-        public void TransferOwnership(Player newOwner) => ownerActorNr = newOwner.ActorNumber;
+        public void TransferOwnership(Player newOwner)
+        {
+            ownerActorNr = newOwner.ActorNumber;
+            PhotonNetwork.SendOwner(this);
+        }
 
         public static PhotonView Find(int viewID) => Live.TryGetValue(viewID, out PhotonView v) && v ? v : null;
 
         internal override void OnAwake()
         {
+            if (Preset.Remove(this)) return;
             ViewID = ++lastViewId;
             Live[ViewID] = this;
+        }
+
+        // The ID and owner a network instantiation gives it.
+        internal void SetNetworkId(int id, int owner)
+        {
+            if (Live.TryGetValue(ViewID, out PhotonView v) && v == this) Live.Remove(ViewID);
+            ViewID = id;
+            ownerActorNr = owner;
+            Live[id] = this;
+            Preset.Add(this);
         }
 
         internal override void OnTornDown()
         {
             base.OnTornDown();
+            Preset.Remove(this);
             if (Live.TryGetValue(ViewID, out PhotonView v) && v == this) Live.Remove(ViewID);
         }
 
@@ -58,21 +78,28 @@ namespace Photon.Pun
             bool here = target == RpcTarget.All || (target == RpcTarget.MasterClient && PhotonNetwork.IsMasterClient);
             // All also goes to the room's other clients, if there are any.
             if (!here || (target == RpcTarget.All && PhotonNetwork.InRoom && PhotonNetwork.CurrentRoom.Players.Count > 1))
+            {
                 Console.WriteLine($"[Photon] RPC {methodName} -> {(here ? RpcTarget.Others : target)}");
-            if (here) Execute(methodName, parameters);
+                PhotonNetwork.SendRpc(this, methodName, parameters, target == RpcTarget.MasterClient ? PhotonNetwork.MasterClient : null);
+            }
+            if (here) Execute(methodName, parameters, PhotonNetwork.LocalPlayer);
         }
 
         public void RPC(string methodName, Player targetPlayer, params object[] parameters)
         {
-            if (targetPlayer.IsLocal) Execute(methodName, parameters);
-            else Console.WriteLine($"[Photon] RPC {methodName} -> {targetPlayer}");
+            if (targetPlayer.IsLocal) Execute(methodName, parameters, PhotonNetwork.LocalPlayer);
+            else
+            {
+                Console.WriteLine($"[Photon] RPC {methodName} -> {targetPlayer}");
+                PhotonNetwork.SendRpc(this, methodName, parameters, targetPlayer);
+            }
         }
 
         // Every component on this GameObject with a [PunRPC] method of that name and fitting arity.
-        private void Execute(string methodName, object[] parameters)
+        internal void Execute(string methodName, object[] parameters, Player sender)
         {
             parameters ??= Array.Empty<object>();
-            var info = new PhotonMessageInfo(PhotonNetwork.LocalPlayer);
+            var info = new PhotonMessageInfo(sender);
             foreach (MonoBehaviour mb in GetComponents<MonoBehaviour>())
             {
                 MethodInfo method = FindRpc(mb.GetType(), methodName, parameters.Length);
@@ -94,5 +121,28 @@ namespace Photon.Pun
                 }
             return null;
         }
+    }
+
+    // A component that writes its state into a view's updates and reads it back in the other game.
+    public interface IPunObservable
+    {
+        void OnPhotonSerializeView(PhotonStream stream, PhotonMessageInfo info);
+    }
+
+    public partial class PhotonStream
+    {
+        private readonly Queue<object> values;
+        public bool IsWriting { get; }
+        public bool IsReading => !IsWriting;
+
+        internal PhotonStream(bool writing, object[] values = null)
+        {
+            IsWriting = writing;
+            this.values = new Queue<object>(values ?? Array.Empty<object>());
+        }
+
+        public void SendNext(object obj) => values.Enqueue(obj);
+        public object ReceiveNext() => values.Dequeue();
+        internal object[] ToArray() => values.ToArray();
     }
 }

@@ -6,12 +6,18 @@ namespace Photon.Realtime
 {
     public partial class Player
     {
+        private string nickName;
         public int ActorNumber { get; }
-        public string NickName { get; set; }
+        // The local player's new nickname reaches the other game in the room.
+        public string NickName
+        {
+            get => nickName;
+            set { nickName = value; if (IsLocal) PhotonNetwork.SendNickName(this); }
+        }
         public bool IsLocal => this == PhotonNetwork.LocalPlayer;
         public bool IsMasterClient => this == PhotonNetwork.MasterClient;
 
-        internal Player(int actorNumber, string nickName) { ActorNumber = actorNumber; NickName = nickName; }
+        internal Player(int actorNumber, string nickName) { ActorNumber = actorNumber; this.nickName = nickName; }
         public override string ToString() => $"#{ActorNumber:00} '{NickName}'";
     }
 

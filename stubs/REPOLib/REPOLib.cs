@@ -66,7 +66,7 @@ namespace REPOLib.Modules
             foreach (PrefabRef prefab in enemySetup.spawnObjects)
             {
                 if (prefab == null || !prefab.Prefab) continue;
-                GameObject obj = Object.Instantiate(prefab.Prefab, position, rotation);
+                GameObject obj = Photon.Pun.PhotonNetwork.InstantiateRoomObject(prefab.PrefabName, position, rotation);
                 EnemyParent parent = obj.GetComponent<EnemyParent>() ?? obj.GetComponentInChildren<EnemyParent>(true);
                 if (!parent) continue;
                 EnemyDirector director = EnemyDirector.instance;
