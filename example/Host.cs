@@ -99,7 +99,8 @@ namespace Example
             }
             VoiceSettings();
             LoadPlugin();
-            Frame();
+            // The first frame, before a game that joined a room runs in step with the master.
+            EngineLoop.Step(Step);
         }
 
         // As the chainloader does: the [BepInPlugin] type of the plug-in's assembly, once its hard

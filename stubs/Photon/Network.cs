@@ -89,8 +89,6 @@ namespace Photon.Pun
             if (listener == null || !listener.Pending()) return;
             link = listener.AcceptTcpClient();
             link.NoDelay = true;
-            listener.Stop();
-            listener = null;
             input = new BinaryReader(link.GetStream());
             input.ReadByte();
             string room = input.ReadString(), nickName = input.ReadString();
@@ -99,9 +97,12 @@ namespace Photon.Pun
             if (room != CurrentRoom.Name)
             {
                 Flush();
-                Disconnect();
+                link.Close();
+                link = null;
                 return;
             }
+            listener.Stop();
+            listener = null;
             peer = new Player(NextActor(), nickName);
             CurrentRoom.Players[peer.ActorNumber] = peer;
             output.Write(peer.ActorNumber);
