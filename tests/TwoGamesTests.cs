@@ -65,6 +65,18 @@ public class TwoGamesTests
     }
 
     [Fact]
+    public void TheJoinerTalkingRightAfterTheMastersLineMarksItAnswered()
+    {
+        using var master = RoomGame.Master();
+        using var joiner = master.Joiner();
+        joiner.Run("player Bob 3 0");
+        master.Run("player Alice 0 0", "level", "wait 4", Talk("Alice", "found"), "wait 2.5");
+        joiner.Run(Talk("Bob", "over"));
+        master.Run("wait 3");
+        Assert.Matches("line 1: [0-9.]+ s, context [0-9], prompt, answered by #2\n", master.Run("bank"));
+    }
+
+    [Fact]
     public void TheJoinerSeesTheMastersMimic()
     {
         using var master = RoomGame.Master();

@@ -203,7 +203,7 @@ namespace Photon.Pun
                         Vector3 at = (Vector3)Read();
                         Quaternion turn = (Quaternion)Read();
                         var stream = new PhotonStream(false, (object[])Read());
-                        if (!view || view.IsMine) continue;
+                        if (!view) continue;
                         view.transform.SetPositionAndRotation(at, turn);
                         foreach (IPunObservable observed in view.ObservedComponents.OfType<IPunObservable>())
                             observed.OnPhotonSerializeView(stream, new PhotonMessageInfo(peer));
@@ -294,11 +294,12 @@ namespace Photon.Pun
             Write(content);
         }
 
-        // Where each network object this game owns stands, and what its observed components write.
+        // Where each network object this game owns stands (the master's game also drives the players
+        // the host added to it), and what its observed components write.
         private static void WriteUpdates()
         {
             Networked.RemoveAll(v => !v);
-            PhotonView[] mine = Networked.Where(v => v.IsMine).ToArray();
+            PhotonView[] mine = Networked.Where(v => IsMasterClient ? v.OwnerActorNr != peer.ActorNumber : v.IsMine).ToArray();
             output.Write((byte)Message.Sync);
             output.Write(mine.Length);
             foreach (PhotonView view in mine)
