@@ -42,6 +42,7 @@ namespace Photon.Pun
         {
             Disconnect();
             CurrentRoom = null;
+            master = null;
         }
 
         internal static Player GetPlayer(int actorNumber) =>
