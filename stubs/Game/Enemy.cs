@@ -67,14 +67,7 @@ public partial class EnemyParent : MonoBehaviour
     }
 
     // Activates the enemy and runs its spawn state (in each game of the room).
-    internal void Spawn() => Everywhere(nameof(SpawnRPC), SpawnRPC);
-
-    private void Everywhere(string rpc, System.Action here)
-    {
-        PhotonView view = GetComponent<PhotonView>();
-        if (SemiFunc.IsMultiplayer() && view) view.RPC(rpc, RpcTarget.All);
-        else here();
-    }
+    internal void Spawn() => GetComponent<PhotonView>().RPC(nameof(SpawnRPC), RpcTarget.All);
 
     [PunRPC]
     private void SpawnRPC()
@@ -90,7 +83,7 @@ public partial class EnemyParent : MonoBehaviour
     // Runs its despawn state and deactivates it; it comes back after its despawned time.
     public void Despawn()
     {
-        if (Spawned) Everywhere(nameof(DespawnRPC), DespawnRPC);
+        if (Spawned) GetComponent<PhotonView>().RPC(nameof(DespawnRPC), RpcTarget.All);
     }
 
     [PunRPC]

@@ -1,6 +1,7 @@
 // Stand-in for the game's PlayerAvatar: a player in the level with its parts (visuals, health,
 // voice, grabber, tumble, tools), its name and posture, chat spoken through its TTS voice and death
-// by PlayerDeathRPC; in a room, the other games hear the chat through ChatMessageRPC. The host spawns players from the prefab (PlayerAvatarPrefab.cs) with Spawn.
+// by PlayerDeathRPC; in a room, the other games hear the chat through ChatMessageRPC. The host
+// spawns players from the prefab (PlayerAvatarPrefab.cs) with Spawn.
 using System;
 using System.Collections.Generic;
 using System.Runtime.CompilerServices;
