@@ -106,6 +106,23 @@ public class TwoGamesTests
     }
 
     [Fact]
+    public void TheMastersMimicCarriesTheHeadTheJoinersFallenPlayerLeftInBothGames()
+    {
+        using var master = RoomGame.Master();
+        using var joiner = master.Joiner();
+        joiner.Run("player Lena -20 -12");
+        master.Run("player Kai 10 10", "level", "wait 26");
+        joiner.Run("hurt Lena 100");
+        for (int i = 0; i < 60 && !master.Run("wait 1").Contains("holds Lena Death Head"); i++) { }
+        Assert.Contains("goes for Lena's head", master.Output);
+        Assert.Contains("holds Lena Death Head", joiner.Run());
+        // The head is the master's once Lena's game let it go, so her game does not pull it back
+        // out of the mimic's grip: it is carried off at the first try.
+        Assert.True(master.WaitFor("hid a fallen player's head", 60f));
+        Assert.Single(Regex.Matches(master.Output, "picked up a fallen player's head"));
+    }
+
+    [Fact]
     public void OnlyTheOpenRoomCanBeJoinedAndTheMasterChangesTheLevel()
     {
         using var master = RoomGame.Master();

@@ -30,7 +30,7 @@ public partial class PlayerAvatar : MonoBehaviour
     public MapToolController mapToolController;
     public FlashlightController flashlightController;
     public Camera localCamera;
-    public GameObject deathHeadPrefab;
+    public PlayerDeathHead deathHead;
 
     public Sound standToCrouchSound, crouchToStandSound, crouchToCrawlSound, crawlToCrouchSound;
     public Sound tumbleStartSound, tumbleStopSound, jumpSound, landSound, deathSound, footstepSound;
@@ -93,7 +93,8 @@ public partial class PlayerAvatar : MonoBehaviour
     [PunRPC]
     public void ChatMessageRPC(string _message, string _localeCode) => ChatMessageSpeak(_message, _localeCode);
 
-    // Death on every client: the body goes, its head is left where it fell.
+    // Death on every client: the body goes, its head is let go where it fell, given to the room's
+    // master (whose enemies carry it) by the game that owns it.
     [PunRPC]
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void PlayerDeathRPC(int enemyIndex)
@@ -107,9 +108,14 @@ public partial class PlayerAvatar : MonoBehaviour
         if (physGrabber) physGrabber.Release();
         foreach (Collider c in GetComponents<Collider>()) c.enabled = false;
         if (playerAvatarVisuals) playerAvatarVisuals.gameObject.SetActive(false);
-        var head = Instantiate(deathHeadPrefab, transform.position + Vector3.up * 0.4f, transform.rotation).GetComponent<PlayerDeathHead>();
+        var head = deathHead;
+        head.transform.SetParent(null, true);
+        head.transform.SetPositionAndRotation(transform.position + Vector3.up * 0.4f, transform.rotation);
         head.name = playerName + " Death Head";
         head.playerAvatar = this;
+        head.gameObject.SetActive(true);
+        var headView = head.GetComponent<PhotonView>();
+        if (headView.IsMine) headView.TransferOwnership(PhotonNetwork.MasterClient);
     }
 
     public void Footstep(Materials.SoundType soundType, Vector3 position)

@@ -1,7 +1,8 @@
 // Stand-in for the game's player avatar prefab (served as the asset "PlayerAvatar"): the body
 // rig with its skinned mesh and health-bar material, eyes, eyelids and expressions, arms, talking
 // jaw, flashlight, map tool, voice with its TTS prefab, grab beam, physics body (grabbable while
-// it tumbles) and the local camera; and the head a dead player leaves (PlayerAvatar.deathHeadPrefab).
+// it tumbles) and the local camera; and, hidden until death, the head a dead player leaves
+// (PlayerAvatar.deathHead), so that it comes with the avatar's network views.
 using Photon.Pun;
 using Strobotnik.Klattersynth;
 using UnityEngine;
@@ -196,21 +197,21 @@ public partial class PlayerAvatar
         avatar.deathSound = Tone("Death", 90f, 1f);
         avatar.footstepSound = Tone("Footstep", 80f, 0.08f);
 
-        avatar.deathHeadPrefab = BuildDeathHead(bodyMat);
+        avatar.deathHead = BuildDeathHead(root.transform, bodyMat);
         return prefab = root;
     }
 
-    private static GameObject BuildDeathHead(Material material)
+    private static PlayerDeathHead BuildDeathHead(Transform avatar, Material material)
     {
-        GameObject head = GameObject.Asset("Player Death Head");
+        GameObject head = Node("Death Head", avatar, Vector3.up * 0.4f).gameObject;
+        head.SetActive(false);
         head.layer = LayerMask.NameToLayer("PhysGrabObject");
         head.AddComponent<Rigidbody>().mass = 1f;
         head.AddComponent<SphereCollider>().radius = 0.22f;
         head.AddComponent<PhotonView>();
         head.AddComponent<PhysGrabObject>();
-        head.AddComponent<PlayerDeathHead>();
         Shape(PrimitiveType.Sphere, "Head Mesh", head.transform, Vector3.zero, Vector3.one * 0.45f, material);
-        return head;
+        return head.AddComponent<PlayerDeathHead>();
     }
 
     private static Transform Node(string name, Transform parent, Vector3 localPosition)
