@@ -247,6 +247,9 @@ namespace LivingDouble
             shell = null;
             // These material instances belonged to the destroyed renderers.
             healthMaterials.Clear();
+            var flashing = Health && HurtMaterials != null ? HurtMaterials.GetValue(Health) as List<Material> : null;
+            foreach (var material in instanced) { flashing?.Remove(material); Destroy(material); }
+            instanced.Clear();
             original = animator = null;
             left = right = null;
             head = null;
@@ -649,12 +652,15 @@ namespace LivingDouble
         static readonly FieldInfo HurtMaterials = AccessTools.Field(typeof(EnemyHealth), "instancedMaterials");
         UnityEngine.AudioClip sting;
         UnityEngine.AudioClip hit;
+        // The copies' material instances, destroyed with the body.
+        readonly List<Material> instanced = new List<Material>();
 
         void RegisterHurtFlash(Renderer copy)
         {
             if (!Health || HurtMaterials == null) return;
             var list = HurtMaterials.GetValue(Health) as System.Collections.Generic.List<Material>;
             if (list == null) return;
+            instanced.AddRange(copy.materials);
             foreach (var material in copy.materials)
                 if (material && material.HasProperty("_ColorOverlay"))
                 {

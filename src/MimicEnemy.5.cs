@@ -663,6 +663,8 @@ namespace LivingDouble
             // the door stays in the hand's beam while it closes
             doorBeam = best.GetComponent<PhysGrabObject>();
             doorBeamUntil = closeUntil;
+            // The hand only holds it: no push from a door opened earlier.
+            doorPush = Vector3.zero;
             var doorView = doorBeam.GetComponent<PhotonView>();
             if (Online && doorView)
                 view.RPC("LDDoorRPC", RpcTarget.Others, doorView.ViewID);

@@ -351,8 +351,8 @@ public sealed partial class MimicEnemy : MonoBehaviour
         heldPlayer = null;
         heldTumble = null;
         heldPlayerGrab = null;
-        // A view id of -1 tells other clients to drop the beam target.
-        if (Online) view.RPC(nameof(LDCarryRPC), RpcTarget.Others, -1, Vector3.zero);
+        // A view id of -1 tells other clients to drop the beam target, unless it now holds an item.
+        if (Online && !carried) view.RPC(nameof(LDCarryRPC), RpcTarget.Others, -1, Vector3.zero);
     }
 
     void GrabbedPlayerPhysics()

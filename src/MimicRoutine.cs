@@ -1982,9 +1982,9 @@ namespace LivingDouble
                 return;
             }
 
-            // The buddy is dropped once dead or more than 5 m away. From then on the normal hiding
-            // rules apply.
-            if (!MimicEnemy.Living(hideBuddy) || Vector3.Distance(hideBuddy.transform.position, Body) > 5f)
+            // The buddy is dropped once dead, or once it has got there, more than 5 m away. From
+            // then on the normal hiding rules apply.
+            if (!MimicEnemy.Living(hideBuddy) || Arrived && Vector3.Distance(hideBuddy.transform.position, Body) > 5f)
             {
                 hideBuddy = null;
                 return;

@@ -169,7 +169,7 @@ internal static class VoiceMemory
     {
         lock (gate)
         {
-            if (count > 0) skipping = true;
+            if (count > 0) { skipping = true; skipQuiet = 0; }
             gap = crossings = voiced = quiet = count = 0;
             previous = peak = 0; energy = 0;
         }
@@ -197,9 +197,21 @@ internal static class VoiceMemory
             break;
         }
         if (found < 0) { Drop(); return; }
-        // Finish then sees a line of 'found' samples with no trailing quiet to trim.
+        // Finish then sees a line of 'found' samples with no trailing quiet to trim, measured
+        // again over those samples alone.
         count = found;
         quiet = 0;
+        voiced = crossings = 0;
+        previous = peak = 0; energy = 0;
+        for (var i = 0; i < found; i++)
+        {
+            var value = DecodeOne(buffer[i]);
+            if (Math.Abs(value) >= 0.008f) voiced++;
+            if (value * previous < 0) crossings++;
+            previous = value;
+            peak = Math.Max(peak, Math.Abs(value));
+            energy += value * value;
+        }
         Finish();
         // Set after 'Finish', which clears the measures but leaves skipping alone. Speech still
         // going on is ignored until half a second of silence.

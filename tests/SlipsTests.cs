@@ -61,7 +61,7 @@ public class SlipsTests
     }
 
     [Fact]
-    public void OnEasyItHidesBesideACrouchedTeammateWithoutGivingThemAway()
+    public void ItHidesBesideACrouchedTeammateAndGivesThemAwayOnlyPastEasyAndTheEarlyPhase()
     {
         using var run = new HostRun();
         run.Run("player Alice 0 0", "player Bob 3 0", "level", "wait 40");
@@ -73,5 +73,17 @@ public class SlipsTests
         Assert.Contains("squeezes in to hide next to Bob", run.Output);
         Assert.Equal("Easy", Plugin.Difficulty);
         Assert.DoesNotContain("gives away", run.Run("wait 25"));
+
+        // On Hard in the middle phase it runs to a teammate crouched 11 m off and, now and then,
+        // gives them away once there.
+        run.Run("wait 60");
+        Plugin.Hints.Value = "Hard";
+        for (int i = 0; i < 10 && !run.Output.Contains("gives away Bob's hiding spot"); i++)
+        {
+            at = Body(Mimic()).position;
+            run.Run(FormattableString.Invariant($"move Alice {at.x + 30f} {at.z + 30f}"), FormattableString.Invariant($"move Bob {at.x} {at.z + 11f}"),
+                FormattableString.Invariant($"enemy {at.x - 10f} {at.z + 4f}"), "wait 12");
+        }
+        Assert.Contains("gives away Bob's hiding spot", run.Output);
     }
 }

@@ -161,9 +161,12 @@ public class VoiceTests
         Assert.Equal(1, Whole());
         Assert.InRange(VoiceMemory.LastSeconds, 8.5f, 10f);
 
-        // Eleven seconds of one unbroken sound: nothing is kept.
+        // Ten seconds of one unbroken sound, a short pause and more of it: nothing is kept.
         VoiceMemory.Forget();
-        Feed(Enumerable.Range(0, 11 * 16000).Select(i => 0.2f * Mathf.Sin(i * 0.08f)).ToArray());
+        float[] tone = Enumerable.Range(0, 10 * 16000).Select(i => 0.2f * Mathf.Sin(i * 0.08f)).ToArray();
+        Feed(tone);
+        Feed(Silence(0.1f), false);
+        Feed(tone.Take(16000).ToArray());
         Feed(Silence(1f), false);
         Assert.Equal(0, VoiceMemory.Count);
         VoiceMemory.Reset();
