@@ -48,16 +48,22 @@ public class SlipsTests
         string wav = Wav("found");
         run.Run(FormattableString.Invariant($"move Alice {at.x + 2f} {at.z - 1f}"), "talk Alice " + wav, "wait 8");
         Assert.Contains("said a recorded phrase", run.Output);
-        for (int i = 0; i < 200 && !run.Output.Contains("[Health] Alice -"); i++)
+        for (int i = 0; i < 1000 && !run.Output.Contains("Mimic glitch voice plays"); i++)
         {
             at = Body(Mimic()).position - PlayerAvatar.instance.transform.position;
             if (at.magnitude < 5f) at = -at;
             at += PlayerAvatar.instance.transform.position;
-            run.Run(FormattableString.Invariant($"face Alice {at.x} {at.z}"), "wait 2.5");
+            run.Run(FormattableString.Invariant($"face Alice {at.x} {at.z}"), "wait 0.5");
         }
         // The tear is the end of the line, 4000 samples played twice at 16 kHz.
         Assert.Contains("Mimic glitch voice plays \"Mimic glitch\" (0.50 s)", run.Output);
-        Assert.Matches(@"Mimic glitch voice plays ""Mimic glitch"" \(0\.[1-3]\d s\)", run.Run("wait 12"));
+        // Kept 8 m off, the hunt runs on without a hit, and a scrap plays 1.5 to 3 s into it.
+        for (int i = 0; i < 16; i++)
+        {
+            run.Meet("Alice", 8f);
+            run.Run("wait 0.25");
+        }
+        Assert.Matches(@"Mimic glitch voice plays ""Mimic glitch"" \(0\.[1-3]\d s\)", run.Output);
     }
 
     [Fact]
