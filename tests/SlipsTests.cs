@@ -80,11 +80,11 @@ public class SlipsTests
         Assert.Equal("Easy", Plugin.Difficulty);
         Assert.DoesNotContain("gives away", run.Run("wait 25"));
 
-        // On Hard in the middle phase it runs to a teammate crouched 11 m off and, now and then,
-        // gives them away once there.
+        // On Hard in the middle phase it runs to a teammate crouched 11 m off and, in half such
+        // hides, gives them away once there, so hides are set up until one does.
         run.Run("wait 60");
         Plugin.Hints.Value = "Hard";
-        for (int i = 0; i < 10 && !run.Output.Contains("gives away Bob's hiding spot"); i++)
+        for (int i = 0; i < 30 && !run.Output.Contains("gives away Bob's hiding spot"); i++)
         {
             at = Body(Mimic()).position;
             run.Run(FormattableString.Invariant($"move Alice {at.x + 30f} {at.z + 30f}"), FormattableString.Invariant($"move Bob {at.x} {at.z + 11f}"),
