@@ -63,7 +63,7 @@ namespace Photon.Pun
             ViewID = id;
             ownerActorNr = owner;
             Live[id] = this;
-            Preset.Add(this);
+            if (!awoken) Preset.Add(this);
         }
 
         internal override void OnTornDown()
