@@ -660,8 +660,9 @@ namespace LivingDouble
             if (!Health || HurtMaterials == null) return;
             var list = HurtMaterials.GetValue(Health) as System.Collections.Generic.List<Material>;
             if (list == null) return;
-            instanced.AddRange(copy.materials);
-            foreach (var material in copy.materials)
+            var materials = copy.materials;
+            instanced.AddRange(materials);
+            foreach (var material in materials)
                 if (material && material.HasProperty("_ColorOverlay"))
                 {
                     material.SetColor("_ColorOverlay", GameAccess.HurtColor(Health));
