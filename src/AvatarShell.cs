@@ -19,8 +19,8 @@ namespace LivingDouble
         List<ExpressionSettings> expressions;
         Animator animator;
         Animator original;
-        Vector3 last;
-        Vector3 rest;
+        Vector3 lastFeet;
+        Vector3 restPosition;
         PlayerAvatar model;
         float stepDistance;
         float climb;
@@ -412,8 +412,7 @@ namespace LivingDouble
             var root = CopyTree(visual.transform, transform, map);
             // The copy takes the player's world scale as its local scale.
             root.localScale = visual.transform.lossyScale;
-            var copyRoot = map[original.transform].gameObject;
-            animator = copyRoot.AddComponent<Animator>();
+            animator = map[original.transform].gameObject.AddComponent<Animator>();
             animator.avatar = original.avatar;
             animator.runtimeAnimatorController = original.runtimeAnimatorController;
             // The animator never moves the shell; its position is set in LateUpdate.
@@ -517,12 +516,12 @@ namespace LivingDouble
             BuildRig(visual, map);
             BuildFlashlight(player, map, root);
             BuildMapTool(player, map);
-            // rest and restScale are taken after the lift; the stun lift and the monster pose both
+            // restPosition and restScale are taken after the lift; the stun lift and the monster pose both
             // work from them.
-            rest = root.localPosition;
+            restPosition = root.localPosition;
             restScale = root.localScale;
-            last = transform.position;
-            visualFeet = last;
+            lastFeet = transform.position;
+            visualFeet = lastFeet;
             visualHeading = transform.rotation;
             shell = root;
             var glows = new List<Light>();
@@ -650,15 +649,15 @@ namespace LivingDouble
         // health's own list of instanced materials, so the game flashes them
         // together with the enemy.
         static readonly FieldInfo HurtMaterials = AccessTools.Field(typeof(EnemyHealth), "instancedMaterials");
-        UnityEngine.AudioClip sting;
-        UnityEngine.AudioClip hit;
+        AudioClip sting;
+        AudioClip hit;
         // The copies' material instances, destroyed with the body.
         readonly List<Material> instanced = new List<Material>();
 
         void RegisterHurtFlash(Renderer copy)
         {
             if (!Health || HurtMaterials == null) return;
-            var list = HurtMaterials.GetValue(Health) as System.Collections.Generic.List<Material>;
+            var list = HurtMaterials.GetValue(Health) as List<Material>;
             if (list == null) return;
             var materials = copy.materials;
             instanced.AddRange(materials);
@@ -702,12 +701,12 @@ namespace LivingDouble
                     visualHeading = Quaternion.Slerp(visualHeading, Quaternion.LookRotation(heading),
                         1f - Mathf.Exp(-12f * frame));
             }
-            var delta = visualFeet - last;
+            var delta = visualFeet - lastFeet;
             var flat = new Vector3(delta.x, 0f, delta.z);
             // Speed is horizontal metres per second of the eased feet; climb is vertical.
             speed = Mathf.Lerp(speed, flat.magnitude / frame, 1f - Mathf.Exp(-10f * frame));
             climb = Mathf.Lerp(climb, delta.y / frame, 1f - Mathf.Exp(-10f * frame));
-            last = visualFeet;
+            lastFeet = visualFeet;
             // Climbing or falling faster than 1.6 m/s counts as airborne.
             bool airborne = Stunned || Mathf.Abs(climb) > 1.6f;
             // Each frame adds at most 0.3 m, so a snap does not count as many steps. A footstep
@@ -722,9 +721,9 @@ namespace LivingDouble
             }
             // Walking starts above 0.4 m/s and holds above 0.22 m/s, with 0.15 s of grace after
             // dropping below, so it does not flicker at the threshold.
-            bool now = !airborne && speed > (walking ? 0.22f : 0.4f);
-            if (now) stillSince = Time.time;
-            walking = now || (walking && Time.time - stillSince < 0.15f);
+            bool moving = !airborne && speed > (walking ? 0.22f : 0.4f);
+            if (moving) stillSince = Time.time;
+            walking = moving || (walking && Time.time - stillSince < 0.15f);
             animator.SetBool("Moving", walking);
             bool run = !airborne && speed > (PlayerSpeeds.Walk + PlayerSpeeds.Sprint) * 0.5f;
             // The trigger fires only when running starts.
@@ -734,12 +733,11 @@ namespace LivingDouble
             // Inspecting counts only while it is nearly still.
             bool inspecting = state == Activity.Inspect && speed < 0.45f;
             animator.SetBool("Crawling", !airborne && Posture == 2);
-            bool bob = Bobbing;
-            animator.SetBool("Crouching", !airborne && (Posture >= 1 || bob));
+            animator.SetBool("Crouching", !airborne && (Posture >= 1 || Bobbing));
             animator.SetBool("Grabbing", Carrying || tabletShow > 0.3f);
             // A stun lifts the body and plays the tumble animations.
             curl = Mathf.MoveTowards(curl, Stunned ? 1f : 0f, frame * 4f);
-            shell.localPosition = rest + Vector3.up * 0.35f * curl;
+            shell.localPosition = restPosition + Vector3.up * 0.35f * curl;
             if (Stunned && !wasTumbling) animator.SetTrigger("TumblingImpulse");
             animator.SetBool("Tumbling", Stunned);
             animator.SetBool("TumblingMove", Stunned
@@ -784,10 +782,10 @@ namespace LivingDouble
                 // With the clamp to 26383 the offset is at most 16383, so both stay in 0..127; for
                 // example, 10300 gives an offset of 300, so from = 44 and to = 2. Both are then
                 // wrapped by the number of expressions.
-                int a = expression >= 10000 ? (expression - 10000) % 128 : expression;
-                int b = expression >= 10000 ? (expression - 10000) / 128 : expression / 17;
-                var from = expressions[a % expressions.Count];
-                var to = expressions[b % expressions.Count];
+                int fromIndex = expression >= 10000 ? (expression - 10000) % 128 : expression;
+                int toIndex = expression >= 10000 ? (expression - 10000) / 128 : expression / 17;
+                var from = expressions[fromIndex % expressions.Count];
+                var to = expressions[toIndex % expressions.Count];
                 float blend = state == Activity.Look || inspecting ? 0.65f : 0.25f;
                 left.Apply(from.leftEye, to.leftEye, blend);
                 right.Apply(from.rightEye, to.rightEye, blend);
@@ -931,17 +929,17 @@ namespace LivingDouble
         static void AimEye(Transform eye, Quaternion rest, Vector3 target, float dt)
         {
             if (!eye || !eye.parent) return;
-            var parent = eye.parent.rotation * rest;
+            var restWorld = eye.parent.rotation * rest;
             var wanted = target - eye.position;
             if (wanted.sqrMagnitude < 0.0001f) return;
-            var forward = parent * Vector3.forward;
+            var forward = restWorld * Vector3.forward;
             var turn = Quaternion.FromToRotation(forward, wanted.normalized);
             // ToAngleAxis gives 0..360, so angles past 180 are mapped to negative before the ±35°
             // limit.
             turn.ToAngleAxis(out float angle, out var axis);
             if (angle > 180f) angle -= 360f;
             angle = Mathf.Clamp(angle, -35f, 35f);
-            var aimed = Quaternion.AngleAxis(angle, axis) * parent;
+            var aimed = Quaternion.AngleAxis(angle, axis) * restWorld;
             eye.rotation = Quaternion.Slerp(eye.rotation, aimed, 1f - Mathf.Exp(-18f * dt));
         }
 
@@ -1403,11 +1401,10 @@ namespace LivingDouble
             pivot.localPosition = -bounds.center * fit;
             // The thinnest axis of the bounds is taken as the screen's
             // normal, turned toward the side the display sits on.
-            var flat = bounds.size;
+            var size = bounds.size;
             // When axes are equal, x wins over y and y over z.
-            int thin = flat.x <= flat.y && flat.x <= flat.z ? 0 : flat.y <= flat.z ? 1 : 2;
-            Vector3 edge = thin == 0 ? Vector3.right : thin == 1 ? Vector3.up : Vector3.forward;
-            var facing = edge;
+            int thin = size.x <= size.y && size.x <= size.z ? 0 : size.y <= size.z ? 1 : 2;
+            Vector3 facing = thin == 0 ? Vector3.right : thin == 1 ? Vector3.up : Vector3.forward;
             float flip = 1f;
             if (displayCopy)
             {
@@ -1420,28 +1417,26 @@ namespace LivingDouble
             // offset from the whole then decides it where there is one.
             var alongH = thin == 0 ? Vector3.up : Vector3.right;
             var alongL = thin == 2 ? Vector3.up : Vector3.forward;
-            var extent = Vector3.Scale(flat, alongH);
-            float sizeH = extent.magnitude;
-            extent = Vector3.Scale(flat, alongL);
-            float sizeL = extent.magnitude;
+            float sizeH = Vector3.Scale(size, alongH).magnitude;
+            float sizeL = Vector3.Scale(size, alongL).magnitude;
             tabletUp = sizeH < sizeL ? alongH : alongL;
-            var bezel = displayCopy
+            var displayRenderer = displayCopy
                 ? displayCopy.GetComponent<Renderer>() : null;
-            if (bezel)
+            if (displayRenderer)
             {
-                var bb = bezel.bounds;
-                var be = bb.size;
+                var displayBounds = displayRenderer.bounds;
+                var displaySize = displayBounds.size;
                 // The display's own thinnest axis is taken as the face normal, turned toward the
                 // side the display sits on.
-                int tall = be.x <= be.y && be.x <= be.z ? 0
-                    : be.y <= be.z ? 1 : 2;
-                var along = tall == 0 ? Vector3.right : tall == 1 ? Vector3.up : Vector3.forward;
-                float u = Vector3.Dot(bb.center - bounds.center, along) < 0f ? -1f : 1f;
-                var up = along * u;
-                var spill = Vector3.ProjectOnPlane(bb.center - bounds.center, up);
-                if (spill.magnitude > 0.02f * largest)
+                int displayThin = displaySize.x <= displaySize.y && displaySize.x <= displaySize.z ? 0
+                    : displaySize.y <= displaySize.z ? 1 : 2;
+                var along = displayThin == 0 ? Vector3.right : displayThin == 1 ? Vector3.up : Vector3.forward;
+                float sign = Vector3.Dot(displayBounds.center - bounds.center, along) < 0f ? -1f : 1f;
+                var faceNormal = along * sign;
+                var displayOffset = Vector3.ProjectOnPlane(displayBounds.center - bounds.center, faceNormal);
+                if (displayOffset.magnitude > 0.02f * largest)
                 {
-                    var screenUp = spill.normalized;
+                    var screenUp = displayOffset.normalized;
                     // The axis across the face that points most along the
                     // display's offset.
                     var chosen = Vector3.zero;
@@ -1449,14 +1444,14 @@ namespace LivingDouble
                     var candidates = new[] { Vector3.right, Vector3.left, Vector3.up, Vector3.down, Vector3.forward, Vector3.back };
                     foreach (var candidate in candidates)
                     {
-                        if (Mathf.Abs(Vector3.Dot(candidate, up)) >= 0.5f) continue;
+                        if (Mathf.Abs(Vector3.Dot(candidate, faceNormal)) >= 0.5f) continue;
                         if (Vector3.Dot(candidate, screenUp) <= best) continue;
                         best = Vector3.Dot(candidate, screenUp);
                         chosen = candidate;
                     }
                     if (chosen != Vector3.zero)
                     {
-                        tabletFacing = up;
+                        tabletFacing = faceNormal;
                         tabletUp = chosen;
                     }
                 }
@@ -1464,10 +1459,10 @@ namespace LivingDouble
                 {
                     // No offset to go by: up is kept unless it lies along
                     // the face normal.
-                    tabletFacing = up;
-                    if (Mathf.Abs(Vector3.Dot(tabletUp, up)) > 0.5f)
-                        tabletUp = Vector3.ProjectOnPlane(Vector3.forward, up).sqrMagnitude > 0.1f
-                            ? Vector3.ProjectOnPlane(Vector3.forward, up).normalized : Vector3.up;
+                    tabletFacing = faceNormal;
+                    if (Mathf.Abs(Vector3.Dot(tabletUp, faceNormal)) > 0.5f)
+                        tabletUp = Vector3.ProjectOnPlane(Vector3.forward, faceNormal).sqrMagnitude > 0.1f
+                            ? Vector3.ProjectOnPlane(Vector3.forward, faceNormal).normalized : Vector3.up;
                 }
                 tabletUp = -tabletUp;
                 if (Plugin.Verbose.Value)
@@ -1475,7 +1470,7 @@ namespace LivingDouble
             }
             if (Plugin.Verbose.Value)
                 Plugin.Log("Living Double copied the real map tablet (" + count + " meshes, "
-                    + flat.ToString("F2") + " -> 0.40 m)");
+                    + size.ToString("F2") + " -> 0.40 m)");
             return true;
         }
 
@@ -1507,28 +1502,26 @@ namespace LivingDouble
             if (tabletShow <= 0.01f) return;
             float ease = Mathf.SmoothStep(0f, 1f, tabletShow);
             // The scale is divided by the body's own scale.
-            var parent = transform.lossyScale;
+            var scale = transform.lossyScale;
             // Dividing by this object's world scale keeps the fitted world size, eased in by
             // SmoothStep.
-            tablet.localScale = new Vector3(ease / Mathf.Max(0.0001f, Mathf.Abs(parent.x)),
-                ease / Mathf.Max(0.0001f, Mathf.Abs(parent.y)),
-                ease / Mathf.Max(0.0001f, Mathf.Abs(parent.z)));
-            var forward = Vector3.ProjectOnPlane(transform.forward, Vector3.up);
-            var across = forward.normalized;
-            var head = this.head ? this.head.position : transform.position + Vector3.up * 1.1f;
+            tablet.localScale = new Vector3(ease / Mathf.Max(0.0001f, Mathf.Abs(scale.x)),
+                ease / Mathf.Max(0.0001f, Mathf.Abs(scale.y)),
+                ease / Mathf.Max(0.0001f, Mathf.Abs(scale.z)));
+            var ahead = Vector3.ProjectOnPlane(transform.forward, Vector3.up).normalized;
+            var headPoint = head ? head.position : transform.position + Vector3.up * 1.1f;
             float bob = Mathf.Sin(Time.time * 1.7f) * 0.01f;
             // Below and in front of the head, or at the copied hold point or
             // the hand when they are close to that.
-            var hold = head - Vector3.up * 0.38f + across * 0.38f;
+            var hold = headPoint - Vector3.up * 0.38f + ahead * 0.38f;
             // The copied hold point is used only when it is within 0.5 m of the planned spot.
             // Failing that, the hand pulls the tablet 70% of the way.
             if (tabletHold && Vector3.Distance(tabletHold.position, hold) < 0.5f) hold = tabletHold.position;
             else if (Hand && Vector3.Distance(Hand.position, hold) < 0.5f) hold = Vector3.Lerp(hold, Hand.position, 0.7f);
-            var loose = transform.position + Vector3.up * 0.45f + across * 0.2f;
+            var loose = transform.position + Vector3.up * 0.45f + ahead * 0.2f;
             tablet.position = Vector3.Lerp(loose, hold, ease);
-            var toward = head - tablet.position;
-            var aim = toward.normalized;
-            var upDir = Vector3.Lerp(Vector3.up, across, 0.5f).normalized;
+            var aim = (headPoint - tablet.position).normalized;
+            var upDir = Vector3.Lerp(Vector3.up, ahead, 0.5f).normalized;
             // The model's own face axes are turned onto the direction to the head, rocking about
             // ±2° with the bob.
             tablet.rotation = Quaternion.LookRotation(aim, upDir)
@@ -1540,7 +1533,7 @@ namespace LivingDouble
                 foreach (var part in tablet.GetComponentsInChildren<Renderer>())
                     bounds.Encapsulate(part.bounds);
                 Plugin.Log("Living Double open tablet bounds " + bounds.size.ToString("F2")
-                    + " m, distance from face " + Vector3.Distance(tablet.position, head).ToString("F2") + " m");
+                    + " m, distance from face " + Vector3.Distance(tablet.position, headPoint).ToString("F2") + " m");
                 tabletLogged = true;
             }
         }
