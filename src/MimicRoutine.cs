@@ -147,17 +147,17 @@ namespace LivingDouble
                     case Activity.Trail:
                         return 3;
                     case Activity.Isolate:
-                        return 4;
+                        return Plugin.CtxCalling;
                     case Activity.Gather:
-                        // 9 only while the level is ending. Otherwise gathering uses the same
-                        // context as Isolate and Lure.
-                        return Ending ? 9 : 4;
+                        // CtxExtract only while the level is ending. Otherwise gathering uses the
+                        // same context as Isolate and Lure.
+                        return Ending ? Plugin.CtxExtract : Plugin.CtxCalling;
                     case Activity.Hide:
-                        return 6;
+                        return Plugin.CtxDanger;
                     case Activity.Lure:
-                        return 4;
+                        return Plugin.CtxCalling;
                     case Activity.Stalk:
-                        return 6;
+                        return Plugin.CtxDanger;
                     default:
                         return 0;
                 }
@@ -215,12 +215,12 @@ namespace LivingDouble
                 return;
             }
 
-            // now stays 0 when the player has no entry.
-            suspicion.TryGetValue(p, out float now);
-            suspicion[p] = now + amount;
+            // current stays 0 when the player has no entry.
+            suspicion.TryGetValue(p, out float current);
+            suspicion[p] = current + amount;
             if (Plugin.Verbose.Value)
             {
-                Plugin.Log($"Living Double: {GameAccess.Name(p)} is suspicious ({now + amount:0})");
+                Plugin.Log($"Living Double: {GameAccess.Name(p)} is suspicious ({current + amount:0})");
             }
         }
 
@@ -1025,13 +1025,13 @@ namespace LivingDouble
                 if (State != Activity.Hide)
                 {
                     pouncePending = false;
-                    float pd = player ? Vector3.Distance(player.transform.position, Body) : 99f;
+                    float playerDistance = player ? Vector3.Distance(player.transform.position, Body) : 99f;
 
                     // Chance to trip a player toward the monster is 25% on Hard, 12% on Normal and
                     // never on Easy. It needs the player within 4 m, is never in the early phase,
                     // and happens at most once every 120 s.
                     float tripChance = hint == 2 ? 0f : hint == 1 ? 0.12f : 0.25f;
-                    if (player && pd < 4f && Threat.HasValue && Phase > 0 && now >= nextTrip && UnityEngine.Random.value < tripChance)
+                    if (player && playerDistance < 4f && Threat.HasValue && Phase > 0 && now >= nextTrip && UnityEngine.Random.value < tripChance)
                     {
                         nextTrip = now + 120f;
                         TripTowards = Threat.Value;
@@ -1126,8 +1126,8 @@ namespace LivingDouble
                     Begin(Activity.Accompany, duration: 30f, moveSpeed: PlayerSpeeds.Walk);
                 }
 
-                Vector3 so = AssistAt.Value;
-                Vector3 away = Vector3.ProjectOnPlane(Body - so, Vector3.up);
+                Vector3 spot = AssistAt.Value;
+                Vector3 away = Vector3.ProjectOnPlane(Body - spot, Vector3.up);
                 if (away.sqrMagnitude < 0.01f)
                 {
                     away = -enemy.transform.forward;
@@ -1135,7 +1135,7 @@ namespace LivingDouble
 
                 // Stands 1.6 m from the spot on whichever side it is already on, and walks only
                 // when more than 1.2 m from that point. Nothing else in Tick runs while assisting.
-                Vector3 near = so + away.normalized * 1.6f;
+                Vector3 near = spot + away.normalized * 1.6f;
                 if (Vector3.Distance(Feet, near) > 1.2f)
                 {
                     speed = PlayerSpeeds.Walk;
@@ -1147,7 +1147,7 @@ namespace LivingDouble
                     Stop();
                 }
 
-                Face(so);
+                Face(spot);
                 return;
             }
 
@@ -1358,12 +1358,12 @@ namespace LivingDouble
 
             // A dot below 0.4 means the double is more than about 66° off where the player faces.
             bool behindThem = player && Vector3.Dot(player.transform.forward, (Body - player.transform.position).normalized) < 0.4f;
-            bool turningToFlee = player && player.physGrabber && player.physGrabber.grabbed;
+            bool grabbing = player && player.physGrabber && player.physGrabber.grabbed;
 
             // A lone, trusting player who turns away or grabs something, or who has been alone
             // with it long enough, gets struck.
             if (player && CanStrike(now) && Calm && Trusted(player) && distance < 5f && soleCompany
-                && (((behindThem || turningToFlee) && UnityEngine.Random.value < (Phase == 2 ? 1.0f : 0.85f))
+                && (((behindThem || grabbing) && UnityEngine.Random.value < (Phase == 2 ? 1.0f : 0.85f))
                     || aloneWith > 14f * Bold))
             {
                 // The time trigger is aloneWith above 14, or above 7 late: 35 ticks of 0.4, or 18
@@ -2061,7 +2061,7 @@ namespace LivingDouble
 
             PlayerAvatar nearby = null;
             float best = 30f;
-            Vector3 awayFromMonster = Vector3.ProjectOnPlane(Threat.Value - Body, Vector3.up);
+            Vector3 towardMonster = Vector3.ProjectOnPlane(Threat.Value - Body, Vector3.up);
             foreach (PlayerAvatar p in SemiFunc.PlayerGetList())
             {
                 if (!MimicEnemy.Living(p))
@@ -2081,7 +2081,7 @@ namespace LivingDouble
                 // whose direction is at least 55° off the direction to the monster.
                 if (d >= best
                     || Vector3.Distance(p.transform.position, Threat.Value) < 8f
-                    || Vector3.Angle(Vector3.ProjectOnPlane(p.transform.position - Body, Vector3.up), awayFromMonster) < 55f)
+                    || Vector3.Angle(Vector3.ProjectOnPlane(p.transform.position - Body, Vector3.up), towardMonster) < 55f)
                 {
                     continue;
                 }
@@ -2189,7 +2189,7 @@ namespace LivingDouble
             }
 
             // Whether the monster is about to find it where it is.
-            bool pursuedIntoCover = hideCovered
+            bool aboutToBeFound = hideCovered
                 ? (Threat.HasValue ? MonsterSees(Threat.Value) && Vector3.Distance(Feet, Threat.Value) < 6f
                                     : MonsterSees(threatSeen) && Vector3.Distance(Feet, threatSeen) < 6f)
                 : Vector3.Distance(Feet, Threat.HasValue ? Threat.Value : threatSeen) < 12f;
@@ -2200,7 +2200,7 @@ namespace LivingDouble
             // not move it.
             if (!hideBuddy && Threat.HasValue && now >= nextEscapeRoute)
             {
-                if ((now >= until && !hideCovered) || (Arrived && pursuedIntoCover))
+                if ((now >= until && !hideCovered) || (Arrived && aboutToBeFound))
                 {
                     nextEscapeRoute = now + 2.5f;
                     BeginHide();
@@ -2924,7 +2924,7 @@ namespace LivingDouble
 
                 // One greeting per player per 40 s, 60% of the time. The loop ends after a
                 // greeting or a stare, so one player is handled per tick.
-                if (d < 7f && facing && (!greeted.TryGetValue(p, out float hi) || now - hi > 40f) && UnityEngine.Random.value < 0.6f)
+                if (d < 7f && facing && (!greeted.TryGetValue(p, out float greetedAt) || now - greetedAt > 40f) && UnityEngine.Random.value < 0.6f)
                 {
                     Greet(p, now);
                     return;
@@ -3074,15 +3074,15 @@ namespace LivingDouble
             doorShut = false;
 
             // A closet first when there is one, then a nook, then just away.
-            if (UnityEngine.Random.value < 0.7f && FindCloset(threatSeen, out Vector3 zone, out Vector3 at) && Route(zone))
+            if (UnityEngine.Random.value < 0.7f && FindCloset(threatSeen, out Vector3 inside, out Vector3 doorAt) && Route(inside))
             {
-                hideDoor = at;
+                hideDoor = doorAt;
                 hideCovered = true;
                 hidePosture = UnityEngine.Random.value < 0.6f ? 1 : 0;
                 hideCoverDir = Vector3.zero;
                 Plugin.Log("Living Double runs to hide in a closet behind a door");
             }
-            else if (FindNook(threatSeen, out Vector3 away, out hidePosture) && Route(away))
+            else if (FindNook(threatSeen, out Vector3 nook, out hidePosture) && Route(nook))
             {
                 // A nook with posture 0 has no low cover and does not count as covered. That
                 // decides how close the monster must get before it moves on.
@@ -3229,7 +3229,7 @@ namespace LivingDouble
             coverDir = Vector3.zero;
             candidateCover = Vector3.zero;
             float bestScore = float.NegativeInfinity;
-            int everything = LayerMask.GetMask("Default");
+            int defaultMask = LayerMask.GetMask("Default");
             Vector3 away = Vector3.ProjectOnPlane(Feet - danger, Vector3.up);
             if (away.sqrMagnitude < 0.01f)
             {
@@ -3263,13 +3263,13 @@ namespace LivingDouble
                 float score = Mathf.Min(clear, 18f) - 0.25f * Vector3.Distance(spot, Feet);
 
                 // A low ceiling right above the point.
-                int at = 0;
+                int spotPosture = 0;
                 // A ceiling within 1.9 m above 0.25 m adds 16. Under 0.85 m it lies down (2),
                 // otherwise it crouches (1). Under 1.3 m it earns another 4.
-                if (Physics.Raycast(spot + Vector3.up * 0.25f, Vector3.up, out RaycastHit ceiling, 1.9f, everything, QueryTriggerInteraction.Ignore))
+                if (Physics.Raycast(spot + Vector3.up * 0.25f, Vector3.up, out RaycastHit ceiling, 1.9f, defaultMask, QueryTriggerInteraction.Ignore))
                 {
                     score += 16f;
-                    at = ceiling.distance < 0.85f ? 2 : 1;
+                    spotPosture = ceiling.distance < 0.85f ? 2 : 1;
                     if (ceiling.distance < 1.3f)
                     {
                         score += 4f; // it wants to be under it, not merely near it
@@ -3285,12 +3285,12 @@ namespace LivingDouble
                         // and the way in is open for 0.6 m at 0.3 m height. Cover under 0.9 m adds
                         // 12 and means lying down; higher cover adds 7 and means crouching. The
                         // first matching side wins.
-                        if (Physics.Raycast(spot + side * 0.7f + Vector3.up * 0.2f, Vector3.up, out RaycastHit wall, 1.3f, everything, QueryTriggerInteraction.Ignore)
-                            && !Physics.Raycast(spot + Vector3.up * 0.3f, side, 0.6f, everything, QueryTriggerInteraction.Ignore))
+                        if (Physics.Raycast(spot + side * 0.7f + Vector3.up * 0.2f, Vector3.up, out RaycastHit cover, 1.3f, defaultMask, QueryTriggerInteraction.Ignore)
+                            && !Physics.Raycast(spot + Vector3.up * 0.3f, side, 0.6f, defaultMask, QueryTriggerInteraction.Ignore))
                         {
                             facing = side;
-                            score += wall.distance < 0.9f ? 12f : 7f;
-                            at = wall.distance < 0.9f ? 2 : 1;
+                            score += cover.distance < 0.9f ? 12f : 7f;
+                            spotPosture = cover.distance < 0.9f ? 2 : 1;
                             break;
                         }
                     }
@@ -3307,7 +3307,7 @@ namespace LivingDouble
                 }
 
                 // Something between the monster and the spot, and walls around it.
-                if (Physics.Linecast(danger + Vector3.up * 1.0f, spot + Vector3.up * 0.6f, everything, QueryTriggerInteraction.Ignore))
+                if (Physics.Linecast(danger + Vector3.up * 1.0f, spot + Vector3.up * 0.6f, defaultMask, QueryTriggerInteraction.Ignore))
                 {
                     score += 5f;
                 }
@@ -3316,7 +3316,7 @@ namespace LivingDouble
                 int walls = 0;
                 foreach (Vector3 side in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right })
                 {
-                    if (Physics.Raycast(spot + Vector3.up * 0.5f, side, 1f, everything, QueryTriggerInteraction.Ignore))
+                    if (Physics.Raycast(spot + Vector3.up * 0.5f, side, 1f, defaultMask, QueryTriggerInteraction.Ignore))
                     {
                         walls++;
                     }
@@ -3343,7 +3343,7 @@ namespace LivingDouble
 
                 bestScore = score;
                 best = spot;
-                posture = at;
+                posture = spotPosture;
                 // coverDir belongs to the winning spot only. candidateCover is cleared for every
                 // probe, so a side from a rejected probe never carries over.
                 coverDir = candidateCover;
