@@ -376,9 +376,8 @@ namespace LivingDouble
             }
             // In front at chest level; heavier items are held lower.
             float heft = Mathf.InverseLerp(1f, 12f, rb.mass);
-            Vector3 hold = BodyPosition + enemy.transform.forward * 1.25f
+            Vector3 desired = BodyPosition + enemy.transform.forward * 1.25f
                                         + Vector3.up * (0.25f - 0.2f * heft);
-            Vector3 desired = hold;
             if (deliveryCart && Vector3.Distance(BodyPosition, deliveryCart.transform.position) < 4f)
             {
                 // above the rim so the carry ends with the item dropping in
@@ -441,8 +440,8 @@ namespace LivingDouble
                 return;
             gripLocal = anchor;
             // A negative ID clears carried without a lookup.
-            var view = viewId < 0 ? null : PhotonView.Find(viewId);
-            carried = view ? view.GetComponent<PhysGrabObject>() : null;
+            var itemView = viewId < 0 ? null : PhotonView.Find(viewId);
+            carried = itemView ? itemView.GetComponent<PhysGrabObject>() : null;
         }
 
         void DrawBeam()
@@ -473,7 +472,7 @@ namespace LivingDouble
                 {
                     // Destroys the previous material copy before copying a new one, so switching
                     // models does not pile up materials.
-                    if (beamLine.sharedMaterial) UnityEngine.Object.Destroy(beamLine.sharedMaterial);
+                    if (beamLine.sharedMaterial) Object.Destroy(beamLine.sharedMaterial);
                     beamLine.sharedMaterial = beam.sharedMaterial
                         ? new Material(beam.sharedMaterial) : null;
                     beamLine.widthCurve = beam.widthCurve;
@@ -743,12 +742,12 @@ namespace LivingDouble
                     continue;
                 // The cooldown only starts when a door is actually pushed.
                 nextDoor = Time.time + 1.2f;
-                Vector3 push = c.ClosestPoint(BodyPosition + Vector3.up * 0.3f);
+                Vector3 pushPoint = c.ClosestPoint(BodyPosition + Vector3.up * 0.3f);
                 // The impulse is scaled by mass: 2.5 m/s along the walking direction.
-                obj.rb.AddForceAtPosition(direction * obj.rb.mass * 2.5f, push,
+                obj.rb.AddForceAtPosition(direction * obj.rb.mass * 2.5f, pushPoint,
                                           ForceMode.Impulse);
                 doorPush = direction;
-                doorPoint = push - obj.rb.position;
+                doorPoint = pushPoint - obj.rb.position;
                 if (Plugin.Verbose.Value)
                     Plugin.Log("Living Double pushed a door open");
                 // the host keeps pushing; the other clients are told which door

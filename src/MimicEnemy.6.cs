@@ -123,7 +123,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (!Living(model)) return true;
         // Comparing as UnityEngine.Object uses Unity's equality, so destroyed avatars compare
         // correctly.
-        if ((Object)model == (Object)near) return true;
+        if (model == near) return true;
         if (Vector3.Distance(model.transform.position, near.transform.position) < 18f) return true;
         return Sees(model, 25f);
     }
@@ -138,7 +138,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         float bestScore = 0f;
         foreach (PlayerAvatar p in SemiFunc.PlayerGetList())
         {
-            if (!Living(p) || (Object)p == (Object)near) continue;
+            if (!Living(p) || p == near) continue;
             if (!p.playerAvatarVisuals) continue;
             if (KeyOf(p) == identity) continue;
 
@@ -148,7 +148,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             foreach (var other in All)
             {
                 // This skips itself so its own identity does not mark a face as taken.
-                if (!other || (Object)other == this) continue;
+                if (!other || other == this) continue;
                 if (other.identity == KeyOf(p)) { taken = true; break; }
             }
             if (taken) continue;
@@ -203,12 +203,12 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (routine != null) routine.ForgetSuspicion();
         ticket = 0;
         lastDisguiseChange = Time.time;
-        int seen;
-        // TryGetValue leaves seen at 0 for a new face, so the first wear records 1.
-        timesWorn.TryGetValue(identity, out seen);
-        timesWorn[identity] = seen + 1;
+        int worn;
+        // TryGetValue leaves worn at 0 for a new face, so the first wear records 1.
+        timesWorn.TryGetValue(identity, out worn);
+        timesWorn[identity] = worn + 1;
         lastWorn = identity;
-        if ((Object)shell) shell.Clear();
+        if (shell) shell.Clear();
         // This only pushes the next voice line later, 3 to 6 s out at least, and never brings it
         // earlier.
         nextVoice = Mathf.Max(nextVoice, Time.time + Random.Range(3f, 6f));
@@ -261,7 +261,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
     {
         foreach (PlayerAvatar p in SemiFunc.PlayerGetList())
         {
-            if (!Living(p) || (Object)p == (Object)except) continue;
+            if (!Living(p) || p == except) continue;
             if (Sees(p, range)) return true;
         }
         return false;
@@ -416,21 +416,21 @@ public sealed partial class MimicEnemy : MonoBehaviour
     {
         if (!Host || routine == null || routine.Unmasked) return;
 
-        // The request packs two fields: the low four bits are the main kind and bits 4 to 6 the
-        // situation. For example, 37 gives main 5 and situation 2.
-        int main = request & 15;
-        int sit = (request >> 4) & 7;
+        // The request packs two fields: the low four bits are the context and bits 4 to 6 the
+        // want. For example, 37 gives context 5 and want 2.
+        int context = request & 15;
+        int want = (request >> 4) & 7;
 
         int wanted;
         float chance;
-        // The first matching branch wins, so situation 3 or main 7 overrides everything below it.
-        if (sit == 3 || main == 7) { wanted = Random.value < 0.6f ? 0 : 1; chance = 0.8f; }
-        else if (main == 6)   { wanted = 3; chance = 0.6f; }
-        else if (main == 8)   { wanted = Random.value < 0.7f ? 1 : 3; chance = 0.7f; }
-        else if (sit == 2)    { wanted = Random.value < 0.6f ? 4 : 3; chance = 0.35f; }
-        else if (sit == 5)    { wanted = 2; chance = 0.35f; }
-        else if (sit == 1 || sit == 4) { wanted = 2; chance = 0.25f; }
-        else                  { wanted = Random.value < 0.6f ? 2 : 4; chance = 0.12f; }
+        // The first matching branch wins, so want 3 or context 7 overrides everything below it.
+        if (want == PhraseBank.WantHurt || context == Plugin.CtxHurt) { wanted = Random.value < 0.6f ? MoodAngry : MoodSad; chance = 0.8f; }
+        else if (context == Plugin.CtxDanger)   { wanted = MoodScared; chance = 0.6f; }
+        else if (context == Plugin.CtxDeath)   { wanted = Random.value < 0.7f ? MoodSad : MoodScared; chance = 0.7f; }
+        else if (want == PhraseBank.WantPrompt)    { wanted = Random.value < 0.6f ? MoodSuspicious : MoodScared; chance = 0.35f; }
+        else if (want == PhraseBank.WantCloser)    { wanted = MoodHappy; chance = 0.35f; }
+        else if (want == PhraseBank.WantAnswer || want == PhraseBank.WantShortAnswer) { wanted = MoodHappy; chance = 0.25f; }
+        else                  { wanted = Random.value < 0.6f ? MoodHappy : MoodSuspicious; chance = 0.12f; }
 
         // The reductions stack. For example, a 0.35 chance within 8 s of the last emotion and with
         // the same mood drops to 0.35 × 0.3 × 0.5 ≈ 0.05.
@@ -462,7 +462,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
     {
         var go = new GameObject(name);
         // The source hangs 1.1 m up on the visuals when present, else on this object.
-        go.transform.SetParent((Object)visuals ? visuals : transform, false);
+        go.transform.SetParent(visuals ? visuals : transform, false);
         go.transform.localPosition = Vector3.up * 1.1f;
         var src = go.AddComponent<AudioSource>();
         src.spatialBlend = 1f;
@@ -552,7 +552,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             float s = line[start + i / 2];
             // This quantises to steps of 1/6 for the crushed sound.
             s = Mathf.Round(s * 6f) / 6f;
-            s *= Mathf.Sin(345.5752f * i / 16000f);
+            s *= Mathf.Sin(345.5752f * i / VoiceMemory.Rate);
             // The fade runs over 200 samples at each end, and the last sample is always zero.
             float fade = Mathf.Min(1f, Mathf.Min(i, length - i - 1) / 200f);
             output[i] = Mathf.Clamp(s * 2.2f, -1f, 1f) * fade;
@@ -567,7 +567,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         float[] line = recentLines[Random.Range(0, recentLines.Count)];
         // A scrap is 0.15 to 0.3 s at 16000 Hz (2400 to 4800 samples), capped by the line's
         // length.
-        int length = Mathf.Min(line.Length, (int)(16000f * Random.Range(0.15f, 0.3f)));
+        int length = Mathf.Min(line.Length, (int)(VoiceMemory.Rate * Random.Range(0.15f, 0.3f)));
         // The integer Random.Range excludes its maximum, so Max(1) keeps the range valid when the
         // scrap spans the whole line.
         int start = Random.Range(0, Mathf.Max(1, line.Length - length));
@@ -587,13 +587,13 @@ public sealed partial class MimicEnemy : MonoBehaviour
         AudioMixerGroup mixer = VoiceMixer();
         if (mixer) glitch.outputAudioMixerGroup = mixer;
         // This is a mono clip at 16000 Hz, so every buffer passed in must be at that rate.
-        AudioClip clip = AudioClip.Create("Mimic glitch", samples.Length, 1, 16000, false);
+        AudioClip clip = AudioClip.Create("Mimic glitch", samples.Length, 1, VoiceMemory.Rate, false);
         clip.SetData(samples, 0);
         glitch.pitch = pitch;
         glitch.PlayOneShot(clip, volume);
         // The clip is destroyed once playback ends plus 0.5 s. For example, 8000 samples at pitch
         // 1 last 0.5 s, so it goes after 1 s.
-        Object.Destroy(clip, samples.Length / 16000f / pitch + 0.5f);
+        Object.Destroy(clip, samples.Length / (float)VoiceMemory.Rate / pitch + 0.5f);
     }
 
     void PlayCustom(string name, float volume)

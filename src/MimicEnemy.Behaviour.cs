@@ -73,7 +73,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
     /// This equals float.MaxValue, so a time check against cartJerkAt cannot pass until a real time
     /// is stored.
     /// </summary>
-    const float SnapBackNotBefore = 3.4028235E+38f;
+    const float SnapBackNotBefore = float.MaxValue;
     float cartJerkAt = SnapBackNotBefore;
 
     static readonly FieldInfo HealthCurrent = AccessTools.Field(typeof(EnemyHealth), "healthCurrent");
@@ -139,7 +139,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
                 continue;
             }
             var cartItems = CartItems != null ? CartItems.GetValue(cart) as System.Collections.ICollection : null;
-            var cartTaken = cartItems != null ? cartItems.Count : 0;
+            var cartItemCount = cartItems != null ? cartItems.Count : 0;
             bool endingHeadToTruck = SemiFunc.EnemyDirectorEndingHeadToTruck();
             // && binds tighter than ||, so heading to the truck alone opens the gate; otherwise it
             // needs no earlier roll this round, its share not yet done, and no living player
@@ -149,7 +149,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
                     && !PlayerNear(cart.transform.position, 8f);
             // Needs at least two items, nobody grabbing it, a gather point, no cart already
             // targeted, enough value and the cart within 20 m.
-            if (cartTaken >= 2 && cartObj.playerGrabbing.Count == 0 && gateLift &&
+            if (cartItemCount >= 2 && cartObj.playerGrabbing.Count == 0 && gateLift &&
                 GatherPoint(false).HasValue && cartTarget == null &&
                 CartWorthExtracting(cart, cartItems) &&
                 Vector3.Distance(cart.transform.position, BodyPosition) < 20f)
@@ -237,7 +237,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         float worth = 0f;
         foreach (var item in items)
         {
-            var comp = item as UnityEngine.Component;
+            var comp = item as Component;
             var valuableHere = comp ? comp.GetComponent<ValuableObject>() : null;
             if (valuableHere) worth += ValueOf(valuableHere);
         }
@@ -265,7 +265,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (routine.ShowEmotionSoon)
         {
             routine.ShowEmotionSoon = false;
-            int idx = MoodIndex(FindModel(), UnityEngine.Random.value < 0.5f ? 4 : 0);
+            int idx = MoodIndex(FindModel(), UnityEngine.Random.value < 0.5f ? MoodSuspicious : MoodAngry);
             // A negative index means no matching mood, and then no emotion is shown.
             if (idx >= 0) routine.ShowEmotion(10000 + idx + 128 * idx, 2.5f);
         }
@@ -330,7 +330,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (!routine.React(p.transform.position + Vector3.up * 1.3f,
                 UnityEngine.Random.Range(0.25f, 0.6f), UnityEngine.Random.Range(1.4f, 2.4f), flinch)) return;
         if (UnityEngine.Random.value < 0.5f)
-            SayAfter(PhraseBank.Request(6, 2, 7, 0, 0), UnityEngine.Random.Range(0.5f, 1f));
+            SayAfter(PhraseBank.Request(Plugin.CtxDanger, PhraseBank.WantPrompt, Plugin.CtxHurt, 0, 0), UnityEngine.Random.Range(0.5f, 1f));
         Plugin.Log("Living Double reacts: " + GameAccess.Name(p) + " got hurt");
     }
 
@@ -342,7 +342,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (!routine.React(p.transform.position + Vector3.up * 0.5f,
                 UnityEngine.Random.Range(0.2f, 0.5f), UnityEngine.Random.Range(1.2f, 2f), yell)) return;
         if (UnityEngine.Random.value < 0.25f)
-            SayAfter(PhraseBank.Request(0, 2, -1, 0, 0), UnityEngine.Random.Range(0.6f, 1.2f));
+            SayAfter(PhraseBank.Request(0, PhraseBank.WantPrompt, -1, 0, 0), UnityEngine.Random.Range(0.6f, 1.2f));
         Plugin.Log("Living Double reacts: " + GameAccess.Name(p) + " fell over");
     }
 
@@ -353,7 +353,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         nextEventReaction = Time.time + 6f;
         if (!routine.React(at + Vector3.up * 0.3f, UnityEngine.Random.Range(0.5f, 1.1f), UnityEngine.Random.Range(3f, 4.5f), true, true)) return;
         if (UnityEngine.Random.value < 0.7f)
-            SayAfter(PhraseBank.Request(8, 0, 6, 0, 0), UnityEngine.Random.Range(0.8f, 1.6f));
+            SayAfter(PhraseBank.Request(Plugin.CtxDeath, PhraseBank.WantAny, Plugin.CtxDanger, 0, 0), UnityEngine.Random.Range(0.8f, 1.6f));
         Plugin.Log("Living Double reacts: " + GameAccess.Name(p) + " died");
     }
 
@@ -378,13 +378,13 @@ public sealed partial class MimicEnemy : MonoBehaviour
         Vector3 faceAt = holder ? holder.transform.position + Vector3.up * 1.4f : at;
         routine.React(faceAt, UnityEngine.Random.Range(0.15f, 0.4f), UnityEngine.Random.Range(1.2f, 2.2f), yell);
 
-        int idx = MoodIndex(FindModel(), UnityEngine.Random.value < 0.6f ? 0 : 1);
+        int idx = MoodIndex(FindModel(), UnityEngine.Random.value < 0.6f ? MoodAngry : MoodSad);
         if (idx >= 0) routine.ShowEmotion(10000 + idx + 128 * idx, 2f);
 
         if (holder && UnityEngine.Random.value < 0.5f)
-            SayAfter(PhraseBank.Request(5, 2, 7, 0, 0), UnityEngine.Random.Range(0.5f, 1f));
+            SayAfter(PhraseBank.Request(Plugin.CtxAnswer, PhraseBank.WantPrompt, Plugin.CtxHurt, 0, 0), UnityEngine.Random.Range(0.5f, 1f));
         else if (UnityEngine.Random.value < (ownLoot ? 0.85f : 0.5f))
-            SayAfter(PhraseBank.Request(7, 4, -1, 0, 0), UnityEngine.Random.Range(0.3f, 0.7f));
+            SayAfter(PhraseBank.Request(Plugin.CtxHurt, PhraseBank.WantShortAnswer, -1, 0, 0), UnityEngine.Random.Range(0.3f, 0.7f));
         if (Plugin.Verbose.Value) Plugin.Log("Living Double reacts: loot broke" + (ownLoot ? " (its own)" : ""));
     }
 
@@ -396,7 +396,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (!near || Vector3.Distance(near.transform.position, BodyPosition) > 25f) return;
         routine.Celebrate();
         if (UnityEngine.Random.value < 0.5f)
-            SayAfter(PhraseBank.Request(9, 0, -1, 0, 0), UnityEngine.Random.Range(0.4f, 1f));
+            SayAfter(PhraseBank.Request(Plugin.CtxExtract, PhraseBank.WantAny, -1, 0, 0), UnityEngine.Random.Range(0.4f, 1f));
         Plugin.Log("Living Double reacts: extraction done");
     }
 
@@ -455,9 +455,9 @@ public sealed partial class MimicEnemy : MonoBehaviour
         }
         else
         {
-            var objRaw = backLoot ? backLoot.GetComponent<PhysGrabObject>() : null;
+            var lootObj = backLoot ? backLoot.GetComponent<PhysGrabObject>() : null;
             var impact = backLoot ? backLoot.GetComponent<PhysGrabObjectImpactDetector>() : null;
-            if (objRaw && objRaw.playerGrabbing.Count == 0
+            if (lootObj && lootObj.playerGrabbing.Count == 0
                 && !(impact && impact.inCart) // it was put away again: don't undo that
                 && Vector3.Distance(backLoot.transform.position, BodyPosition) < 25f)
             {
@@ -528,7 +528,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         // A threat within 12 m forces loudness 1 for any situation.
         if (routine != null && routine.Threat.HasValue &&
             Vector3.Distance(routine.Threat.Value, BodyPosition) < 12f)
-            return 1;
+            return PhraseBank.LoudQuiet;
         float nearest = float.PositiveInfinity;
         var model = FindModel();
         foreach (var p in SemiFunc.PlayerGetList())
@@ -541,9 +541,9 @@ public sealed partial class MimicEnemy : MonoBehaviour
         // Loudness 2 only for situations 0, 3 and 4 with the nearest player 15 to 40 m away; with
         // no living player nearest stays infinite and it returns 0.
         if (nearest > 15f && nearest < 40f &&
-            (situation == 4 || situation == 0 || situation == 3))
-            return 2;
-        return 0;
+            (situation == Plugin.CtxCalling || situation == 0 || situation == 3))
+            return PhraseBank.LoudShout;
+        return PhraseBank.LoudNormal;
     }
 
     bool ReactionLine(PlayerAvatar model)
@@ -553,7 +553,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (routine.WantsRelief)
         {
             routine.WantsRelief = false;
-            Say(model, PhraseBank.Request(6, 4, -1, 1, 0));
+            Say(model, PhraseBank.Request(Plugin.CtxDanger, PhraseBank.WantShortAnswer, -1, PhraseBank.LoudQuiet, 0));
             // nextVoice is only pushed later, never pulled earlier.
             nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
             return true;
@@ -561,21 +561,21 @@ public sealed partial class MimicEnemy : MonoBehaviour
         if (routine.WantsDefend)
         {
             routine.WantsDefend = false;
-            Say(model, PhraseBank.Request(5, 1, -1, 0, 0));
+            Say(model, PhraseBank.Request(Plugin.CtxAnswer, PhraseBank.WantAnswer, -1, 0, 0));
             nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
             return true;
         }
         if (routine.WantsCatchUpCall)
         {
             routine.WantsCatchUpCall = false;
-            Say(model, PhraseBank.Request(4, 0, -1, 2, 0));
+            Say(model, PhraseBank.Request(Plugin.CtxCalling, PhraseBank.WantAny, -1, PhraseBank.LoudShout, 0));
             nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
             return true;
         }
         if (routine.WantsBobLine)
         {
             routine.WantsBobLine = false;
-            Say(model, PhraseBank.Request(5, 4, -1, 0, 0));
+            Say(model, PhraseBank.Request(Plugin.CtxAnswer, PhraseBank.WantShortAnswer, -1, 0, 0));
             nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
             return true;
         }

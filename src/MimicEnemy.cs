@@ -15,7 +15,7 @@ namespace LivingDouble
         internal static Vector3? OtherMimicNear(Enemy self, Vector3 at, float radius)
         {
             foreach (MimicEnemy mimic in All)
-                if ((bool)mimic && mimic.enemy != self && mimic.Active && Vector3.Distance(mimic.BodyPosition, at) < radius)
+                if (mimic && mimic.enemy != self && mimic.Active && Vector3.Distance(mimic.BodyPosition, at) < radius)
                     return mimic.BodyPosition;
             return null;
         }
@@ -23,7 +23,7 @@ namespace LivingDouble
         bool OtherMimicSpeakingNear(float range)
         {
             foreach (MimicEnemy other in All)
-                if ((bool)other && other != this && other.Speaking && Vector3.Distance(other.BodyPosition, BodyPosition) < range)
+                if (other && other != this && other.Speaking && Vector3.Distance(other.BodyPosition, BodyPosition) < range)
                     return true;
             return false;
         }
@@ -37,7 +37,7 @@ namespace LivingDouble
         {
             KeyValuePair<MimicEnemy, float> claim;
             float claimedDistance;
-            if (replyClaims.TryGetValue(speaker, out claim) && (bool)claim.Key && claim.Key != this && Time.time - claim.Value < 3f &&
+            if (replyClaims.TryGetValue(speaker, out claim) && claim.Key && claim.Key != this && Time.time - claim.Value < 3f &&
                 replyClaimDistance.TryGetValue(speaker, out claimedDistance) && claimedDistance <= distance)
                 return false;
             replyClaims[speaker] = new KeyValuePair<MimicEnemy, float>(this, Time.time);
@@ -50,7 +50,7 @@ namespace LivingDouble
             get
             {
                 foreach (MimicEnemy mimic in All)
-                    if ((bool)mimic && mimic.Speaking) return true;
+                    if (mimic && mimic.Speaking) return true;
                 return false;
             }
         }
@@ -479,10 +479,10 @@ namespace LivingDouble
             EnemyHealth harm = GetComponent<EnemyHealth>();
             // The cap is an eighth of max health rounded up, and at least 1: a max of 100 gives
             // 13, a max of 30 gives 4. Without the health component, 100 is assumed.
-            int one = Mathf.Max(1, Mathf.CeilToInt(((bool)harm ? harm.health : 100) / 8f));
+            int cap = Mathf.Max(1, Mathf.CeilToInt((harm ? harm.health : 100) / 8f));
             // A hit of 25 or more knocks it down, but only the capped amount is returned.
             if (damage >= 25) KnockDown(direction, "a heavy hit");
-            return Mathf.Min(damage, one);
+            return Mathf.Min(damage, cap);
         }
 
         // Only damage from something a player is holding or has sent flying counts.
@@ -533,11 +533,11 @@ namespace LivingDouble
             // It only counts if the 6 m camera ray hits its own body first.
             if (hit.rigidbody != rb) return false;
             Vector3 self = body.transform.position;
-            Vector3 out_ = hit.point - self; out_.y = 0f;
+            Vector3 toHit = hit.point - self; toHit.y = 0f;
             Vector3 face = shell ? shell.transform.forward : enemy.transform.forward; face.y = 0f;
             // Behind means the hit point lies opposite its facing, with a dot below -0.3, and no
             // more than 0.1 m below the body's center.
-            return out_.sqrMagnitude > 0.0001f && face.sqrMagnitude > 0.0001f && Vector3.Dot(out_.normalized, face.normalized) < -0.3f && hit.point.y > self.y - 0.1f;
+            return toHit.sqrMagnitude > 0.0001f && face.sqrMagnitude > 0.0001f && Vector3.Dot(toHit.normalized, face.normalized) < -0.3f && hit.point.y > self.y - 0.1f;
         }
 
         // A player running into it for several frames knocks it down
