@@ -182,7 +182,7 @@ namespace LivingDouble
             tag.text = text;
             text.text = name;
             // Starts fully transparent until Show is called.
-            text.color = new UnityEngine.Color(1f, 1f, 1f, 0f);
+            text.color = new Color(1f, 1f, 1f, 0f);
             return tag;
         }
 
@@ -218,9 +218,9 @@ namespace LivingDouble
             {
                 showTimer -= dt;
                 // Fades in at a quarter of the rate it fades out.
-                text.color = Color.Lerp(text.color, new UnityEngine.Color(1f, 1f, 1f, 0.5f), dt * 5f);
+                text.color = Color.Lerp(text.color, new Color(1f, 1f, 1f, 0.5f), dt * 5f);
             }
-            else text.color = Color.Lerp(text.color, new UnityEngine.Color(1f, 1f, 1f, 0f), dt * 20f);
+            else text.color = Color.Lerp(text.color, new Color(1f, 1f, 1f, 0f), dt * 20f);
         }
 
         private static readonly FieldInfo WorldPosition = AccessTools.Field(typeof(WorldSpaceUIChild), "worldPosition");
@@ -253,7 +253,7 @@ namespace LivingDouble
             bubble.voice = voice;
             bubble.position = follow.position;
             text.text = word;
-            text.color = new UnityEngine.Color(1f, 1f, 0f, 0f);
+            text.color = new Color(1f, 1f, 0f, 0f);
             // Placed over the speaker from the start instead of at the parent's position.
             if (WorldPosition != null) WorldPosition.SetValue(bubble, follow.position);
             return bubble;
@@ -308,7 +308,7 @@ namespace LivingDouble
 
             // Starts yellow and turns white after a short flash.
             if (flash > 0f) flash -= dt; else color = Color.Lerp(color, Color.white, 20f * dt);
-            if (text) text.color = new UnityEngine.Color(color.r, color.g, color.b, alpha);
+            if (text) text.color = new Color(color.r, color.g, color.b, alpha);
 
             base.Update();
         }

@@ -31,9 +31,9 @@ internal static class MimicTemplate
         parking.SetActive(false);
         GameObject root = UnityEngine.Object.Instantiate(source, parking.transform);
         root.name = "Enemy - Living Double";
-        Transform rootT = root.transform;
+        Transform rootTransform = root.transform;
         EnemyParent parent = root.GetComponent<EnemyParent>();
-        parent.enemyName = "Living Double";
+        parent.enemyName = Plugin.EnemyName;
         parent.enemyNameLocalized = null;
         // Difficulty tier from the config; long spawned times, shorter despawned times.
         parent.difficulty = (EnemyParent.Difficulty)Mathf.Clamp(Plugin.Tier.Value - 1, 0, 2);
@@ -42,7 +42,7 @@ internal static class MimicTemplate
         parent.DespawnedTimeMin = 90f;
         parent.DespawnedTimeMax = 180f;
 
-        Transform always = rootT.Find("Always Active");
+        Transform always = rootTransform.Find("Always Active");
         if (always)
         {
             Transform deathEffect = always.Find("Death Effect");
@@ -50,13 +50,13 @@ internal static class MimicTemplate
             {
                 // Move the death effect out first, since destroying "Always Active" would take its
                 // children with it.
-                deathEffect.SetParent(rootT, true);
+                deathEffect.SetParent(rootTransform, true);
                 deathEffect.name = "Mimic Death Effect";
             }
             UnityEngine.Object.DestroyImmediate(always.gameObject);
         }
 
-        Transform enable = rootT.Find("Enable");
+        Transform enable = rootTransform.Find("Enable");
         // "Enable" and its Controller, Rigidbody and [VISUALS] children are used unguarded and
         // must exist.
         Transform controller = enable.Find("Controller");
@@ -115,33 +115,33 @@ internal static class MimicTemplate
             rb.grabForceNeeded = grab;
         }
         // Fresh events drop listeners still pointing at the removed Hunter parts.
-        rb.onGrabbed = new UnityEngine.Events.UnityEvent();
+        rb.onGrabbed = new UnityEvent();
         rb.stunFromFall = false;
 
-        Enemy enabler = controller.GetComponent<Enemy>();
-        enabler.Type = EnemyType.Medium;
-        enabler.SightingStinger = false;
-        enabler.EnemyNearMusic = false;
-        enabler.KillLookAtTransform = aim;
+        Enemy enemy = controller.GetComponent<Enemy>();
+        enemy.Type = EnemyType.Medium;
+        enemy.SightingStinger = false;
+        enemy.EnemyNearMusic = false;
+        enemy.KillLookAtTransform = aim;
 
         EnemyHealth health = controller.GetComponent<EnemyHealth>();
         // Configured health is held between 1 and 5000.
         health.health = Mathf.Clamp(Plugin.Health.Value, 1, 5000);
-        health.onHurt = new UnityEngine.Events.UnityEvent();
-        health.onDeath = new UnityEngine.Events.UnityEvent();
-        health.onDeathStart = new UnityEngine.Events.UnityEvent();
-        health.onObjectHurt = new UnityEngine.Events.UnityEvent();
+        health.onHurt = new UnityEvent();
+        health.onDeath = new UnityEvent();
+        health.onDeathStart = new UnityEvent();
+        health.onObjectHurt = new UnityEvent();
 
         // Clear the state events inherited from the Hunter.
         EnemyStateSpawn spawn = controller.GetComponent<EnemyStateSpawn>();
-        spawn.OnSpawn = new UnityEngine.Events.UnityEvent();
-        EnemyStateDespawn despawnS = controller.GetComponent<EnemyStateDespawn>();
-        if (despawnS) despawnS.OnDespawn = new UnityEngine.Events.UnityEvent();
-        EnemyStateStunned stunnedS = controller.GetComponent<EnemyStateStunned>();
-        if (stunnedS)
+        spawn.OnSpawn = new UnityEvent();
+        EnemyStateDespawn despawn = controller.GetComponent<EnemyStateDespawn>();
+        if (despawn) despawn.OnDespawn = new UnityEvent();
+        EnemyStateStunned stunned = controller.GetComponent<EnemyStateStunned>();
+        if (stunned)
         {
-            stunnedS.onStunnedStart = new UnityEngine.Events.UnityEvent();
-            stunnedS.onStunnedEnd = new UnityEngine.Events.UnityEvent();
+            stunned.onStunnedStart = new UnityEvent();
+            stunned.onStunnedEnd = new UnityEvent();
         }
 
         // Size the agent to the player-sized body; the agent does not rotate the enemy.

@@ -21,7 +21,7 @@ namespace LivingDouble
         /// <summary>
         /// Packs context, want, topic, loudness and length into one request value.
         /// </summary>
-        internal static int Request(int context, int want, int topic, int loud = 0, int length = 0)
+        internal static int Request(int context, int want, int topic, int loud = LoudNormal, int length = LengthAny)
         {
             // Bits 0-3 hold the context, 4-6 the want, 7-11 the topic plus one, 12-13 the loudness
             // and 14-15 the length. NeverSilent sits above them at bit 16. Topics are masked to
@@ -52,7 +52,7 @@ namespace LivingDouble
         /// Audio byte length divided by this is taken as seconds throughout, so 0.35 s of
         /// difference is 5600 bytes.
         /// </summary>
-        private const double sampleRate = 16000d;
+        private const double sampleRate = VoiceMemory.Rate;
         /// <summary>
         /// In milliseconds. A listener who heard a line more than five minutes ago no longer counts
         /// as having heard it.
@@ -204,18 +204,18 @@ namespace LivingDouble
             // Lines with answers, closers and repeats are always kept, even beyond BestOf.
             foreach (Entry e in entries) (e.Answers != null || e.Closer || e.Repeats > 0 ? keep : rest).Add(e);
             // Most used first, with a loudness other than Normal counting as one extra use.
-            rest.Sort(delegate (Entry a, Entry b) { return (b.Uses + (b.Loudness == 0 ? 0 : 1)).CompareTo(a.Uses + (a.Loudness == 0 ? 0 : 1)); });
+            rest.Sort(delegate (Entry a, Entry b) { return (b.Uses + (b.Loudness == Normal ? 0 : 1)).CompareTo(a.Uses + (a.Loudness == Normal ? 0 : 1)); });
 
             // Of the rest, at most three lines per context and ten fragments.
-            Dictionary<int, int> per = new Dictionary<int, int>();
+            Dictionary<int, int> perContext = new Dictionary<int, int>();
             int words = 0;
             foreach (Entry e in rest)
             {
                 if (keep.Count >= BestOf) break;
                 if (e.Fragment) { if (words < 10) { keep.Add(e); words++; } continue; }
-                int n; per.TryGetValue(e.Context, out n);
+                int n; perContext.TryGetValue(e.Context, out n);
                 if (n >= 3) continue;
-                per[e.Context] = n + 1;
+                perContext[e.Context] = n + 1;
                 keep.Add(e);
             }
 
@@ -254,7 +254,7 @@ namespace LivingDouble
             turn++;
             Entry best = null, matching = null, quiet = null;
             double bestScore = double.MinValue, matchScore = double.MinValue, quietScore = double.MinValue;
-            bool never = (request & NeverSilent) != 0;
+            bool neverSilent = (request & NeverSilent) != 0;
 
             for (int i = 0; i < entries.Count; i++)
             {
@@ -268,7 +268,7 @@ namespace LivingDouble
                 double age = (double)i / entries.Count;
                 double score = random.NextDouble() * 1.6 + 0.3 * midLength + 0.25 * age;
 
-                bool ofThis = entry.Context == context || (topic >= 0 && entry.Context == topic);
+                bool fits = entry.Context == context || (topic >= 0 && entry.Context == topic);
                 if (entry.Context == context) score += 2.0;
                 if (topic >= 0 && entry.Context == topic) score += 1.2;
 
@@ -276,14 +276,14 @@ namespace LivingDouble
                 float matched = heard != null && entry.Answers != null ? VoiceMemory.Similarity(heard, entry.Answers) : 0f;
                 // Above 0.55 alike this adds up to 9, so 0.775 gives 4.5. A good match counts as
                 // fitting even outside the context.
-                if (matched > 0.55f) { score += 9f * (matched - 0.55f) / 0.45f; ofThis = true; }
+                if (matched > 0.55f) { score += 9f * (matched - 0.55f) / 0.45f; fits = true; }
 
                 if (want != WantAny) switch (want)
                 {
                     case WantShortAnswer: case WantAnswer:
                         // Context 5 lines fit both answer kinds, and prompts are pushed away from
                         // them.
-                        if (entry.Context == 5) { score += 1.5; ofThis = true; }
+                        if (entry.Context == Plugin.CtxAnswer) { score += 1.5; fits = true; }
                         if (entry.Prompt) score -= 3.0;
                         // A short answer gains 2 under 1.6 s, and otherwise loses the overrun, at
                         // most 2.
@@ -291,25 +291,25 @@ namespace LivingDouble
                         break;
                     case WantPrompt:
                         score += entry.Prompt ? 3.0 : -1.0;
-                        ofThis = entry.Prompt;
+                        fits = entry.Prompt;
                         break;
                     case WantCloser:
                         score += entry.Closer ? 3.0 : 0.0;
                         if (entry.Prompt) score -= 3.0;
-                        ofThis = entry.Closer || (ofThis && !entry.Prompt);
+                        fits = entry.Closer || (fits && !entry.Prompt);
                         break;
                     case WantHurt:
-                        score += entry.Context == 7 ? 4.0 : entry.Context == 6 ? 1.5 : -2.0;
+                        score += entry.Context == Plugin.CtxHurt ? 4.0 : entry.Context == Plugin.CtxDanger ? 1.5 : -2.0;
                         // Only contexts 7 and 6 fit a hurt request, and never when whispered.
-                        ofThis = (entry.Context == 7 || entry.Context == 6) && entry.Loudness != PhraseBank.Whisper;
+                        fits = (entry.Context == Plugin.CtxHurt || entry.Context == Plugin.CtxDanger) && entry.Loudness != Whisper;
                         break;
                 }
 
                 switch (loud)
                 {
-                    case LoudNormal: if (entry.Loudness == PhraseBank.Shout) score -= 3.0; break;
-                    case LoudQuiet: score += entry.Loudness == PhraseBank.Whisper ? 2.5 : entry.Loudness == PhraseBank.Shout ? -4.0 : 0.0; break;
-                    case LoudShout: score += entry.Loudness == PhraseBank.Shout ? 2.0 : (entry.Loudness == PhraseBank.Whisper ? -1.5 : 0.0); break;
+                    case LoudNormal: if (entry.Loudness == Shout) score -= 3.0; break;
+                    case LoudQuiet: score += entry.Loudness == Whisper ? 2.5 : entry.Loudness == Shout ? -4.0 : 0.0; break;
+                    case LoudShout: score += entry.Loudness == Shout ? 2.0 : (entry.Loudness == Whisper ? -1.5 : 0.0); break;
                 }
 
                 switch (length)
@@ -328,7 +328,7 @@ namespace LivingDouble
                 {
                     int mine;
                     // Answered by this addressee: +4 to +6, depending on how often.
-                    if (entry.AnsweredBy.TryGetValue(addressee, out mine)) { score += 3 + Math.Min(3, mine); ofThis = true; }
+                    if (entry.AnsweredBy.TryGetValue(addressee, out mine)) { score += 3 + Math.Min(3, mine); fits = true; }
                     else score -= 1.5;
                 }
 
@@ -337,16 +337,16 @@ namespace LivingDouble
 
                 if (listeners != null && listeners.Length > 0)
                 {
-                    int heardByMe = 0;
+                    int alreadyHeard = 0;
                     foreach (int who in listeners)
                     {
                         int when;
                         // Only hearings within Remember count.
-                        if (entry.HeardBy.TryGetValue(who, out when) && now - when < Remember) heardByMe++;
+                        if (entry.HeardBy.TryGetValue(who, out when) && now - when < Remember) alreadyHeard++;
                     }
                     // +1 when none of them heard it, -3 for one listener and -6 for two or more.
-                    if (heardByMe == 0) score += 1.0;
-                    else score -= Math.Min(6, 3 * heardByMe);
+                    if (alreadyHeard == 0) score += 1.0;
+                    else score -= Math.Min(6, 3 * alreadyHeard);
                 }
 
                 // Once the bank holds more than two lines, a line added in the last 20 s loses 8,
@@ -365,17 +365,17 @@ namespace LivingDouble
                 }
 
                 if (score > bestScore) { bestScore = score; best = entry; }
-                if (ofThis && score > matchScore) { matchScore = score; matching = entry; }
+                if (fits && score > matchScore) { matchScore = score; matching = entry; }
                 // The NeverSilent fallback must be under 1.8 s, not a prompt, not shouted and not
                 // context 7.
-                if (seconds < 1.8 && !entry.Prompt && entry.Loudness != PhraseBank.Shout && entry.Context != 7 && score > quietScore)
+                if (seconds < 1.8 && !entry.Prompt && entry.Loudness != Shout && entry.Context != Plugin.CtxHurt && score > quietScore)
                 { quietScore = score; quiet = entry; }
             }
 
             if (matching == null)
             {
                 // The quiet line never stands in for a cry.
-                if (never && quiet != null && want != WantHurt) matching = quiet;
+                if (neverSilent && quiet != null && want != WantHurt) matching = quiet;
             }
             // A fitting line beats a higher-scoring unfitting one. Without one, answers still get
             // the best line overall, while a cry, prompt or closer gets nothing. An open request

@@ -46,7 +46,7 @@ internal static class VoiceMemory
     private static readonly float[] pitches = new float[402];
     private static readonly float[] sorted = new float[402];
     /// Sound print of the line most recently finished.
-    internal static float[] LastPrint = new float[16];
+    internal static float[] LastPrint = new float[PrintSize];
     private static int triggerTick = int.MinValue;
 
     internal static volatile bool Enabled;
@@ -236,8 +236,7 @@ internal static class VoiceMemory
             // keeps only its length and question flag.
             LastPrint = new float[PrintSize];
             LastSpread = 0f;
-            var rising = length > Rate / 3 && RisingEnd(buffer, length);
-            LastWasQuestion = rising;
+            LastWasQuestion = length > Rate / 3 && RisingEnd(buffer, length);
             // Written after 'RisingEnd', whose 'BuildPrint' replaces the whole array.
             LastPrint[0] = Math.Min(1f, LastSeconds / 4f);
             LastPrint[PrintSize - 1] = LastWasQuestion ? 1 : 0;
@@ -294,26 +293,26 @@ internal static class VoiceMemory
         // and lags below count these 8 kHz samples.
         for (var i = 0; i < n; i++) work[i] = (DecodeOne(data[2 * i]) + DecodeOne(data[2 * i + 1])) / 2f;
 
-        var count = 0;
+        var pitchCount = 0;
         // In 8 kHz samples, 320 is 40 ms, and a lag of 40 means a 200 Hz pitch.
-        const int SizeWindow = 320;       // 40 ms
+        const int WindowSize = 320;       // 40 ms
         const int hop = 400;              // 50 ms
         const int LagLow = 20;            // 400 Hz
         const int LagHigh = 115;          // 70 Hz
         // The largest lag must still fall inside the line, so a window needs more than 435
         // half-rate samples (about 54 ms) of line.
-        for (var start = 0; start + SizeWindow + LagHigh < n; start += hop)
+        for (var start = 0; start + WindowSize + LagHigh < n; start += hop)
         {
             // Windows quieter than an RMS of 0.02 (mean square 0.0004) give no pitch.
             double energy = 0;
-            for (var i = 0; i < SizeWindow; i++) energy += work[start + i] * work[start + i];
-            if (energy / SizeWindow < 0.0004) continue;                       // silence or breath
+            for (var i = 0; i < WindowSize; i++) energy += work[start + i] * work[start + i];
+            if (energy / WindowSize < 0.0004) continue;                       // silence or breath
 
             double best = 0; var bestLag = 0;
             for (var lag = LagLow; lag <= LagHigh; lag++)
             {
                 double cross = 0, lagEnergy = 0;
-                for (var i = 0; i < SizeWindow; i++)
+                for (var i = 0; i < WindowSize; i++)
                 {
                     var shift = work[start + i + lag];
                     cross += work[start + i] * shift;
@@ -327,31 +326,31 @@ internal static class VoiceMemory
             // Only a clear periodicity (normalised correlation above 0.55) gives a pitch of 8000
             // Hz over the lag, e.g. 200 Hz for a lag of 40. Windows beyond the array's length are
             // dropped.
-            if (best > 0.55 && count < pitches.Length) pitches[count++] = Rate / 2f / bestLag;
+            if (best > 0.55 && pitchCount < pitches.Length) pitches[pitchCount++] = Rate / 2f / bestLag;
         }
 
-        BuildPrint(n, count);
+        BuildPrint(n, pitchCount);
 
         // The last quarter of the pitches against the rest - a line whose end is lifted was
         // spoken as a question; a plain statement falls or stays level.
         LastSpread = 0;
-        if (count >= 8)
+        if (pitchCount >= 8)
         {
             // Computed before the 'Median' calls below, which reuse 'sorted'.
-            Array.Copy(pitches, sorted, count);
-            Array.Sort(sorted, 0, count);
-            var middled = sorted[count / 2];
+            Array.Copy(pitches, sorted, pitchCount);
+            Array.Sort(sorted, 0, pitchCount);
+            var median = sorted[pitchCount / 2];
             // With 20 pitches this is (sorted[18] - sorted[2]) / sorted[10].
-            LastSpread = middled > 0 ? (sorted[count * 9 / 10] - sorted[count / 10]) / middled : 0;
+            LastSpread = median > 0 ? (sorted[pitchCount * 9 / 10] - sorted[pitchCount / 10]) / median : 0;
         }
-        if (count < 8) return false;
+        if (pitchCount < 8) return false;
         // At least three windows form the tail, so 8 pitches split 5 and 3, and 40 split 30 and
         // 10.
-        var tail_length = Math.Max(3, count / 4);
-        var head = Median(pitches, 0, count - tail_length);
-        var tail = Median(pitches, count - tail_length, tail_length);
+        var tailLength = Math.Max(3, pitchCount / 4);
+        var head = Median(pitches, 0, pitchCount - tailLength);
+        var tail = Median(pitches, pitchCount - tailLength, tailLength);
         float end = 0;
-        for (var i = count - tail_length; i < count; i++) end = Math.Max(end, pitches[i]);
+        for (var i = pitchCount - tailLength; i < pitchCount; i++) end = Math.Max(end, pitches[i]);
         // With a head of 200 Hz, a tail median above 224 Hz makes a question. So does a highest
         // tail pitch between 260 and 440 Hz.
         return tail > head * 1.12f || (end > head * 1.3f && end < head * 2.2f);
@@ -384,8 +383,8 @@ internal static class VoiceMemory
 
         // Spectrum: loudness of each eighth of the line, against its loudest eighth - so the
         // shape of the words counts, not the speaker's level.
-        var peak = 0.000001f;
-        // 'peak' starts just above zero, so a silent line yields zeros instead of a division by
+        var loudest = 0.000001f;
+        // 'loudest' starts just above zero, so a silent line yields zeros instead of a division by
         // zero.
         var bands = new float[8];
         for (var band = 0; band < 8; band++)
@@ -395,10 +394,10 @@ internal static class VoiceMemory
             double energy = 0;
             for (var i = from; i < through; i++) energy += work[i] * work[i];
             bands[band] = (float)Math.Sqrt(energy / Math.Max(1, through - from));
-            peak = Math.Max(peak, bands[band]);
+            loudest = Math.Max(loudest, bands[band]);
         }
         // The loudest eighth is always 1.
-        for (var band = 0; band < 8; band++) array[7 + band] = bands[band] / peak;
+        for (var band = 0; band < 8; band++) array[7 + band] = bands[band] / loudest;
 
         LastPrint = array;
     }
@@ -438,39 +437,39 @@ internal static class VoiceMemory
     {
         // 3520 samples, 0.22 s, of consecutive near-silence part two words.
         const int WordQuiet = 320 * 11;
-        const int MinWord = 16000 / 4;
-        const int MaxWord = 16000 * 12 / 10;
-        var cuts = new List<int>();
-        var start = new List<int>();
+        const int MinWord = Rate / 4;
+        const int MaxWord = Rate * 12 / 10;
+        var starts = new List<int>();
+        var ends = new List<int>();
         var run = 0;
         // 'at' is the first loud sample of the open word, and -1 between words.
         var at = -1;
         for (var i = 0; i < phrase.Length; i++)
         {
-            var quiet = Math.Abs(DecodeOne(phrase[i])) < 0.008f;
-            if (!quiet) { if (at < 0) at = i; run = 0; continue; }
+            var silent = Math.Abs(DecodeOne(phrase[i])) < 0.008f;
+            if (!silent) { if (at < 0) at = i; run = 0; continue; }
             // Fires once per quiet run, exactly when it reaches 0.22 s, and only if a word is
             // open. Silence before the first word is ignored.
             if (++run != WordQuiet || at < 0) continue;
-            // 'cuts' gets where the word began, and 'start' where its silence began, which is
+            // 'starts' gets where the word began, and 'ends' where its silence began, which is
             // where the word ended.
-            cuts.Add(at); start.Add(i - run + 1); at = -1;
+            starts.Add(at); ends.Add(i - run + 1); at = -1;
         }
         // A word still open at the end of the line ends with it.
-        if (at >= 0) { cuts.Add(at); start.Add(phrase.Length); }
+        if (at >= 0) { starts.Add(at); ends.Add(phrase.Length); }
         // A single word is not kept. With exactly two, each is tried once.
-        if (cuts.Count < 2) return;
+        if (starts.Count < 2) return;
 
-        foreach (var i in new[] { 0, cuts.Count - 1 })
+        foreach (var i in new[] { 0, starts.Count - 1 })
         {
             // Margins are 640 samples (0.04 s) before the word and 1600 (0.1 s) after it, clipped
             // to the line.
-            var first = Math.Max(0, cuts[i] - 16000 / 25);
-            var last = Math.Min(phrase.Length, start[i] + 16000 / 10);
+            var first = Math.Max(0, starts[i] - Rate / 25);
+            var last = Math.Min(phrase.Length, ends[i] + Rate / 10);
             var length = last - first;
             // The word itself must last 4000 samples (0.25 s), and with margins no more than 19200
             // (1.2 s).
-            if (start[i] - cuts[i] < MinWord || length > MaxWord) continue;
+            if (ends[i] - starts[i] < MinWord || length > MaxWord) continue;
             var word = new byte[length]; Array.Copy(phrase, first, word, 0, word.Length);
             phrases.Add(word, firstSituation, false, null, loudness, Listeners, null, true);
         }
@@ -508,7 +507,7 @@ internal static class VoiceMemory
             if (!Enabled) return;
             // Counts interleaved samples of all channels. 'floats' must be set whenever 'pcm' is
             // null.
-            var frames = pcm != null ? pcm.Length : floats.Length;
+            var samples = pcm != null ? pcm.Length : floats.Length;
 
             if (!transmitting)
             {
@@ -516,13 +515,13 @@ internal static class VoiceMemory
                 if (skipping)
                 {
                     // Scaled to 16 kHz per channel, so 960 samples of mono 48 kHz add 320.
-                    skipQuiet += (int)((long)(frames / channels) * Rate / rate);
+                    skipQuiet += (int)((long)(samples / channels) * Rate / rate);
                     if (skipQuiet >= Rate / 2) skipping = false;
                 }
                 // ...and towards the pause that finishes a line.
                 if (count > 0)
                 {
-                    gap += (int)((long)(frames / channels) * Rate / rate);
+                    gap += (int)((long)(samples / channels) * Rate / rate);
                     // Silence already inside the line counts with the gap, and 0.8 s (12800
                     // samples) finishes it. 'gap' is cleared first so that silence is not written
                     // in afterwards.
@@ -547,7 +546,7 @@ internal static class VoiceMemory
             }
             gap = 0;
 
-            for (var i = 0; i < frames; i += channels)
+            for (var i = 0; i < samples; i += channels)
             {
                 // The first channel, averaged down to 16 kHz.
                 acc += pcm != null ? pcm[i] / 32768f : floats[i];
@@ -629,7 +628,7 @@ internal static class VoiceMemory
 
     /// The method of the game's local voice processor that receives each processed frame of
     /// the given sample type.
-    internal static System.Reflection.MethodBase Frame(Type samples)
+    internal static MethodBase Frame(Type samples)
     {
         // The nested processor type is looked up by name, with the frame's parameters (samples,
         // bool).
