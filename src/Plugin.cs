@@ -137,11 +137,11 @@ namespace LivingDouble
                 "Repeat lines a player typed in text chat, in their TTS voice, when no recording is available.");
             CopyDead = Config.Bind("Encounter", "CopyDeadPlayers", true,
                 "Some time after a player dies, an unseen mimic takes their look and voice (multiplayer).");
-            BepInEx.Configuration.ConfigEntry<int> bankSize =
+            ConfigEntry<int> bankSize =
             Config.Bind("Voice", "PhraseBankLines", 60,
                 "Maximum phrases kept per player (30 to 60), short cut-out words included (up to 20).");
             Verbose = Config.Bind("Diagnostics", "Verbose", false, "Log extra details.");
-            BepInEx.Configuration.ConfigEntry<int> cfgVersion =
+            ConfigEntry<int> cfgVersion =
             Config.Bind("Diagnostics", "ConfigVersion", 0,
                 "Internal: settings migration marker. Do not change.");
             // This also runs on a fresh config, because ConfigVersion defaults to 0. The steps
@@ -194,7 +194,7 @@ namespace LivingDouble
             {
                 Logger.LogError($"Living Double could not build its enemy: {error}");
             }
-            Logger.LogInfo("Living Double 1.0.2 ready");
+            Logger.LogInfo($"Living Double {Version} ready");
         }
 
         private void OnDestroy()

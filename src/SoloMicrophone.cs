@@ -49,15 +49,15 @@ internal sealed class SoloMicrophone
         if (Time.unscaledTime >= nextCheck)
         {
             var chosen = SessionManager.instance ? (string)Device.GetValue(SessionManager.instance) : null;
-            var devices2 = Microphone.devices;
+            var devices = Microphone.devices;
             // A device no longer listed becomes null, which Unity takes as the default microphone.
-            var gone = Array.IndexOf(devices2, chosen) < 0;
+            var gone = Array.IndexOf(devices, chosen) < 0;
             if (gone) chosen = null;
             // Reopened when the choice changes or the recording has stopped by itself.
             if (input && (chosen != device || !Microphone.IsRecording(device))) Stop();
             nextCheck = Time.unscaledTime + 3f;
             // Not opened while something already records from that device.
-            if (!input && devices2.Length > 0 && !Microphone.IsRecording(chosen))
+            if (!input && devices.Length > 0 && !Microphone.IsRecording(chosen))
             {
                 device = chosen;
                 // A looping two-second clip at 16 kHz, read as a ring buffer.
