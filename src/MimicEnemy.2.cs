@@ -150,8 +150,8 @@ namespace LivingDouble
                             && (state == Activity.Look || state == Activity.Explore);
                 shell.Bobbing = (posture & 8) != 0;
                 shell.Carrying = BeamTarget;
-                var carried = BeamTarget;
-                shell.CarryAt = carried && carried.rb ? (Vector3?)carried.rb.worldCenterOfMass : null;
+                var target = BeamTarget;
+                shell.CarryAt = target && target.rb ? target.rb.worldCenterOfMass : null;
                 DrawBeam();
             }
             // Reveal setup fires once, on the frame the state changes. This holds on clients too,
@@ -249,8 +249,8 @@ namespace LivingDouble
                 if (SemiFunc.EnemyForceLeave(enemy) && Time.time >= nextFlee)
                 {
                     nextFlee = Time.time + 25f;
-                    var far = NearestLiving();
-                    routine.WalkAway(far ? far.transform.position : BodyPosition);
+                    var nearest = NearestLiving();
+                    routine.WalkAway(nearest ? nearest.transform.position : BodyPosition);
                 }
                 if (Disguise(model))
                 {
@@ -343,14 +343,13 @@ namespace LivingDouble
             if (ticket != 0 && Time.time > voiceDeadline)
             {
                 ticket = 0;
-                var who = GameAccess.Name(model);
                 if (silentOwners.Add(identity))
                 {
-                    Plugin.Log("Living Double: NO answer from " + who + "'s game to a voice "
+                    Plugin.Log("Living Double: NO answer from " + GameAccess.Name(model) + "'s game to a voice "
                              + "request. Their mod is missing or a different version (theirs: "
                              + (versions.ContainsKey(model.photonView ? model.photonView.OwnerActorNr : -1)
                                     ? versions[model.photonView.OwnerActorNr] : "never reported")
-                             + ", host: 1.0.2)");
+                             + ", host: " + Plugin.Version + ")");
                 }
                 // The fallback runs at most once a minute. It only runs if this identity has never
                 // spoken with a real voice or answered. It is also skipped when bits 4-6 of
@@ -359,7 +358,7 @@ namespace LivingDouble
                     && !spokeWithVoice.Contains(identity)
                     && !answeredOwners.Contains(identity)
                     && Time.time >= nextFallback
-                    && (requestedContext >> 4 & 7) != 3)
+                    && (requestedContext >> 4 & 7) != PhraseBank.WantHurt)
                 {
                     nextFallback = Time.time + 60f;
                     Fallback(model);
@@ -375,7 +374,7 @@ namespace LivingDouble
                     routine.WantsLureCall = false;
                     addressing = ActorOf(routine.LureTarget);
                     Say(model, PhraseBank.Request(
-                              4, 2, -1, 0, 0));
+                              Plugin.CtxCalling, PhraseBank.WantPrompt, -1, 0, 0));
                 }
                 return;
             }
@@ -427,7 +426,7 @@ namespace LivingDouble
                 if (assistAck)
                 {
                     assistAck = false;
-                    want = 4;
+                    want = PhraseBank.WantShortAnswer;
                 }
                 nextReplyAllowed = Time.time + 2f;
                 var ending = ConversationTurn(replySpeaker, gotInfo && info.Question, ref want);
@@ -437,8 +436,8 @@ namespace LivingDouble
                 if (Plugin.VoiceOn.Value)
                 {
                     Say(model, PhraseBank.Request(
-                              want == 0 ? 3 : 5,
-                              want, routine.VoiceContext, 0, 0) | 65536);
+                              want == PhraseBank.WantAny ? 3 : Plugin.CtxAnswer,
+                              want, routine.VoiceContext, 0, 0) | PhraseBank.NeverSilent);
                 }
                 if (ending)
                 {
@@ -480,11 +479,11 @@ namespace LivingDouble
                 var kind = routine.VoiceContext;
                 if (Plugin.SomeoneJustDied() && !routine.Unmasked)
                 {
-                    kind = PhraseBank.Request(8, 0, 6, 0, 0);
+                    kind = PhraseBank.Request(Plugin.CtxDeath, PhraseBank.WantAny, Plugin.CtxDanger, 0, 0);
                 }
                 // Adding 32 marks the line as addressed to a chosen player and opens a 5 s window
                 // for their answer.
-                if (kind == 4 || Random.value < 0.25f)
+                if (kind == Plugin.CtxCalling || Random.value < 0.25f)
                 {
                     kind += 32;
                     addressing = ActorOf(PickTarget(model));
@@ -496,8 +495,8 @@ namespace LivingDouble
                     nextVoice = Time.time + Random.Range(2.5f, 4.5f);
                     var address = Random.value < 0.4f;
                     kind = PhraseBank.Request(
-                              6, address ? 2 : 0,
-                              6, 0, 0);
+                              Plugin.CtxDanger, address ? PhraseBank.WantPrompt : PhraseBank.WantAny,
+                              Plugin.CtxDanger, 0, 0);
                     if (address)
                     {
                         awaitAnswerUntil = Time.time + 5f;
@@ -526,13 +525,13 @@ namespace LivingDouble
         {
             if (!knows)
             {
-                return 1;
+                return PhraseBank.WantAnswer;
             }
             if (info.Question)
             {
-                return info.Seconds < 1.8f && Random.value < 0.6f ? 4 : 1;
+                return info.Seconds < 1.8f && Random.value < 0.6f ? PhraseBank.WantShortAnswer : PhraseBank.WantAnswer;
             }
-            return info.Seconds < 1.5f ? 4 : 1;
+            return info.Seconds < 1.5f ? PhraseBank.WantShortAnswer : PhraseBank.WantAnswer;
         }
 
         private void ReportOwnSpeech()
@@ -559,7 +558,7 @@ namespace LivingDouble
             if (Host)
             {
                 // Key -1 is the local host player, matching PlayerOf(-1) and SpeakerOf.
-                heard[-1] = info;
+                heard[LocalSpeaker] = info;
                 if (Online)
                 {
                     view.RPC("LDTriggerRPC", RpcTarget.Others, PhotonNetwork.LocalPlayer.ActorNumber, info.Print);
@@ -588,7 +587,7 @@ namespace LivingDouble
                 return;
             }
             // A print that is not 16 values long is dropped, but the rest of the report is kept.
-            if (print != null && print.Length != 16)
+            if (print != null && print.Length != VoiceMemory.PrintSize)
             {
                 print = null;
             }
@@ -641,11 +640,11 @@ namespace LivingDouble
             convoUntil = Time.time + 8f;
             convoNudgeAt = Time.time + Random.Range(3.5f, 5.5f);
             awaitAnswerUntil = 0f;
-            var answeringSomeone = PlayerOf(speaker);
-            if (answeringSomeone)
+            var speakerAvatar = PlayerOf(speaker);
+            if (speakerAvatar)
             {
-                routine.Converse(answeringSomeone.transform.position + Vector3.up * 1.4f, 8f);
-                routine.AddTrust(answeringSomeone, 3f);
+                routine.Converse(speakerAvatar.transform.position + Vector3.up * 1.4f, 8f);
+                routine.AddTrust(speakerAvatar, 3f);
             }
             var ending = convoTurns >= convoLength;
             // Extends by two turns at most once per conversation.
@@ -659,18 +658,18 @@ namespace LivingDouble
             }
             if (ending)
             {
-                want = 5;
+                want = PhraseBank.WantCloser;
             }
             else if (!wasQuestion && convoTurns > 1 && !lastAskedBack
                 && Random.value < 0.45f)
             {
-                want = 2;
+                want = PhraseBank.WantPrompt;
             }
-            lastAskedBack = want == 2;
+            lastAskedBack = want == PhraseBank.WantPrompt;
             if (lastAskedBack)
             {
                 // Addressed by name, so the asked player knows it is them.
-                addressing = speaker == -1
+                addressing = speaker == LocalSpeaker
                            ? (PhotonNetwork.LocalPlayer != null ? PhotonNetwork.LocalPlayer.ActorNumber : 0)
                            : speaker;
             }
@@ -702,11 +701,11 @@ namespace LivingDouble
                 convoNudgeAt = float.MaxValue;
                 if (Random.value < 0.5f)
                 {
-                    var want = 0;
+                    var want = PhraseBank.WantAny;
                     var ending = ConversationTurn(convoWith, false, ref want);
                     Say(model, PhraseBank.Request(
-                              want == 2 ? 4 : 3,
-                              want, routine.VoiceContext, 0, 0) | 65536);
+                              want == PhraseBank.WantPrompt ? Plugin.CtxCalling : 3,
+                              want, routine.VoiceContext, 0, 0) | PhraseBank.NeverSilent);
                     if (ending)
                     {
                         routine.EndConversation();
@@ -766,7 +765,7 @@ namespace LivingDouble
 
         private PlayerAvatar PlayerOf(int speaker)
         {
-            if (speaker == -1)
+            if (speaker == LocalSpeaker)
             {
                 return PlayerAvatar.instance;
             }
@@ -793,7 +792,7 @@ namespace LivingDouble
 
         private void TriggerHeard(int speakerActor, float[] print)
         {
-            if (print == null || print.Length != 16 || PhotonNetwork.LocalPlayer == null)
+            if (print == null || print.Length != VoiceMemory.PrintSize || PhotonNetwork.LocalPlayer == null)
             {
                 return;
             }
@@ -826,7 +825,7 @@ namespace LivingDouble
                 }
                 if (Plugin.VoiceOn.Value && !Speaking && ticket == 0)
                 {
-                    Say(model, PhraseBank.Request(6, 0, 6, 2, 0));
+                    Say(model, PhraseBank.Request(Plugin.CtxDanger, PhraseBank.WantAny, Plugin.CtxDanger, PhraseBank.LoudShout, 0));
                 }
                 nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
                 return;
@@ -842,14 +841,14 @@ namespace LivingDouble
             if (routine.WantsWhisper)
             {
                 routine.WantsWhisper = false;
-                Say(model, PhraseBank.Request(6, 4, 6, 1, 0));
+                Say(model, PhraseBank.Request(Plugin.CtxDanger, PhraseBank.WantShortAnswer, Plugin.CtxDanger, PhraseBank.LoudQuiet, 0));
                 nextVoice = Mathf.Max(nextVoice, Time.time + 4f);
                 return;
             }
             if (routine.WantsWarning)
             {
                 routine.WantsWarning = false;
-                Say(model, PhraseBank.Request(6, 0, 6, 2, 0));
+                Say(model, PhraseBank.Request(Plugin.CtxDanger, PhraseBank.WantAny, Plugin.CtxDanger, PhraseBank.LoudShout, 0));
                 nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
                 return;
             }
@@ -858,7 +857,7 @@ namespace LivingDouble
                 routine.WantsChallenge = false;
                 if (CanSpeak(model))
                 {
-                    Say(model, PhraseBank.Request(5, 2, -1, 0, 0));
+                    Say(model, PhraseBank.Request(Plugin.CtxAnswer, PhraseBank.WantPrompt, -1, 0, 0));
                 }
                 nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
                 return;
@@ -868,7 +867,7 @@ namespace LivingDouble
                 routine.WantsNoiseLine = false;
                 if (CanSpeak(model))
                 {
-                    Say(model, PhraseBank.Request(1, 2, 6, 0, 0));
+                    Say(model, PhraseBank.Request(1, PhraseBank.WantPrompt, Plugin.CtxDanger, 0, 0));
                 }
                 nextVoice = Mathf.Max(nextVoice, Time.time + 3f);
             }
@@ -886,8 +885,8 @@ namespace LivingDouble
             // retried.
             routine.TripVictim = null;
             routine.TripTowards = null;
-            var player = GameAccess.Tumble(victim);
-            if (!player || towards == null || !Living(victim))
+            var tumble = GameAccess.Tumble(victim);
+            if (!tumble || towards == null || !Living(victim))
             {
                 return;
             }
@@ -896,9 +895,9 @@ namespace LivingDouble
             // Horizontal direction only. If the victim is already within 0.1 m of the target, the
             // enemy's facing is used instead.
             flat = flat.sqrMagnitude > 0.01f ? flat.normalized : enemy.transform.forward;
-            player.TumbleRequest(true, false);
-            player.TumbleOverrideTime(1.8f);
-            player.TumbleForce(flat * 9f + Vector3.up * 3f);
+            tumble.TumbleRequest(true, false);
+            tumble.TumbleOverrideTime(1.8f);
+            tumble.TumbleForce(flat * 9f + Vector3.up * 3f);
             Plugin.Log("Living Double tripped " + GameAccess.Name(victim) + " towards a monster");
         }
 
@@ -906,7 +905,7 @@ namespace LivingDouble
         {
             if (p == PlayerAvatar.instance)
             {
-                return -1;
+                return LocalSpeaker;
             }
             // int.MinValue stands for no speaker, since -1 is taken by the local player.
             return p && p.photonView ? p.photonView.OwnerActorNr : int.MinValue;

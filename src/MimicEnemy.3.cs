@@ -146,7 +146,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         // Grabbable objects are left out of the mask, so an item carried in front of the camera
         // does not hide the tag.
         if (Physics.Linecast(lens.transform.position, BodyPosition,
-            (int)SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("PhysGrabObject"),
+            SemiFunc.LayerMaskGetVisionObstruct() & ~LayerMask.GetMask("PhysGrabObject"),
             QueryTriggerInteraction.Ignore))
         {
             return;
@@ -161,8 +161,8 @@ public sealed partial class MimicEnemy : MonoBehaviour
             return routine.LureTarget; // she is calling someone over; say it to them
         }
         // otherwise talk to the living player nearest to her, other than the one she copies
-        PlayerAvatar loneliest = null;
-        float biggest = float.PositiveInfinity;
+        PlayerAvatar nearest = null;
+        float nearestSqr = float.PositiveInfinity;
         foreach (PlayerAvatar candidate in SemiFunc.PlayerGetList())
         {
             if (!Living(candidate) || candidate == model)
@@ -170,14 +170,14 @@ public sealed partial class MimicEnemy : MonoBehaviour
                 continue;
             }
             float d = (enemy.transform.position - candidate.transform.position).sqrMagnitude;
-            if (d < biggest)
+            if (d < nearestSqr)
             {
-                biggest = d;
-                loneliest = candidate;
+                nearestSqr = d;
+                nearest = candidate;
             }
         }
         // Falls back to the copied player when no other living player is in the list.
-        return loneliest ? loneliest : model;
+        return nearest ? nearest : model;
     }
 
     // Someone talking nearby keeps her glance on them, like watching a friend talk.
@@ -233,7 +233,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             PlayerAvatar me = PlayerAvatar.instance;
             if (me && replyAt <= 0f)
             {
-                ScheduleReply(speaker: -1, Vector3.Distance(me.transform.position, BodyPosition), late: true);
+                ScheduleReply(speaker: LocalSpeaker, Vector3.Distance(me.transform.position, BodyPosition), late: true);
             }
             return;
         }
@@ -311,7 +311,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             if (d > 3f)
             {
                 if (Physics.Linecast(BodyPosition, at,
-                    LayerMask.GetMask("Default", "Wall"), QueryTriggerInteraction.Ignore))
+                    WallMask, QueryTriggerInteraction.Ignore))
                 {
                     continue; // a wall hides it
                 }
@@ -436,7 +436,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         return p && p.photonView ? p.photonView.OwnerActorNr : 0;
     }
 
-    private void Say(PlayerAvatar model, int context)
+    private void Say(PlayerAvatar model, int request)
     {
         // Both reply markers are taken and cleared before any return, so they apply to this one
         // call only, even when it bails out because a fetch is pending.
@@ -444,49 +444,49 @@ public sealed partial class MimicEnemy : MonoBehaviour
         answering = null;
         int addressee = addressing; // set when she answered one person in a crowd
         addressing = 0;
-        // bits 12-13: emotion; bits 14-15: who we are seen as (0 normal, 1 investigating, 2 threat, 3 alone)
-        if ((context >> 12 & 3) == 0)
+        // bits 12-13: loudness; bits 14-15: length (0 any, 1 short, 2 not long, 3 longer)
+        if ((request >> 12 & 3) == 0)
         {
-            // The low 4 bits hold the trigger, bits 4-6 the attention, bits 12-13 the loudness and
-            // bits 14-15 how she is seen. Adding n * 4096 writes n into bits 12-13 only because
+            // The low 4 bits hold the context, bits 4-6 the want, bits 12-13 the loudness and
+            // bits 14-15 the length. Adding n * 4096 writes n into bits 12-13 only because
             // this block runs when they are still 0; a value above 3 would carry into bits 14-15.
-            int trigger = context & 15;
-            if (trigger == 6 || trigger == 7) // her own call across the level: reads loud
+            int context = request & 15;
+            if (context == Plugin.CtxDanger || context == Plugin.CtxHurt) // her own call across the level: reads loud
             {
-                context += 2 * 4096;
+                request += PhraseBank.LoudShout * 4096;
             }
             else
             {
-                context += LoudnessFor(trigger) * 4096;
+                request += LoudnessFor(context) * 4096;
             }
             // Hiding keeps bits 0-11 and forces loudness 1. This also wipes bits 14-15, so this
-            // step must stay before the seen-as block below, which then fills them again.
+            // step must stay before the length block below, which then fills them again.
             if (routine != null && routine.State == Activity.Hide) // she is in hiding and barely audible
             {
-                context = (context & 4095) + 4096;
+                request = (request & 4095) + PhraseBank.LoudQuiet * 4096;
             }
         }
-        if ((context >> 14 & 3) == 0)
+        if ((request >> 14 & 3) == 0)
         {
-            int trigger = context & 15;
-            int attention = context >> 4 & 7;
-            int seenAs = 0;
+            int context = request & 15;
+            int want = request >> 4 & 7;
+            int length = PhraseBank.LengthAny;
             Activity current = routine != null ? routine.State : default(Activity);
-            if (trigger == 6 || trigger == 7 || current == Activity.Hide || attention == 4)
+            if (context == Plugin.CtxDanger || context == Plugin.CtxHurt || current == Activity.Hide || want == PhraseBank.WantShortAnswer)
             {
-                seenAs = 1;
+                length = PhraseBank.LengthShort;
             }
-            else if (attention == 2)
+            else if (want == PhraseBank.WantPrompt)
             {
-                seenAs = 2;
+                length = PhraseBank.LengthNotLong;
             }
-            else if (attention == 0 && (current == Activity.Accompany || current == Activity.Look || current == default(Activity)))
+            else if (want == PhraseBank.WantAny && (current == Activity.Accompany || current == Activity.Look || current == default(Activity)))
             {
-                seenAs = 3;
+                length = PhraseBank.LengthLonger;
             }
-            // Adding seenAs * 16384 writes bits 14-15. For example, trigger 6 with no other flags
+            // Adding length * 16384 writes bits 14-15. For example, context 6 with no other flags
             // gives 6 + 2 * 4096 + 1 * 16384 = 24582.
-            context += seenAs * 16384;
+            request += length * 16384;
         }
         int[] listeners = ListenersFor(model);
         // A nonzero ticket means a line is being fetched. The 4 s deadline lets a lost reply
@@ -495,7 +495,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         {
             return; // a line is already being fetched
         }
-        requestedContext = context;
+        requestedContext = request;
         if (!Online)
         {
             byte[] own = VoiceMemory.Take(requestedContext, print, null, 0);
@@ -509,7 +509,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             {
                 return;
             }
-            if (VoiceMemory.Count >= 10 || (context >> 4 & 7) == 3)
+            if (VoiceMemory.Count >= 10 || (request >> 4 & 7) == PhraseBank.WantHurt)
             {
                 Plugin.Log("Living Double stayed silent (no fitting line)");
                 return;
@@ -549,7 +549,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             {
                 return;
             }
-            if (VoiceMemory.Count < 10 && (context >> 4 & 7) != 3 && Random.value < 1f - VoiceMemory.Count / 10f)
+            if (VoiceMemory.Count < 10 && (request >> 4 & 7) != PhraseBank.WantHurt && Random.value < 1f - VoiceMemory.Count / 10f)
             {
                 Fallback(model);
             }
@@ -557,7 +557,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         }
         // An empty array stands for "no print". The receiver treats any length other than 16 as
         // none.
-        view.RPC(nameof(LDAskRPC), owner, ticket, requestedContext, (object)print ?? new float[0], (object)listeners, addressee);
+        view.RPC(nameof(LDAskRPC), owner, ticket, requestedContext, print ?? new float[0], listeners, addressee);
     }
 
     // whoever is near enough to hear her say a call, for the bank's left/right dimension
@@ -635,7 +635,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         }
         // Each sample line is spoken at most once.
         usedStock.Add(index);
-        Plugin.Log("Living Double typed a chat line in their chat voice: " + ChatLines[index / 8][index % 8]);
+        Plugin.Log("Living Double typed a chat line in their chat voice: " + ChatLines[index / ChatSlots][index % ChatSlots]);
         if (Online)
         {
             view.RPC(nameof(LDLureRPC), RpcTarget.All, index);
@@ -656,34 +656,34 @@ public sealed partial class MimicEnemy : MonoBehaviour
     {
         // A trigger with no row of its own uses row 0. The index is row * 8 + slot, so a row holds
         // at most 8 lines.
-        int line = context >= 0 && context < ChatLines.Length ? context : 0;
-        int count = ChatLines[line].Length;
+        int row = context >= 0 && context < ChatLines.Length ? context : 0;
+        int count = ChatLines[row].Length;
         int pick = Random.Range(0, count);
-        if (line * 8 + pick == lastLure)
+        if (row * ChatSlots + pick == lastLure)
         {
             // Stepping one slot avoids the last line. A row of one line repeats anyway.
             pick = (pick + 1) % count;
         }
-        return lastLure = line * 8 + pick;
+        return lastLure = row * ChatSlots + pick;
     }
 
     private static bool ValidLure(int index)
     {
-        int line = index / 8, slot = index % 8;
+        int row = index / ChatSlots, slot = index % ChatSlots;
         // The index comes over the network, so the row and slot are checked before any lookup.
-        return index >= 0 && line < ChatLines.Length && slot < ChatLines[line].Length;
+        return index >= 0 && row < ChatLines.Length && slot < ChatLines[row].Length;
     }
 
     // Host-side listener: the real player (on their own device) answers with their recording
     [PunRPC]
-    private void LDAskRPC(int askTicket, int context, float[] print, int[] listeners, int addressee, PhotonMessageInfo info)
+    private void LDAskRPC(int askTicket, int request, float[] print, int[] listeners, int addressee, PhotonMessageInfo info)
     {
         if (info.Sender == null || !info.Sender.IsMasterClient || !Plugin.VoiceOn.Value)
         {
             return;
         }
         // Only a 16-value print is used; anything else counts as no print at all.
-        byte[] line = VoiceMemory.Take(context, print?.Length == 16 ? print : null, listeners, addressee);
+        byte[] line = VoiceMemory.Take(request, print?.Length == VoiceMemory.PrintSize ? print : null, listeners, addressee);
         LogLearned();
         if (line != null)
         {
@@ -735,7 +735,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
             return;
         }
         // The host compares this string with its own to tell whether the voice exchange will work.
-        view.RPC(nameof(LDHelloRPC), RpcTarget.MasterClient, "1.0.2");
+        view.RPC(nameof(LDHelloRPC), RpcTarget.MasterClient, Plugin.Version);
     }
 
     [PunRPC]
@@ -747,7 +747,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         }
         versions[info.Sender.ActorNumber] = version;
         Plugin.Log($"Living Double: {info.Sender.NickName} runs version {version}" +
-            (version == "1.0.2" ? " (same as host)" : " — DIFFERENT from the host (1.0.2): their mimic voice will not work"));
+            (version == Plugin.Version ? " (same as host)" : " — DIFFERENT from the host (" + Plugin.Version + "): their mimic voice will not work"));
     }
 
     [PunRPC]
@@ -815,7 +815,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
     }
 
     [PunRPC]
-    private void LDStateRPC(int id, int activity, int face, PhotonMessageInfo info)
+    private void LDStateRPC(int id, int statePosture, int face, PhotonMessageInfo info)
     {
         if (info.Sender == null || !info.Sender.IsMasterClient)
         {
@@ -833,8 +833,8 @@ public sealed partial class MimicEnemy : MonoBehaviour
         }
         // activity packs the state in its low 4 bits and the posture in the rest. For example,
         // state 3 with posture 2 arrives as 35.
-        state = (Activity)Mathf.Clamp(activity % 16, 0, 15);
-        posture = Mathf.Clamp(activity / 16, 0, 63);
+        state = (Activity)Mathf.Clamp(statePosture % 16, 0, 15);
+        posture = Mathf.Clamp(statePosture / 16, 0, 63);
         expression = face;
         // Her voice is cut as soon as she reveals herself or hunts, including any queued clip.
         if (state == Activity.Reveal || state == Activity.Hunt)
@@ -854,10 +854,10 @@ public sealed partial class MimicEnemy : MonoBehaviour
         {
             return;
         }
-        int has = Mathf.Max(1, health.health);
+        int maxHealth = Mathf.Max(1, health.health);
         // Current health is taken as a share of health.health, which Max(1, …) keeps from being 0.
         // For example, 50 of 200 gives 25.
-        int percent = Mathf.Clamp(Mathf.RoundToInt(100f * (int)HealthCurrent.GetValue(health) / has), 0, 100);
+        int percent = Mathf.Clamp(Mathf.RoundToInt(100f * (int)HealthCurrent.GetValue(health) / maxHealth), 0, 100);
         shell.HealthRatio = percent / 100f; // the host draws its own bar from this too
         // Only changes are sent. Offline there is no one to send to, but the host's own bar was
         // already set above.

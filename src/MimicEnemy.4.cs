@@ -31,21 +31,21 @@ public sealed partial class MimicEnemy : MonoBehaviour {
             }
 
             // Mono, 16 kHz, so Length is samples and seconds are Length / 16000.
-            mouth.clip = AudioClip.Create("Borrowed voice", sound.Length, 1, 16000, false);
+            mouth.clip = AudioClip.Create("Borrowed voice", sound.Length, 1, VoiceMemory.Rate, false);
             mouth.clip.SetData(sound, 0);
             lastVoice = mouth.clip;
             Muffle(mouth);
             UpdateTalkSources();
             mouth.Play();
             // 32000 samples is 2 s, so the mouth counts as busy for 3 s.
-            mouthUntil = Time.time + sound.Length / 16000f + 1f;
-            EmoteFor(requestedContext, sound.Length / 16000f);
+            mouthUntil = Time.time + sound.Length / (float)VoiceMemory.Rate + 1f;
+            EmoteFor(requestedContext, sound.Length / (float)VoiceMemory.Rate);
             MarkHeard();
         }
     }
 
     // Builds the speaking voice: the companion's own prefab, so his words sound like his.
-    private void EnsureTts(PlayerAvatar? model) {
+    private void EnsureTts(PlayerAvatar model) {
         // Rebuilt only when the model changes or the old voice is gone.
         if (tts && ttsModel == model) {
             return;
@@ -58,7 +58,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
 
         tts = null;
         ttsModel = model;
-        var chat = model ? VoiceChat!.GetValue(model) as PlayerVoiceChat : null;
+        var chat = model ? VoiceChat.GetValue(model) as PlayerVoiceChat : null;
         var parent = visuals ? visuals : transform;
         if (chat && chat.TTSprefab) {
             var made = Instantiate(chat.TTSprefab, parent);
@@ -158,7 +158,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
 
     private void SpeakLure(int index) {
         if (ValidLure(index)) {
-            SpeakText(ChatLines[index / 8][index % 8], "ru");
+            SpeakText(ChatLines[index / ChatSlots][index % ChatSlots], "ru");
         }
     }
 
@@ -174,8 +174,8 @@ public sealed partial class MimicEnemy : MonoBehaviour {
                          : item.playerGrabbing.Count > 0 ? "someone holds it"
                          : item.rb.mass > cap ? "too heavy (" + item.rb.mass.ToString("0") + ")"
                          : null;
-        var under = valuable ? valuable.GetComponent<PhysGrabObjectImpactDetector>() : null;
-        if (reason is null && under && under.inCart) {
+        var impactDetector = valuable ? valuable.GetComponent<PhysGrabObjectImpactDetector>() : null;
+        if (reason is null && impactDetector && impactDetector.inCart) {
             reason = "already in the cart";
         }
         // No reason yet means item and its body exist.
@@ -191,7 +191,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
             // blocked the reach.
             if (reason != "a wall in the way" && item && item.rb && !item.rb.isKinematic && item.playerGrabbing.Count == 0
                 && item.rb.mass > 12f && !nearCart) {
-                BringCartTo(valuable!);
+                BringCartTo(valuable);
             }
 
             return;
@@ -207,7 +207,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
             }
 
             plan = CarryPlan.Deliver;
-            carryDestination = nearCart!.transform.position;
+            carryDestination = nearCart.transform.position;
             // Stop a step short of the cart, on his own side of it.
             var toward = Vector3.ProjectOnPlane(BodyPosition - carryDestination, Vector3.up);
             // 0.9 m short on his side; when he stands on the spot, behind him instead.
@@ -228,7 +228,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
             var viewItem = item.GetComponent<PhotonView>();
             // Other clients are told what he holds and where he grips it.
             if (Online && viewItem) {
-                view!.RPC("LDCarryRPC", RpcTarget.Others, viewItem.ViewID, gripLocal);
+                view.RPC("LDCarryRPC", RpcTarget.Others, viewItem.ViewID, gripLocal);
             }
 
             Plugin.Log("Living Double heaves something heavy into the cart (" + item.rb.mass.ToString("0") + ")");
@@ -240,7 +240,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
         }
 
         // The crew's cart if there is one, else the nearest cart within reach.
-        var loose = teamCart;
+        var cart = teamCart;
         // With a crew cart the range starts at 0, so no distance beats it and the loop never
         // replaces it; without one, the nearest cart under 60 m wins.
         var range = teamCart ? 0f : 60f;
@@ -248,7 +248,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
             var dist = Vector3.Distance(other.transform.position, BodyPosition);
             if (dist < range) {
                 range = dist;
-                loose = other;
+                cart = other;
             }
         }
 
@@ -260,14 +260,14 @@ public sealed partial class MimicEnemy : MonoBehaviour {
         var drop = DropPoint();
         // Order: cart beyond 3.5 m, then extraction beyond 4 m, then the nearest player beyond 4
         // m.
-        if (loose && Vector3.Distance(BodyPosition, loose.transform.position) > 3.5f) {
-            carryDestination = loose.transform.position;
+        if (cart && Vector3.Distance(BodyPosition, cart.transform.position) > 3.5f) {
+            carryDestination = cart.transform.position;
         } else if (drop.HasValue && Vector3.Distance(BodyPosition, drop.Value) > 4f) {
             // Cleared so a non-cart trip leaves deliveryCart empty.
-            loose = null;
+            cart = null;
             carryDestination = drop.Value;
         } else if (near && Vector3.Distance(BodyPosition, near.transform.position) > 4f) {
-            loose = null;
+            cart = null;
             carryDestination = near.transform.position;
         } else {
             // Already at the crew with nowhere to set it down either.
@@ -278,25 +278,25 @@ public sealed partial class MimicEnemy : MonoBehaviour {
             return;
         }
 
-        var stop = loose ? 1.6f : 2f;
+        var stop = cart ? 1.6f : 2f;
         plan = CarryPlan.Deliver;
         // Hold off a step to the side rather than walking into the crew.
-        var hand = carryDestination;
+        var stopPoint = carryDestination;
         var away = Vector3.ProjectOnPlane(BodyPosition - carryDestination, Vector3.up);
         if (stop > 0f && away.sqrMagnitude > 0.01f) {
-            hand += away.normalized * stop;
+            stopPoint += away.normalized * stop;
         }
 
-        var heavier = ValueOf(valuable) > 4000f ? 0.85f : 1f;
+        var valueFactor = ValueOf(valuable) > 4000f ? 0.85f : 1f;
         // Mass 1 walks at 0.85 of player speed, mass 12 at 0.55, mass 6.5 at 0.7; loot over 4000
         // is a further 0.85 slower.
-        routine.BeginCarry(hand, 30f, PlayerSpeeds.Walk * heavier * Mathf.Lerp(0.85f, 0.55f, Mathf.InverseLerp(1f, 12f, item.rb.mass)));
+        routine.BeginCarry(stopPoint, 30f, PlayerSpeeds.Walk * valueFactor * Mathf.Lerp(0.85f, 0.55f, Mathf.InverseLerp(1f, 12f, item.rb.mass)));
         if (routine.CarryDone) {
             routine.EndCarry();
             return;
         }
 
-        deliveryCart = loose;
+        deliveryCart = cart;
         carried = item;
         lootTry = null;
         gripLocal = LocalGrip(item);
@@ -304,17 +304,17 @@ public sealed partial class MimicEnemy : MonoBehaviour {
         settingDown = false;
         var viewLoot = item.GetComponent<PhotonView>();
         if (Online && viewLoot) {
-            view!.RPC("LDCarryRPC", RpcTarget.Others, viewLoot.ViewID, gripLocal);
+            view.RPC("LDCarryRPC", RpcTarget.Others, viewLoot.ViewID, gripLocal);
         }
 
         Plugin.Log("Living Double picked up loot (mass " + item.rb.mass.ToString("0.0") + "), taking it "
-                   + (loose ? "to the cart" : drop.HasValue && carryDestination == drop.Value ? "to the extraction" : "to a player")
+                   + (cart ? "to the cart" : drop.HasValue && carryDestination == drop.Value ? "to the extraction" : "to a player")
                    + " " + Vector3.Distance(BodyPosition, carryDestination).ToString("0") + " m away");
     }
 
     // Enemies phase through walls and physics pulls things through them, so nothing is
     // ever grabbed out of line of sight.
-    private bool ClearReach(Rigidbody? target) {
+    private bool ClearReach(Rigidbody target) {
         // A missing body counts as out of reach.
         if (!target) {
             return false;
@@ -345,7 +345,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
     }
 
     // The valuable's dollar value, or nothing when it cannot be read.
-    private static float ValueOf(ValuableObject? v) {
+    private static float ValueOf(ValuableObject v) {
         // Zero when unreadable; loot is then scored on the base 500 alone.
         if (!v || DollarValue is null) {
             return 0f;
@@ -359,8 +359,8 @@ public sealed partial class MimicEnemy : MonoBehaviour {
         }
     }
 
-    private PhysGrabCart? CartNear(Vector3 at, float range) {
-        PhysGrabCart? best = null;
+    private PhysGrabCart CartNear(Vector3 at, float range) {
+        PhysGrabCart best = null;
         foreach (var cart in FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None)) {
             var body = cart ? cart.GetComponent<PhysGrabObject>() : null;
             // Kinematic carts are skipped; range shrinks so the nearest wins.
@@ -404,7 +404,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
     private void LookForCart() {
         if (Time.time >= nextCartLook && !routine.Unmasked) {
             nextCartLook = Time.time + 4f;
-            var state = routine.State;
+            var routineState = routine.State;
             if (cartTarget) {
                 // Checked every 4 s; he grabs within 2.2 m of the spot or 2.4 m of the cart, and
                 // gives up once fetching ends without that.
@@ -414,7 +414,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
                 } else if (!routine.Fetching) {
                     cartTarget = null;
                 }
-            } else if ((state == Activity.Wander || state == Activity.Look || state == Activity.Accompany || state == Activity.Trail)
+            } else if ((routineState == Activity.Wander || routineState == Activity.Look || routineState == Activity.Accompany || routineState == Activity.Trail)
                        && UnityEngine.Random.value <= (DidEnough ? 0.05f : 0.35f)) {
                 foreach (var cart in FindObjectsByType<PhysGrabCart>(FindObjectsSortMode.None)) {
                     var body = cart ? cart.GetComponent<PhysGrabObject>() : null;
@@ -442,8 +442,8 @@ public sealed partial class MimicEnemy : MonoBehaviour {
         Vector3? best = null;
         foreach (var found in FindObjectsByType<ValuableObject>(FindObjectsSortMode.None)) {
             if (found) {
-                var under = found.GetComponent<PhysGrabObjectImpactDetector>();
-                if (!under || !under.inCart) {
+                var impactDetector = found.GetComponent<PhysGrabObjectImpactDetector>();
+                if (!impactDetector || !impactDetector.inCart) {
                     var dist = Vector3.Distance(found.transform.position, BodyPosition);
                     // Loot within 3 m is ignored.
                     if (dist < range && dist > 3f) {
@@ -497,7 +497,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
                          : float.MaxValue;
         var viewCart = item.GetComponent<PhotonView>();
         if (Online && viewCart) {
-            view!.RPC("LDCarryRPC", RpcTarget.Others, viewCart.ViewID, gripLocal);
+            view.RPC("LDCarryRPC", RpcTarget.Others, viewCart.ViewID, gripLocal);
         }
 
         Plugin.Log("Living Double pushes the cart");
@@ -561,14 +561,14 @@ public sealed partial class MimicEnemy : MonoBehaviour {
     private void LookForHeads() {
         if (Time.time >= nextHeadLook && !routine.Unmasked) {
             nextHeadLook = Time.time + 2f;
-            var state = routine.State;
-            var free = state == Activity.Wander || state == Activity.Look || state == Activity.Accompany
-                       || state == Activity.Trail || state == Activity.Inspect;
+            var routineState = routine.State;
+            var free = routineState == Activity.Wander || routineState == Activity.Look || routineState == Activity.Accompany
+                       || routineState == Activity.Trail || routineState == Activity.Inspect;
             if (!free) {
                 headTarget = null;
             } else if (headTarget) {
-                var hobj = headTarget.GetComponent<PhysGrabObject>();
-                if (hobj && Vector3.Distance(hobj.transform.position, BodyPosition) < 2.2f) {
+                var headItem = headTarget.GetComponent<PhysGrabObject>();
+                if (headItem && Vector3.Distance(headItem.transform.position, BodyPosition) < 2.2f) {
                     TryCarryHead(headTarget);
                     headTarget = null;
                 } else if (!routine.Fetching) {
@@ -580,8 +580,8 @@ public sealed partial class MimicEnemy : MonoBehaviour {
                         && (!handledHeads.TryGetValue(head, out var at) || Time.time - at >= 180f)
                         && !(HeadInExtraction is not null && HeadInExtraction.GetValue(head) is true)
                         && !(HeadInTruck is not null && HeadInTruck.GetValue(head) is true)) {
-                        var hobj = head.GetComponent<PhysGrabObject>();
-                        if (hobj && hobj.playerGrabbing.Count <= 0 && Vector3.Distance(hobj.transform.position, BodyPosition) <= 15f) {
+                        var headItem = head.GetComponent<PhysGrabObject>();
+                        if (headItem && headItem.playerGrabbing.Count <= 0 && Vector3.Distance(headItem.transform.position, BodyPosition) <= 15f) {
                             // 70% of the time he lets it be; the break also skips every other head
                             // until the next check 2 s later.
                             if (UnityEngine.Random.value > 0.7f) {
@@ -590,7 +590,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
                             }
 
                             headTarget = head;
-                            routine.Fetch(hobj.transform.position, 0f);
+                            routine.Fetch(headItem.transform.position, 0f);
                             Plugin.Log("Living Double goes for " + GameAccess.Name(head.playerAvatar) + "'s head");
                             break;
                         }
@@ -604,10 +604,10 @@ public sealed partial class MimicEnemy : MonoBehaviour {
     private void LookForLoot() {
         if (Time.time >= nextLootLook && !routine.Unmasked) {
             nextLootLook = Time.time + UnityEngine.Random.Range(4f, 8f);
-            var state = routine.State;
-            if ((state == Activity.Wander || state == Activity.Look || state == Activity.Accompany || state == Activity.Trail)
+            var routineState = routine.State;
+            if ((routineState == Activity.Wander || routineState == Activity.Look || routineState == Activity.Accompany || routineState == Activity.Trail)
                 && UnityEngine.Random.value <= (DidEnough ? 0.08f : 0.45f)) {
-                ValuableObject? pick = null;
+                ValuableObject pick = null;
                 var pickRange = 15f;
                 var pickScore = 0f;
                 var spareCart = CartNear(BodyPosition, 30f);
@@ -617,8 +617,8 @@ public sealed partial class MimicEnemy : MonoBehaviour {
                         if (body && body != lastPlaced && body.rb && !body.rb.isKinematic && body.playerGrabbing.Count <= 0
                             // A mountain needs the machinery, not a man.
                             && (body.rb.mass <= 12f || (spareCart && body.rb.mass <= 30f))) {
-                            var under = found.GetComponent<PhysGrabObjectImpactDetector>();
-                            if (!under || !under.inCart) {
+                            var impactDetector = found.GetComponent<PhysGrabObjectImpactDetector>();
+                            if (!impactDetector || !impactDetector.inCart) {
                                 var dist = Vector3.Distance(found.transform.position, BodyPosition);
                                 if (dist < 15f) {
                                     // $1000 at 7 m scores 1500 / 10 = 150; worthless loot at 2 m
@@ -659,7 +659,7 @@ public sealed partial class MimicEnemy : MonoBehaviour {
             routine.BeginCarry(drop ?? WanderPoint(), 20f, PlayerSpeeds.Walk * 0.9f);
             var viewHead = item.GetComponent<PhotonView>();
             if (Online && viewHead) {
-                view!.RPC("LDCarryRPC", RpcTarget.Others, viewHead.ViewID, gripLocal);
+                view.RPC("LDCarryRPC", RpcTarget.Others, viewHead.ViewID, gripLocal);
             }
 
             Plugin.Log("Living Double picked up a fallen player's head (pretending to help)");
