@@ -240,18 +240,18 @@ namespace LivingDouble
             view = GetComponent<PhotonView>();
             visuals = transform.parent.Find("[VISUALS]");
             shell = visuals ? visuals.GetComponent<AvatarShell>() : null;
-            var harm = GetComponent<EnemyHealth>();
-            if (shell) shell.Health = harm;
+            var health = GetComponent<EnemyHealth>();
+            if (shell) shell.Health = health;
 
             Transform death = transform.parent.parent.Find("Mimic Death Effect");
             if (death) deathEffects = death.GetComponentsInChildren<ParticleSystem>(true);
 
-            harm.onHurt.AddListener(OnHurt);
-            harm.onDeath.AddListener(OnDeath);
+            health.onHurt.AddListener(OnHurt);
+            health.onDeath.AddListener(OnDeath);
             GetComponent<EnemyStateSpawn>().OnSpawn.AddListener(OnSpawn);
 
-            var grab = transform.parent.GetComponentInChildren<EnemyRigidbody>(true);
-            if (grab) grab.onGrabbed.AddListener(OnGrabbed);
+            var body = transform.parent.GetComponentInChildren<EnemyRigidbody>(true);
+            if (body) body.onGrabbed.AddListener(OnGrabbed);
 
             // The voice. One source for dialogue so talking interrupts itself.
             var voice = new GameObject("Mimic mouth");
@@ -459,8 +459,8 @@ namespace LivingDouble
             if (!routine.Unmasked)
             {
                 routine.Flee();
-                EnemyHealth harm = GetComponent<EnemyHealth>();
-                float pct = harm && HealthCurrent != null ? (int)HealthCurrent.GetValue(harm) / (float)Mathf.Max(1, harm.health) : 1f;
+                EnemyHealth health = GetComponent<EnemyHealth>();
+                float pct = health && HealthCurrent != null ? (int)HealthCurrent.GetValue(health) / (float)Mathf.Max(1, health.health) : 1f;
                 // It changes face when the face has been worn over 60 seconds, it was hit twice
                 // within the tally, or it is below 60% health. For example, 55 of 100 gives 0.55.
                 if (Time.time - wornSince > 60f || hurtCount >= 2 || pct < 0.6f) { wantNewFace = true; wantNewFaceSince = Time.time; }
@@ -476,10 +476,10 @@ namespace LivingDouble
             // skips the knockdown below.
             if (enemy && !PlayerCaused()) { if (Plugin.Verbose.Value) Plugin.Log("Living Double ignored " + damage + " self-inflicted damage"); return 0; }
             if (!enemy || enemy.IsStunned()) return damage;
-            EnemyHealth harm = GetComponent<EnemyHealth>();
+            EnemyHealth health = GetComponent<EnemyHealth>();
             // The cap is an eighth of max health rounded up, and at least 1: a max of 100 gives
             // 13, a max of 30 gives 4. Without the health component, 100 is assumed.
-            int cap = Mathf.Max(1, Mathf.CeilToInt((harm ? harm.health : 100) / 8f));
+            int cap = Mathf.Max(1, Mathf.CeilToInt((health ? health.health : 100) / 8f));
             // A hit of 25 or more knocks it down, but only the capped amount is returned.
             if (damage >= 25) KnockDown(direction, "a heavy hit");
             return Mathf.Min(damage, cap);
@@ -576,10 +576,10 @@ namespace LivingDouble
 
         int HealthNow()
         {
-            EnemyHealth harm = GetComponent<EnemyHealth>();
-            if (!harm) return 0;
-            int now = HealthCurrent != null ? (int)HealthCurrent.GetValue(harm) : harm.health;
-            if (lastHealth == int.MaxValue) lastHealth = harm.health;
+            EnemyHealth health = GetComponent<EnemyHealth>();
+            if (!health) return 0;
+            int now = HealthCurrent != null ? (int)HealthCurrent.GetValue(health) : health.health;
+            if (lastHealth == int.MaxValue) lastHealth = health.health;
             return now;
         }
 
