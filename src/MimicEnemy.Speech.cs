@@ -766,7 +766,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         }
         // The same size window as in LDVoiceRPC, checked here as well so the host does not forward
         // a clip the clients would reject.
-        if (clip == null || clip.Length < 4000 || clip.Length > 160000)
+        if (clip == null || clip.Length < 4000 || clip.Length > VoiceMemory.Capacity)
         {
             return;
         }
@@ -783,7 +783,7 @@ public sealed partial class MimicEnemy : MonoBehaviour
         {
             return; // only the host may make her speak
         }
-        if (clip == null || clip.Length < 4000 || clip.Length > 160000)
+        if (clip == null || clip.Length < 4000 || clip.Length > VoiceMemory.Capacity)
         {
             return; // not a real recording: nothing to play
         }
